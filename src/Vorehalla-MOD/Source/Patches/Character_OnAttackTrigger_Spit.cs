@@ -1,0 +1,17 @@
+using HarmonyLib;
+using Vorehalla.Core;
+
+namespace Vorehalla.Patches
+{
+    // While the spit is muting, the character's own animation attack trigger is skipped.
+    [HarmonyPatch(typeof(Character), nameof(Character.OnAttackTrigger))]
+    internal static class Character_OnAttackTrigger_Spit
+    {
+        private static bool Prefix(Character __instance)
+        {
+            if (__instance == null) return true;
+            var spit = __instance.GetComponent<BonemassSpit>();
+            return spit == null || !spit.Muting;
+        }
+    }
+}
