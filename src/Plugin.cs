@@ -118,6 +118,7 @@ public class VorehallaPlugin : BaseUnityPlugin
         // Deep Terror and Mist Serpent are the base game's Leech under another name; their volume is their size cubed.
         PrefabAliases.Register("DeepTerror", "Leech", DeepTerror.DisplayName, DeepTerror.Size * DeepTerror.Size * DeepTerror.Size);
         PrefabAliases.Register("MistSerpent", "Leech", MistSerpent.DisplayName, MistSerpent.Size * MistSerpent.Size * MistSerpent.Size);
+        PrefabAliases.Register(Deer.PrefabName, Deer.SourceName, "$enemy_deer");
 
         _harmony = new Harmony("com.calnelia.vorehalla");
         PatchEach(Assembly.GetExecutingAssembly());
@@ -146,6 +147,8 @@ public class VorehallaPlugin : BaseUnityPlugin
         List<string> failed = [];
         foreach (Type type in AccessTools.GetTypesFromAssembly(assembly))
         {
+            // Lib.Harmony 2.4 also runs a plain class's Prepare(...) as a patch hook: only patch classes are processed.
+            if (!Attribute.IsDefined(type, typeof(HarmonyPatch))) continue;
             try
             {
                 List<MethodInfo>? patched = _harmony!.CreateClassProcessor(type).Patch();
@@ -173,7 +176,7 @@ public class VorehallaPlugin : BaseUnityPlugin
     private void OnDestroy()
     {
         Localization.OnLanguageChange -= OnLanguageChanged;
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(_harmony.Id);
     }
 
     internal static void Trace(string message)

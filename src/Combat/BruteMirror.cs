@@ -27,11 +27,24 @@ internal sealed class BruteMirror : MonoBehaviour
 
 	private static bool _told;
 
+	// The last mirror applied: the clip, and where the weapon then was, in the creature's frame.
+
+	public sealed class Applied
+	{
+		public string Strike;
+		public float Forward;
+		public float Lift;
+		public string Weapon;
+	}
+
+	public static Applied Last;
+
 	private readonly MirrorRig _rig = new();
 	private Animator _animator;
 	private readonly List<AnimatorClipInfo> _playing = new();
 	private readonly HashSet<string> _was = new();
 	private float _lookUntil = -1f;
+	private Transform _weapon;
 
 	public string Rig => _rig.Report();
 
@@ -51,6 +64,7 @@ internal sealed class BruteMirror : MonoBehaviour
 	public void Resolve()
 	{
 		_animator = GetComponentInChildren<Animator>();
+		_weapon = Weapon(transform);
 		if (_animator == null)
 		{
 			VorehallaPlugin.Log.LogWarning("Fuling Berserker, mirror: model has no animator.");
@@ -117,6 +131,30 @@ internal sealed class BruteMirror : MonoBehaviour
 			return;
 		}
 		_rig.Apply(Enabled ? weight : 0f);
+		if (!Enabled || weight <= 0f)
+		{
+			return;
+		}
+		Vector3 at = _weapon != null ? transform.InverseTransformPoint(_weapon.position) : Vector3.zero;
+		Last = new Applied { Strike = string.IsNullOrEmpty(Clip) ? Move : Clip, Forward = at.z, Lift = at.y, Weapon = _weapon != null ? _weapon.name : "" };
+	}
+
+	// The first bone under the model named like a weapon — the one the rig leaves as animated.
+	private static Transform Weapon(Transform bone)
+	{
+		if (bone.name.IndexOf("Weapon", StringComparison.OrdinalIgnoreCase) >= 0)
+		{
+			return bone;
+		}
+		foreach (Transform child in bone)
+		{
+			Transform found = Weapon(child);
+			if (found != null)
+			{
+				return found;
+			}
+		}
+		return null;
 	}
 
 	private float Weight()

@@ -3,7 +3,6 @@ using Object = UnityEngine.Object;
 using UnityEngine;
 using BepInEx.Configuration;
 using Vorehalla.Dev;
-using Vorehalla.Content;
 
 namespace Vorehalla.Core;
 

@@ -8,7 +8,6 @@ using UnityEngine.Rendering;
 using TMPro;
 using BepInEx.Configuration;
 using Vorehalla.Dev;
-using Vorehalla.Content;
 
 namespace Vorehalla.Core;
 

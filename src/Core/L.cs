@@ -23,18 +23,18 @@ internal static class L
         => Fill(TextTable.Resolve(key, Language), args);
     /// <summary>The gendered variant of a key: the key with <c>_f</c> or
     /// <c>_m</c> appended.</summary>
-    public static string Gendered(string key, bool female)
-        => Get(key + (female ? "_f" : "_m"));
+    public static string Gendered(string key, bool feminine)
+        => Get(key + (feminine ? "_f" : "_m"));
     /// <inheritdoc cref="Gendered(string, bool)"/>
-    public static string Gendered(string key, bool female, params (string key, string value)[] args)
-        => Get(key + (female ? "_f" : "_m"), args);
+    public static string Gendered(string key, bool feminine, params (string key, string value)[] args)
+        => Get(key + (feminine ? "_f" : "_m"), args);
 
     /// <summary>The <c>$</c>-prefixed form of a key, which the game localises itself.</summary>
     public static string Token(string key) => "$" + key;
 
     /// <summary>Replace each <c>{key}</c> placeholder in <paramref name="text"/>
     /// with its value. A null value is replaced with an empty string.</summary>
-    public static string Fill(string text, (string key, string value)[] args)
+    public static string Fill(string text, params (string key, string value)[] args)
     {
         if (string.IsNullOrEmpty(text) || args == null) return text;
         foreach (var (key, value) in args) text = text.Replace("{" + key + "}", value ?? "");

@@ -1,6 +1,4 @@
-using Vorehalla.Content;
 using Vorehalla.Data;
-using Vorehalla.Compat;
 using UnityEngine;
 
 namespace Vorehalla.Core

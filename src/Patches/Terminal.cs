@@ -737,7 +737,7 @@ namespace Vorehalla.Patches
                 });
 
             new Terminal.ConsoleCommand(
-                "vorehalla_anim",
+                "vorehalla_nearest_anim",
                 "Vorehalla: play an animation on the nearest creature. <name> — which one (attack1, attack_stomp and others from the attack dump), second word — prefab, if several different ones are nearby",
                 args =>
                 {
@@ -1386,22 +1386,19 @@ namespace Vorehalla.Patches
                             case "off":  BruteMirror.Enabled = false; break;
                             case "clip": BruteMirror.Clip = word; break;
                             case "move": BruteMirror.Move = word; break;
-                            case "axis": BruteMirror.Axis = word.ToLowerInvariant(); break;
-                            case "shift": BruteMirror.Shift = word.ToLowerInvariant() == "on"; break;
-                            case "skip":
-                                BruteMirror.Skip = word == "-"
-                                    ? new List<string>()
-                                    : new List<string>(word.Split(','));
-                                break;
+                            case "axis": if (Enum.TryParse(word, true, out MirrorRig.Side side)) MirrorRig.Axis = side; break;
+                            case "shift": MirrorRig.Shift = word.ToLowerInvariant() == "on"; break;
+                            case "skip": MirrorRig.Skip = word == "-" ? "" : word; break;
                         }
                     }
+                    if (args.Length > 2) BruteMirror.Rebuild();
 
                     args.Context?.AddString(
                         "Vorehalla: mirror " + (BruteMirror.Enabled ? "on" : "off") +
                         ", clip '" + BruteMirror.Clip + "', move '" + BruteMirror.Move +
-                        "', axis " + BruteMirror.Axis +
-                        ", shift " + (BruteMirror.Shift ? "on" : "off") +
-                        ", skip [" + string.Join(",", BruteMirror.Skip.ToArray()) + "]");
+                        "', axis " + MirrorRig.Axis.ToString().ToLowerInvariant() +
+                        ", shift " + (MirrorRig.Shift ? "on" : "off") +
+                        ", skip [" + MirrorRig.Skip + "]");
 
                     if (BruteMirror.Last != null)
                         args.Context?.AddString(
@@ -1934,7 +1931,8 @@ namespace Vorehalla.Patches
                         { args.Context?.AddString("Vorehalla: nobody nearby"); return; }
                     }
 
-                    foreach (var line in PartsProbe.Run(go, out var fileNote))
+                    var lines = PartsProbe.Run(go, out var fileNote);
+                    foreach (var line in lines)
                     {
                         args.Context?.AddString(line);
                         VorehallaPlugin.Log.LogInfo("[rig: " + go.name + "] " + line);
@@ -3121,7 +3119,7 @@ namespace Vorehalla.Patches
                 "vorehalla_eikthyr_belly, " +
                 "vorehalla_eikthyr_bones, " +
                 "vorehalla_eikthyr_sit, " +
-                "vorehalla_anim, " +
+                "vorehalla_nearest_anim, " +
                 "vorehalla_deer_bones, " +
                 "vorehalla_troll, " +
                 "vorehalla_troll_stop, " +

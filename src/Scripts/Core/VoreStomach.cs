@@ -254,7 +254,7 @@ namespace Vorehalla.Core
         {
             if (!_grabPending) return;
             _grabTimer += dt;
-            if (_grabTimer < 0.48f) return;
+            if (_grabTimer < 0.48f * VorehallaPlugin.Instance.CfgGrabAnimScale.Value) return;
             _grabPending = false;
 
             var target = FindTarget();
@@ -347,6 +347,7 @@ namespace Vorehalla.Core
                 Health = target.GetHealth(),
                 Level = target.GetLevel(),
                 MaxHealth = target.GetMaxHealth(),
+                RoomId = Gut != null ? Gut.Copy(target) : ZDOID.None,
             };
 
             var eaten = "";

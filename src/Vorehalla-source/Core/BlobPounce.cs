@@ -1,3 +1,5 @@
+using UnityEngine;
+
 namespace Vorehalla.Core;
 
 /// <summary>Aims the blob's own jump so it lands on its target.</summary>

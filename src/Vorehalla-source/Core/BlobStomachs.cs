@@ -1,3 +1,6 @@
+using System;
+using UnityEngine;
+
 namespace Vorehalla.Core;
 
 /// <summary>The shared base of the blob stomachs: no digesting, and the blob's own pounce and swell.</summary>

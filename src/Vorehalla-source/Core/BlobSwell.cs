@@ -1,3 +1,5 @@
+using UnityEngine;
+
 namespace Vorehalla.Core;
 
 /// <summary>Swells the blob's model with the stomach's fill by scaling the animator's node.</summary>

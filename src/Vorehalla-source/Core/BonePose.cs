@@ -1,3 +1,5 @@
+using UnityEngine;
+
 namespace Vorehalla.Core;
 
 /// <summary>Aiming helpers for manual IK: bones are written in world space on top of the animator's pose.</summary>

@@ -1,3 +1,6 @@
+using System;
+using UnityEngine;
+
 namespace Vorehalla.Core;
 
 /// <summary>Bonemass: swallows with his spit.</summary>

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Vorehalla.Gameplay;
 
 namespace Vorehalla.Core
 {

@@ -269,6 +269,8 @@ namespace Vorehalla.Patches
             VorehallaPlugin.Log.LogInfo("[stroke] " + line);
         }
 
+        private static void Show(string line, ref Terminal.ConsoleEventArgs args) => Log(args, line);
+
         private static void Check(string what, bool ok, List<string> failures)
         {
             if (!ok)

@@ -1,0 +1,57 @@
+// The host's part, and no more: plays BepInEx's loader, starts the game stand-in, then passes what the
+// person at the keyboard types: "press KEY" holds a key for one frame, "wait SECONDS" runs frames, and any
+// other line goes to the game console.
+using System;
+using System.Globalization;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using Vorehalla;
+
+namespace Example
+{
+    public static class Host
+    {
+        /// <summary>Loads the plug-in as BepInEx does, opens the main menu and enters a world with a local player.</summary>
+        public static VorehallaPlugin Start(string root)
+        {
+            Paths.BepInExRootPath = Path.Combine(root, "BepInEx");
+            Paths.ConfigPath = Path.Combine(Paths.BepInExRootPath, "config");
+            Directory.CreateDirectory(Paths.ConfigPath);
+            var plugin = Chainloader.Load<VorehallaPlugin>();
+            Frames.Step();
+            StandInWorld.OpenMenu();
+            StandInWorld.EnterWorld();
+            return plugin;
+        }
+
+        /// <summary>One line of input: a key press, a wait, or a console line.</summary>
+        public static void Line(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0) return;
+            var words = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            if (words[0] == "press" && words.Length == 2 && Enum.TryParse(words[1], true, out KeyCode key))
+            {
+                Frames.Press(key);
+                Frames.Step();
+            }
+            else if (words[0] == "wait" && words.Length == 2
+                     && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds))
+                Frames.RunSeconds(seconds);
+            else
+            {
+                StandInWorld.Type(line);
+                Frames.Step();
+            }
+        }
+
+        public static void Main(string[] args)
+        {
+            Start(args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "vorehalla-example"));
+            string line;
+            while ((line = System.Console.ReadLine()) != null) Line(line);
+        }
+    }
+}

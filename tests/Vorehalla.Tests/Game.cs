@@ -1,0 +1,63 @@
+// Test helper: one world for the whole run, started through the example's own start, with what the
+// console prints caught for the test that typed it.
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Vorehalla.Tests
+{
+    internal static class Game
+    {
+        private static readonly object Gate = new object();
+        private static bool _started;
+
+        /// <summary>What the plug-in's start printed.</summary>
+        public static string StartLog { get; private set; } = "";
+
+        public static Player Me
+        {
+            get { Start(); return Player.m_localPlayer; }
+        }
+
+        public static void Start()
+        {
+            lock (Gate)
+            {
+                if (_started) return;
+                _started = true;
+                string root = Path.Combine(Path.GetTempPath(), "vorehalla-tests-" + Guid.NewGuid().ToString("N"));
+                StartLog = Caught(() => Example.Host.Start(root));
+            }
+        }
+
+        /// <summary>Runs input lines as the example reads them and returns all that was printed.</summary>
+        public static string Type(params string[] lines)
+        {
+            Start();
+            return Caught(() => { foreach (var line in lines) Example.Host.Line(line); });
+        }
+
+        private static string Caught(Action run)
+        {
+            var was = System.Console.Out;
+            var into = new StringWriter();
+            System.Console.SetOut(into);
+            try { run(); }
+            finally { System.Console.SetOut(was); }
+            was.Write(into.ToString());
+            return into.ToString();
+        }
+
+        /// <summary>Destroys every character but the local player, and lets a frame carry it out.</summary>
+        public static void Clear()
+        {
+            Start();
+            foreach (var c in Character.GetAllCharacters().ToArray())
+                if (c != Player.m_localPlayer) ZNetScene.instance.Destroy(c.gameObject);
+            Frames.Step();
+        }
+    }
+}
