@@ -26,10 +26,10 @@ namespace Vorehalla.Core
         public static float Knee = 0f, Cap = 8f, Swell = 1f, Out = 0.02f;
 
         /// <summary>The belly centre from the chest bone; one circle per Period seconds, LoopSide by LoopUp wide.</summary>
-        public static float CenterUp = -0.3f, CenterFwd = 0f, Period = 3f, LoopSide = 0.08f, LoopUp = 0.06f;
+        public static float CenterUp = -0.3f, CenterFwd = 0f, Period = 3f, LoopSide = 0.05f, LoopUp = 0.05f;
 
         /// <summary>Hands apart and below the centre; lifted by Lift when empty, halved at LiftFall of bulge.</summary>
-        public static float Spread = 0.1f, Down = 0.05f, Lift = 0.1f, LiftFall = 1f;
+        public static float Spread = 0.08f, Down = 0.05f, Lift = 0.1f, LiftFall = 1f;
 
         /// <summary>Straightening: shoulders by Square (at most Limit degrees, Lower of it on the lower back), hips by Stance; Bias turns the lower back, plus to the right.</summary>
         public static float Square = 1f, Limit = 30f, Lower = 0.3f, Stance = 0.5f, Bias = 0f;
@@ -54,6 +54,9 @@ namespace Vorehalla.Core
         List<MagicaCloth2.MagicaCloth> _hushed;
         GameObject[] _marks;
 
+        // Added after this component, so looked up when first needed.
+        VorePairStroke Pair => _pair != null ? _pair : _pair = GetComponent<VorePairStroke>();
+
         /// <summary>This player offers or receives strokes.</summary>
         public bool Active { get; private set; }
 
@@ -71,7 +74,6 @@ namespace Vorehalla.Core
         void Awake()
         {
             _self = GetComponent<Player>();
-            _pair = GetComponent<VorePairStroke>();
             _nview = GetComponent<ZNetView>();
             if (_nview != null && _nview.IsValid())
                 _nview.Register<bool>(ToggleRpc, (_, on) => SetActive(on));
@@ -96,10 +98,9 @@ namespace Vorehalla.Core
         {
             if (!Enabled || _self == null || _self != Player.m_localPlayer || !_self.TakeInput()) return;
             if (!ZInput.GetKeyDown(VorehallaPlugin.Instance.CfgStrokeKey.Value)) return;
-            if (_pair == null) _pair = GetComponent<VorePairStroke>();
-            if (_pair != null && _pair.Role != VoreStrokeRole.None) { _pair.Stop(); return; }
+            if (Pair != null && Pair.Role != VoreStrokeRole.None) { Pair.Stop(); return; }
             var partner = VorePairStroke.Offer(_self);
-            if (_pair != null && partner != null) _pair.Begin(partner);
+            if (Pair != null && partner != null) Pair.Begin(partner);
             else ToggleNetworked();
         }
 
@@ -151,8 +152,8 @@ namespace Vorehalla.Core
             for (var i = 0; i < _blend.Length; i++) if (_blend[i] != null) _was[i] = _blend[i].rotation;
 
             // Whose belly: the partner's for the giver, else one's own.
-            var role = _pair != null ? _pair.Role : VoreStrokeRole.None;
-            Character owner = role == VoreStrokeRole.Giver && _pair.Other != null ? _pair.Other : _self;
+            var role = Pair != null ? Pair.Role : VoreStrokeRole.None;
+            Character owner = role == VoreStrokeRole.Giver && Pair.Other != null ? Pair.Other : _self;
             var ownerAnimator = owner == (Character)_self ? _animator : owner.GetComponentInChildren<Animator>();
             var chest = ownerAnimator != null ? ownerAnimator.GetBoneTransform(HumanBodyBones.Chest) : null;
             if (chest == null) chest = _chest;
