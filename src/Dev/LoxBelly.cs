@@ -1,8 +1,8 @@
 namespace Vorehalla.Dev;
 
 /// <summary>Lox is a four-legged animal with a horizontal back. Pose is prone.
-/// No bone is named: the anchor is picked from the mesh
-/// (vorehalla_lox_bones lists the rig).</summary>
+/// The anchor sits on Spine1 with Spine2 sharing the cradle, and the legs are
+/// skipped so that no cradle follows a limb.</summary>
 internal sealed class LoxBelly : CreatureBelly
 {
     protected override string Title => "Lox";
@@ -10,6 +10,9 @@ internal sealed class LoxBelly : CreatureBelly
 
     public static readonly BellyTuning Setup = new()
     {
+        Anchor = "Spine1",
+        Second = "Spine2",
+        SecondShare = 0.5f,
         Pose = "prone",
         Region = 2f,
         Lateral = 1f,
@@ -17,5 +20,7 @@ internal sealed class LoxBelly : CreatureBelly
         Sag = 0f,
         Ball = 1f,
         Pitch = 20f,
+        Skip = "L Thigh, R Thigh, L Calf, R Calf, L HorseLink, R HorseLink, L Foot, R Foot, " +
+               "L UpperArm, R UpperArm, L Forearm, R Forearm, L Hand, R Hand",
     };
 }
