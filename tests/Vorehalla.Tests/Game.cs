@@ -51,6 +51,17 @@ namespace Vorehalla.Tests
             return into.ToString();
         }
 
+        /// <summary>Puts the nearest creature of that prefab a step in front of the player, in swallowing reach.</summary>
+        public static Character InReach(string prefab)
+        {
+            Character found = null;
+            foreach (var c in Character.GetAllCharacters())
+                if (Utils.GetPrefabName(c.gameObject) == prefab) found = c;
+            Transform me = Me.transform;
+            found.transform.position = me.position + me.forward * 1.5f;
+            return found;
+        }
+
         /// <summary>Destroys every character but the local player, and lets a frame carry it out.</summary>
         public static void Clear()
         {
