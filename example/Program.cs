@@ -1,6 +1,7 @@
 // The host's part, and no more: plays BepInEx's loader, starts the game stand-in, then passes what the
-// person at the keyboard types: "press KEY" holds a key for one frame, "wait SECONDS" runs frames, and any
-// other line goes to the game console.
+// person at the keyboard types: "press KEY" holds a key for one frame ("press KEY SECONDS" that long),
+// "pvp on|off" sets the players' PvP toggle, "wait SECONDS" runs frames, and any other line goes to the
+// game console.
 using System;
 using System.Globalization;
 using System.IO;
@@ -31,10 +32,23 @@ namespace Example
         {
             line = line.Trim();
             if (line.Length == 0) return;
-            var words = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (words[0] == "press" && words.Length == 2 && Enum.TryParse(words[1], true, out KeyCode key))
             {
                 Frames.Press(key);
+                Frames.Step();
+            }
+            else if (words[0] == "press" && words.Length == 3 && Enum.TryParse(words[1], true, out key)
+                     && float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float holdFor))
+            {
+                Frames.Hold(key, true);
+                Frames.RunSeconds(holdFor);
+                Frames.Hold(key, false);
+            }
+            else if (words[0] == "pvp" && words.Length == 2)
+            {
+                // Each person's own PvP toggle; every player on this one peer is played from this keyboard.
+                foreach (Player player in Player.GetAllPlayers()) player.SetPVP(words[1] == "on");
                 Frames.Step();
             }
             else if (words[0] == "wait" && words.Length == 2

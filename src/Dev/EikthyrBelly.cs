@@ -11,7 +11,7 @@ internal sealed class EikthyrBelly : CreatureBelly
     {
         Anchor = "Spine1", Second = "Spine2", SecondShare = 0.5f,
         Pose = "prone",
-        Region = 1f, Lateral = 1f, Growth = 1f, Sag = 0f,
+        Region = 2f, Lateral = 1f, Growth = 1f, Sag = 0f,   // a Lox-sized body: the wolf's region finds no skin
         Skip = "L Thigh, R Thigh, L Calf, R Calf, L HorseLink, R HorseLink, L Foot, R Foot, L UpperArm, R UpperArm, L Forearm, R Forearm, L Hand, R Hand",
     };
 }

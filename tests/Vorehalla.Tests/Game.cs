@@ -62,12 +62,15 @@ namespace Vorehalla.Tests
             return found;
         }
 
-        /// <summary>Destroys every character but the local player, and lets a frame carry it out.</summary>
+        /// <summary>Destroys every character but the local player, gets the player up whole if something
+        /// killed it, and lets a frame carry it out.</summary>
         public static void Clear()
         {
             Start();
             foreach (var c in Character.GetAllCharacters().ToArray())
                 if (c != Player.m_localPlayer) ZNetScene.instance.Destroy(c.gameObject);
+            Me.m_dead = false;
+            Me.SetHealth(Me.GetMaxHealth());
             Frames.Step();
         }
     }

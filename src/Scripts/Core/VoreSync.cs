@@ -132,6 +132,7 @@ namespace Vorehalla.Core
         public void Say(VoreCue cue, Character prey = null)
         {
             if (!Valid) return;
+            VorehallaPlugin.Trace($"[sync] {name} says {cue}{(prey != null ? " to " + prey.name : "")}.");
             _nview.InvokeRPC(ZNetView.Everybody, CueRpc, (int)cue, IdOf(prey));
         }
 
@@ -162,11 +163,19 @@ namespace Vorehalla.Core
 
         void Heard(long sender, int cue, ZDOID prey)
         {
-            if (sender == ZDOMan.GetSessionID()) return;   // our own cue: the sender already plays it
+            if (sender == ZDOMan.GetSessionID())   // our own cue: the sender already plays it
+            {
+                VorehallaPlugin.Trace($"[sync] {name}: own {(VoreCue)cue} not shown again.");
+                return;
+            }
             var go = prey != ZDOID.None && ZNetScene.instance != null ? ZNetScene.instance.FindInstance(prey) : null;
             var who = go != null ? go.GetComponent<Character>() : null;
             foreach (var part in GetComponents<MonoBehaviour>())
-                if (part is IVoreShown shown && shown.Knows((VoreCue)cue)) shown.Show((VoreCue)cue, who);
+                if (part is IVoreShown shown && shown.Knows((VoreCue)cue))
+                {
+                    VorehallaPlugin.Trace($"[sync] {name}: {part.GetType().Name} shows {(VoreCue)cue} from peer {sender}.");
+                    shown.Show((VoreCue)cue, who);
+                }
         }
 
         void Asked(long sender, ZDOID who, int come)

@@ -1,5 +1,6 @@
 // Stand-in for Unity's UnityEngine (not the real engine): animation assets and an Animator that holds
-// its parameter values, the triggers set and the state it plays (one state per clip, on layer 0); no pose is computed.
+// its parameter values, the triggers set and the state it plays (one state per clip, on layer 0); the clips hold
+// the rest pose, which a humanoid's animator writes back on its bones each frame.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -132,6 +133,14 @@ namespace UnityEngine
         AnimationClip _state, _next;
         float _time, _nextTime, _fade, _fadeLeft;
 
+        internal static readonly List<Animator> s_all = new List<Animator>();
+        Transform[] _bones;
+        Vector3[] _restPosition;
+        Quaternion[] _restRotation;
+
+        public Animator() => s_all.Add(this);
+        internal override void Fresh() { base.Fresh(); s_all.Add(this); }
+
         public Avatar avatar { get; set; }
         public bool isHuman => avatar != null && avatar.isHuman;
         public AnimatorUpdateMode updateMode { get; set; }
@@ -254,6 +263,21 @@ namespace UnityEngine
             _next = clip;
             _nextTime = fixedTimeOffset;
             _fade = _fadeLeft = fixedTransitionDuration;
+        }
+
+        /// <summary>Stand-in: run by Frames between Update and LateUpdate; the human bones go back to the pose
+        /// they had on the first run (the clips' pose), as an animator writes its pose every frame.</summary>
+        internal void WritePose()
+        {
+            if (!isActiveAndEnabled || !isHuman || _controller == null) return;
+            if (_bones == null)
+            {
+                _bones = avatar.HumanBones.Keys.Select(GetBoneTransform).Where(b => b != null).ToArray();
+                _restPosition = _bones.Select(b => b.localPosition).ToArray();
+                _restRotation = _bones.Select(b => b.localRotation).ToArray();
+            }
+            for (var i = 0; i < _bones.Length; i++)
+                if (_bones[i] != null) { _bones[i].localPosition = _restPosition[i]; _bones[i].localRotation = _restRotation[i]; }
         }
 
         /// <summary>Back to the entry state with every parameter at its default.</summary>

@@ -11,7 +11,7 @@ namespace UnityEngine
         public const float DefaultStep = 1f / 50f;
         static bool s_inFrame;
 
-        /// <summary>One frame: Start (not yet started), FixedUpdate, Update, LateUpdate, then the Destroy queue.</summary>
+        /// <summary>One frame: Start (not yet started), FixedUpdate, Update, the animators' pose, LateUpdate, then the Destroy queue.</summary>
         public static void Step(float dt = DefaultStep)
         {
             if (s_inFrame) { Debug.LogError("Frames.Step called inside a frame."); return; }
@@ -24,6 +24,8 @@ namespace UnityEngine
                 foreach (var b in all) if (b.m_live && !b.m_started) { b.m_started = true; b.Send(MonoBehaviour.StartMsg); }
                 foreach (var b in all) if (b.m_live && b.m_started) b.Send(MonoBehaviour.FixedUpdateMsg);
                 foreach (var b in all) if (b.m_live && b.m_started) b.Send(MonoBehaviour.UpdateMsg);
+                Animator.s_all.RemoveAll(a => a.m_destroyed);
+                foreach (var a in Animator.s_all.ToArray()) a.WritePose();
                 foreach (var b in all) if (b.m_live && b.m_started) b.Send(MonoBehaviour.LateUpdateMsg);
                 Object.FlushDestroyed();
                 MonoBehaviour.s_all.RemoveAll(b => b.m_destroyed);
@@ -45,6 +47,7 @@ namespace UnityEngine
             foreach (var go in GameObject.s_live.ToArray()) if (go.m_transform.m_parent == null) Object.DestroyImmediate(go);
             GameObject.s_live.Clear();
             MonoBehaviour.s_all.Clear();
+            Animator.s_all.Clear();
             Object.s_doomed.Clear();
             Physics.s_ignored.Clear();
             Time.Reset();

@@ -56,16 +56,24 @@ namespace UnityEngine
         /// <summary>Recomputes activeInHierarchy here and below; Awake/OnEnable/OnDisable follow the change.</summary>
         internal void Refresh()
         {
+            var changed = new List<GameObject>();
+            Mark(changed);   // the whole subtree first, so an Awake finds its children active
+            foreach (var go in changed)
+                foreach (var c in go.m_components.ToArray())
+                {
+                    if (c is not MonoBehaviour mb || mb.m_destroyed) continue;
+                    if (go.m_activeInHierarchy) mb.Wake(); else mb.Sleep();
+                }
+        }
+
+        void Mark(List<GameObject> changed)
+        {
             var parent = m_transform.m_parent;
             bool now = m_activeSelf && !m_dying && (parent == null || parent.m_gameObject.m_activeInHierarchy);
             if (now == m_activeInHierarchy) return;
             m_activeInHierarchy = now;
-            foreach (var c in m_components.ToArray())
-            {
-                if (c is not MonoBehaviour mb || mb.m_destroyed || m_activeInHierarchy != now) continue;
-                if (now) mb.Wake(); else mb.Sleep();
-            }
-            foreach (var ch in m_transform.m_children.ToArray()) ch.m_gameObject.Refresh();
+            changed.Add(this);
+            foreach (var ch in m_transform.m_children) ch.m_gameObject.Mark(changed);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));

@@ -53,10 +53,13 @@ public class Player : Humanoid
 
     public void SetLocalPlayer() => m_localPlayer = this;
 
-    /// <summary>The local player attacks with the primary mouse button, as the game's input does.</summary>
+    /// <summary>The local player walks forward while W is held and attacks with the primary mouse button, as the
+    /// game's input does.</summary>
     void Update()
     {
-        if (this == m_localPlayer && !IsDead() && Input.GetKeyDown(KeyCode.Mouse0)) StartAttack(null, false);
+        if (this != m_localPlayer || IsDead()) return;
+        SetMoveDir(Input.GetKey(KeyCode.W) ? transform.forward : Vector3.zero);
+        if (Input.GetKeyDown(KeyCode.Mouse0)) StartAttack(null, false);
     }
 
     /// <summary>Called when the player has entered the world.</summary>
@@ -70,6 +73,7 @@ public class Player : Humanoid
     public string GetPlayerName() => m_playerName;
     public override string GetHoverName() => m_playerName;
     public bool IsPVPEnabled() => m_pvp;
+    public void SetPVP(bool enabled) => m_pvp = enabled;
     public bool TakeInput() => true;
     public Skills GetSkills() => m_skills;
     public bool InDebugFlyMode() => m_debugFly;

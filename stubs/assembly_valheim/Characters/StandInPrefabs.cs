@@ -311,10 +311,12 @@ public static class StandInPrefabs
         return upright ? new Vector3(0f, 0.3f, 0f) : new Vector3(0f, 0.05f, 0.3f);
     }
 
-    /// <summary>A square of four vertices at each bone, each skinned wholly to its bone.</summary>
+    /// <summary>A square of four vertices at each bone, each skinned wholly to its bone and mapped to its own cell of the UV grid.</summary>
     static Mesh Skin(string name, Transform space, List<Transform> bones, float size)
     {
         var vertices = new List<Vector3>();
+        var uvs = new List<Vector2>();
+        int cols = Mathf.CeilToInt(Mathf.Sqrt(bones.Count));
         var triangles = new List<int>();
         var weights = new BoneWeight[bones.Count * 4];
         var bindposes = new Matrix4x4[bones.Count];
@@ -326,6 +328,8 @@ public static class StandInPrefabs
             vertices.Add(at + new Vector3(size, 0f, -size));
             vertices.Add(at + new Vector3(size, 0f, size));
             vertices.Add(at + new Vector3(-size, 0f, size));
+            var cell = new Vector2(i % cols, i / cols) / cols;
+            foreach (Vector2 corner in new[] { Vector2.zero, Vector2.right, Vector2.one, Vector2.up }) uvs.Add(cell + corner / cols);
             triangles.AddRange(new[] { first, first + 2, first + 1, first, first + 3, first + 2 });
             for (int k = 0; k < 4; k++) weights[first + k] = new BoneWeight { boneIndex0 = i, weight0 = 1f };
             bindposes[i] = bones[i].worldToLocalMatrix * space.localToWorldMatrix;
@@ -333,6 +337,7 @@ public static class StandInPrefabs
         var mesh = new Mesh { name = name };
         mesh.SetVertices(vertices);
         mesh.SetTriangles(triangles, 0);
+        mesh.SetUVs(0, uvs);
         mesh.boneWeights = weights;
         mesh.bindposes = bindposes;
         mesh.RecalculateNormals();
@@ -405,7 +410,15 @@ public static class StandInPrefabs
         go.AddComponent<ZNetView>();
         go.AddComponent<Valkyrie>();
         go.AddComponent<ZSyncTransform>();
-        Visual(go, Valk, 3f, Mat("valkyrie", Color.white), Controller("Valkyrie", new Dictionary<string, string>(), new[] { "Fly", "Glide" }), out _);
+        // Its look, read-locked as the game's: a few red accent, gold tunic and dark body texels over the whole UV range.
+        var look = new Texture2D(16, 16, TextureFormat.RGBA32, mipChain: false) { name = "valkyrie_d" };
+        for (int i = 0; i < 256; i++)
+            look.SetPixel(i % 16, i / 16, (i % 16 + i / 16) % 4 == 0 ? new Color(0.7f, 0.08f, 0.06f)
+                : (i % 16 + i / 16) % 4 == 1 ? new Color(0.62f, 0.45f, 0.18f) : new Color(0.12f, 0.11f, 0.13f));
+        look.isReadable = false;
+        Material mat = Mat("valkyrie", Color.white);
+        mat.mainTexture = look;
+        Visual(go, Valk, 3f, mat, Controller("Valkyrie", new Dictionary<string, string>(), new[] { "Fly", "Glide" }), out _);
         return go;
     }
 

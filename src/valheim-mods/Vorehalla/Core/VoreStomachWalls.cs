@@ -28,8 +28,9 @@ namespace Vorehalla.Core
 
         public void Damage(HitData hit)
         {
+            // Only the wall of the stomach the local player is held in: another room may lie within reach.
             var player = Player.m_localPlayer;
-            if (player == null || hit.GetAttacker() != player) return;
+            if (player == null || hit.GetAttacker() != player || Owner != VoreStomachRoom.Predator) return;
             _dealt += hit.GetTotalDamage();
 
             // With no body around the room there is no health to get through.
@@ -38,7 +39,7 @@ namespace Vorehalla.Core
             var body = go != null ? go.GetComponent<Character>() : null;
             float need = (holder?.EscapeShare ?? EscapeShare) * (body != null ? body.GetMaxHealth() : 0f);
             VorehallaPlugin.Trace($"[stomach] wall struck for {hit.GetTotalDamage():0.#}: {_dealt:0.#} of {need:0.#}");
-            if (_dealt < need) return;
+            if (_dealt < need && !Mathf.Approximately(_dealt, need)) return;
 
             if (!VoreStomachRoom.Escape(player, out var why))
             {

@@ -1,0 +1,103 @@
+using System;
+using UnityEngine;
+using Vorehalla.Core;
+using Xunit;
+
+namespace Vorehalla.Tests
+{
+    public class RoomTests
+    {
+        static bool Inside => VoreStomachRoom.IsInside(Game.Me.transform.position);
+
+        /// <summary>Spawns a predator, lets it swallow the local player, runs the test, then puts all back.</summary>
+        static void SwallowedBy(string spawn, Action<string> test)
+        {
+            var me = Game.Me;
+            Vector3 at = me.transform.position;
+            Quaternion facing = me.transform.rotation;
+            float share = VoreStomachWalls.EscapeShare;
+            Game.Clear();
+            me.SetHealth(me.GetMaxHealth());
+            Game.Type("wait 5");   // past any respite left from an earlier escape, or it is bitten instead
+            try
+            {
+                string said = Game.Type(spawn);
+                for (int i = 0; i < 40 && !Inside; i++) said += Game.Type("wait 0.5");
+                Assert.True(Inside);
+                test(said);
+            }
+            finally
+            {
+                Game.Clear();
+                Game.Type("vorehalla_room remove");
+                VoreStomachWalls.EscapeShare = share;
+                me.SetHealth(me.GetMaxHealth());
+                me.TeleportTo(at, facing, false);
+                Game.Type("wait 5");   // past the respite after this escape
+            }
+        }
+
+        /// <summary>Hits the wall once and waits for the hit to land.</summary>
+        static string Hit() => Game.Type("press Mouse0", "wait 0.5");
+
+        [Fact]
+        public void SwallowedPlayerStandsInTheRoomWithItsBoilingLiquid()
+        {
+            SwallowedBy("vorehalla_wolf", said =>
+            {
+                Assert.Contains("Colours: walls", said);
+                Assert.Contains("fluid 0.34 0.09 0.07 (transparent)", said);
+                var walls = Array.Find(UnityEngine.Object.FindObjectsByType<VoreStomachWalls>(FindObjectsSortMode.None),
+                    w => w.Owner == VoreStomachRoom.Predator);
+                var fluid = walls.transform.parent.Find("Fluid");
+                Assert.NotNull(fluid.GetComponent<MeshRenderer>());
+                Game.Type("wait 3");
+                Assert.InRange(fluid.childCount, 1, VoreStomachWater.MaxBubbles);
+            });
+        }
+
+        [Fact]
+        public void WallGivesWayAtTheHoldersShareAndNotBefore()
+        {
+            // A Wolf gives no share of its own: 0.25 of its 80 is 20, four punches of 5.
+            SwallowedBy("vorehalla_wolf", said =>
+            {
+                Game.Type("vorehalla_room escape 0.25");
+                for (int i = 0; i < 3; i++) { Hit(); Game.Type("wait 0.5"); }
+                Assert.True(Inside);
+                Assert.Contains("broke free", Hit());
+                Assert.False(Inside);
+            });
+        }
+
+        [Fact]
+        public void HoldersOwnShareOutweighsTheDefault()
+        {
+            // A Draugr lets go at 0.15 of its 100 whatever the default: three punches.
+            SwallowedBy("vorehalla_draugr", said =>
+            {
+                Game.Type("vorehalla_room escape 0.5");
+                for (int i = 0; i < 2; i++) { Hit(); Game.Type("wait 0.5"); }
+                Assert.True(Inside);
+                Assert.Contains("broke free", Hit());
+            });
+        }
+
+        [Fact]
+        public void NewArrivalStartsTheTallyAtZero()
+        {
+            // 8 of the Wolf's 80 to get out: one punch before leaving and one after coming back is not enough.
+            SwallowedBy("vorehalla_wolf", said =>
+            {
+                Hit();
+                Game.Type("vorehalla_room out");
+                for (int i = 0; i < 40 && !Inside; i++) Game.Type("wait 0.5");
+                Assert.True(Inside);
+                Hit();
+                Game.Type("wait 0.5");
+                Assert.True(Inside);
+                Assert.Contains("broke free", Hit());
+            });
+        }
+    }
+}
