@@ -1,6 +1,7 @@
 // The host's part, and no more: plays BepInEx's loader, starts the game stand-in, then passes what the
 // person at the keyboard types: "press KEY" holds a key for one frame ("press KEY SECONDS" that long),
-// "pvp on|off" sets the players' PvP toggle, "wait SECONDS" runs frames, and any other line goes to the
+// "pvp on|off" sets the players' PvP toggle, "skill SKILL LEVEL" the other players' level in a skill,
+// "wait SECONDS" runs frames, and any other line goes to the
 // game console.
 using System;
 using System.Globalization;
@@ -50,6 +51,13 @@ namespace Example
                 // Each person's own PvP toggle; every player on this one peer is played from this keyboard.
                 foreach (Player player in Player.GetAllPlayers()) player.SetPVP(words[1] == "on");
                 Frames.Step();
+            }
+            else if (words[0] == "skill" && words.Length == 3 && Enum.TryParse(words[1], true, out Skills.SkillType skill)
+                     && float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float level))
+            {
+                // The other people's own progress, which their saves bring into the game; the local player's is left alone.
+                foreach (Player player in Player.GetAllPlayers())
+                    if (player != Player.m_localPlayer) player.GetSkills().m_skillData[skill].m_level = level;
             }
             else if (words[0] == "wait" && words.Length == 2
                      && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds))

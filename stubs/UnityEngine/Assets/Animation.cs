@@ -130,7 +130,7 @@ namespace UnityEngine
         List<string> _fired;
         float _speed = 1f, _stamp;
         // Layer 0's state: the state's own clip (null before the entry state), its time, and a cross-fade's target.
-        AnimationClip _state, _next;
+        AnimationClip _state, _next, _triggered;
         float _time, _nextTime, _fade, _fadeLeft;
 
         internal static readonly List<Animator> s_all = new List<Animator>();
@@ -183,15 +183,13 @@ namespace UnityEngine
         public void SetBool(string name, bool value) => (_bools ??= new Dictionary<string, bool>())[name] = value;
         public bool GetBool(string name) => _bools != null && _bools.TryGetValue(name, out var v) && v;
 
-        /// <summary>Records the trigger; if the controller maps it to a state, that state starts.</summary>
+        /// <summary>Records the trigger; if the controller maps it to a state, that state starts at the animator's
+        /// next update, as in Unity.</summary>
         public void SetTrigger(string name)
         {
             TriggersFired.Add(name);
             if (States != null && States.TriggerStates.TryGetValue(name, out var state) && Find(StringToHash(state)) is { } clip)
-            {
-                Advance();
-                Enter(clip, 0f);
-            }
+                _triggered = clip;
         }
 
         public bool HasState(int layerIndex, int stateID) => layerIndex == 0 && Find(stateID) != null;
@@ -265,11 +263,13 @@ namespace UnityEngine
             _fade = _fadeLeft = fixedTransitionDuration;
         }
 
-        /// <summary>Stand-in: run by Frames between Update and LateUpdate; the human bones go back to the pose
-        /// they had on the first run (the clips' pose), as an animator writes its pose every frame.</summary>
+        /// <summary>Stand-in: run by Frames between Update and LateUpdate; a triggered state starts, and the human
+        /// bones go back to the pose they had on the first run (the clips' pose), as an animator writes its pose every frame.</summary>
         internal void WritePose()
         {
-            if (!isActiveAndEnabled || !isHuman || _controller == null) return;
+            if (!isActiveAndEnabled) return;
+            if (_triggered != null) { Advance(); Enter(_triggered, 0f); _triggered = null; }
+            if (!isHuman || _controller == null) return;
             if (_bones == null)
             {
                 _bones = avatar.HumanBones.Keys.Select(GetBoneTransform).Where(b => b != null).ToArray();
@@ -289,7 +289,7 @@ namespace UnityEngine
 
         void Restart()
         {
-            _state = _next = null;
+            _state = _next = _triggered = null;
             _stamp = Time.time;
         }
 
