@@ -57,7 +57,7 @@ internal static class CreatureDumper
         return string.Join(";",
         [
             prefab.name,
-            Clean(Localized(character.m_name)),
+            PrefabDumper.Clean(PrefabDumper.LocalizedName(prefab)),
             character.m_faction.ToString(),
             character is Humanoid ? "1" : "0",
             character.m_health.ToString("0.##", CultureInfo.InvariantCulture),
@@ -65,7 +65,7 @@ internal static class CreatureDumper
             size.x.ToString("0.##", CultureInfo.InvariantCulture),
             size.y.ToString("0.##", CultureInfo.InvariantCulture),
             size.z.ToString("0.##", CultureInfo.InvariantCulture),
-            Clean(drops != null ? string.Join(",", drops.Select(Drop)) : ""),
+            PrefabDumper.Clean(drops != null ? string.Join(",", drops.Select(Drop)) : ""),
         ]);
     }
 
@@ -164,18 +164,5 @@ internal static class CreatureDumper
         };
         var dealt = kinds.Where(k => k.Value > 0f).Select(k => $"{k.Name} {k.Value:0.#}").ToArray();
         return dealt.Length > 0 ? string.Join(" ", dealt) : "none";
-    }
-
-    private static string Localized(string name)
-    {
-        if (string.IsNullOrEmpty(name)) return "";
-        return Localization.instance != null ? Localization.instance.Localize(name) : name;
-    }
-
-    private static string Clean(string value)
-    {
-        return string.IsNullOrEmpty(value)
-            ? ""
-            : value.Replace(';', ',').Replace('\n', ' ');
     }
 }

@@ -199,7 +199,7 @@ internal static class PrefabDumper
 
     // The name a player would see. Pieces and items carry language
     // keys, which are resolved when the localization is up.
-    private static string LocalizedName(GameObject prefab)
+    internal static string LocalizedName(GameObject prefab)
     {
         var name = prefab.GetComponent<Piece>()?.m_name
                 ?? prefab.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_name
@@ -208,7 +208,7 @@ internal static class PrefabDumper
         return Localization.instance != null ? Localization.instance.Localize(name) : name;
     }
 
-    private static string Clean(string value)
+    internal static string Clean(string value)
     {
         return string.IsNullOrEmpty(value)
             ? ""

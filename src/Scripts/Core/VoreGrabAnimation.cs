@@ -64,9 +64,13 @@ namespace Vorehalla.Core
             if (_animator == null) Find();
             if (_upper == null || _lower == null || _hand == null || _head == null) return;
 
+            // The arm reaches the mouth with the elbow down and out to the right, laid over the animator's pose by the weight.
             var weight = Mathf.Sin(Mathf.PI * _time / duration);
+            Quaternion upper = _upper.rotation, lower = _lower.rotation;
             var mouth = _head.position + transform.forward * 0.12f - transform.up * 0.05f;
-            Reach(mouth + transform.forward * 0.1f, weight);
+            BonePose.Reach(_upper, _lower, _hand, mouth + transform.forward * 0.1f, transform.right - transform.up);
+            _upper.rotation = Quaternion.Slerp(upper, _upper.rotation, weight);
+            _lower.rotation = Quaternion.Slerp(lower, _lower.rotation, weight);
             _head.rotation = Quaternion.AngleAxis(-HeadTilt * weight, transform.right) * _head.rotation;
         }
 
@@ -78,34 +82,6 @@ namespace Vorehalla.Core
             _lower = _animator.GetBoneTransform(HumanBodyBones.RightLowerArm);
             _hand = _animator.GetBoneTransform(HumanBodyBones.RightHand);
             _head = _animator.GetBoneTransform(HumanBodyBones.Head);
-        }
-
-        // Two bones: the upper arm turns so the elbow bends down and out, then the forearm
-        // points the hand at the target; both by the gesture's weight.
-        void Reach(Vector3 target, float weight)
-        {
-            var shoulder = _upper.position;
-            var a = (_lower.position - shoulder).magnitude;
-            var b = (_hand.position - _lower.position).magnitude;
-            var toTarget = target - shoulder;
-            if (a < 0.001f || b < 0.001f || toTarget.sqrMagnitude < 0.000001f) return;
-
-            var d = Mathf.Clamp(toTarget.magnitude, Mathf.Abs(a - b) + 0.001f, a + b - 0.001f);
-            var cos = Mathf.Clamp((a * a + d * d - b * b) / (2f * a * d), -1f, 1f);
-            var dir = toTarget.normalized;
-            var hint = transform.right - transform.up;    // elbow down and out to the right
-            var axis = Vector3.Cross(dir, hint);
-            if (axis.sqrMagnitude < 0.000001f) axis = transform.right;
-            var elbow = Quaternion.AngleAxis(Mathf.Acos(cos) * Mathf.Rad2Deg, axis.normalized) * dir * a;
-
-            Turn(_upper, _lower.position - shoulder, elbow, weight);
-            Turn(_lower, _hand.position - _lower.position, target - _lower.position, weight);
-        }
-
-        static void Turn(Transform bone, Vector3 from, Vector3 to, float weight)
-        {
-            var turn = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(from, to), weight);
-            bone.rotation = turn * bone.rotation;
         }
     }
 }

@@ -268,7 +268,7 @@ namespace UnityEngine
         internal void WritePose()
         {
             if (!isActiveAndEnabled) return;
-            if (_triggered != null) { Advance(); Enter(_triggered, 0f); _triggered = null; }
+            StartTriggered();
             if (!isHuman || _controller == null) return;
             if (_bones == null)
             {
@@ -278,6 +278,16 @@ namespace UnityEngine
             }
             for (var i = 0; i < _bones.Length; i++)
                 if (_bones[i] != null) { _bones[i].localPosition = _restPosition[i]; _bones[i].localRotation = _restRotation[i]; }
+        }
+
+        /// <summary>Stand-in: a triggered state starts; run by Frames after the physics step too, as the characters'
+        /// animators evaluate with it.</summary>
+        internal void StartTriggered()
+        {
+            if (_triggered == null) return;
+            Advance();
+            Enter(_triggered, 0f);
+            _triggered = null;
         }
 
         /// <summary>Back to the entry state with every parameter at its default.</summary>

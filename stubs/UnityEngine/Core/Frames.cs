@@ -11,7 +11,8 @@ namespace UnityEngine
         public const float DefaultStep = 1f / 50f;
         static bool s_inFrame;
 
-        /// <summary>One frame: Start (not yet started), FixedUpdate, Update, the animators' pose, LateUpdate, then the Destroy queue.</summary>
+        /// <summary>One frame: Start (not yet started), FixedUpdate, the animators' triggers, Update, the animators' pose, LateUpdate,
+        /// then the Destroy queue.</summary>
         public static void Step(float dt = DefaultStep)
         {
             if (s_inFrame) { Debug.LogError("Frames.Step called inside a frame."); return; }
@@ -23,8 +24,9 @@ namespace UnityEngine
                 var all = MonoBehaviour.s_all.ToArray();
                 foreach (var b in all) if (b.m_live && !b.m_started) { b.m_started = true; b.Send(MonoBehaviour.StartMsg); }
                 foreach (var b in all) if (b.m_live && b.m_started) b.Send(MonoBehaviour.FixedUpdateMsg);
-                foreach (var b in all) if (b.m_live && b.m_started) b.Send(MonoBehaviour.UpdateMsg);
                 Animator.s_all.RemoveAll(a => a.m_destroyed);
+                foreach (var a in Animator.s_all.ToArray()) if (a.isActiveAndEnabled) a.StartTriggered();
+                foreach (var b in all) if (b.m_live && b.m_started) b.Send(MonoBehaviour.UpdateMsg);
                 foreach (var a in Animator.s_all.ToArray()) a.WritePose();
                 foreach (var b in all) if (b.m_live && b.m_started) b.Send(MonoBehaviour.LateUpdateMsg);
                 Object.FlushDestroyed();

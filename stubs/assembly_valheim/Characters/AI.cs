@@ -146,7 +146,8 @@ public class MonsterAI : BaseAI
         canSeeTarget = away <= m_viewRange;
     }
 
-    public void Update()
+    /// <summary>The AI thinks in the physics step, as the game's does.</summary>
+    public void FixedUpdate()
     {
         if (m_character == null || m_character.IsDead() || (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())) return;
         if ((DespawnInDay() && EnvMan.IsDay()) || IsEventCreature())
