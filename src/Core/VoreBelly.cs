@@ -250,7 +250,7 @@ namespace Vorehalla.Dev
         }
 
         /// <summary>How the given scale is felt along each axis of a rotated frame.</summary>
-        private static Vector3 Through(Quaternion turn, Vector3 scale)
+        internal static Vector3 Through(Quaternion turn, Vector3 scale)
         {
             var x = turn * Vector3.right;
             var y = turn * Vector3.up;
@@ -263,7 +263,7 @@ namespace Vorehalla.Dev
             return axis.x * axis.x * scale.x + axis.y * axis.y * scale.y + axis.z * axis.z * scale.z;
         }
 
-        private static Vector3 Divide(Vector3 what, Vector3 by)
+        internal static Vector3 Divide(Vector3 what, Vector3 by)
         {
             return new Vector3(what.x / Mathf.Max(0.001f, by.x), what.y / Mathf.Max(0.001f, by.y), what.z / Mathf.Max(0.001f, by.z));
         }

@@ -62,7 +62,7 @@ namespace Vorehalla.Tests
             // A Wolf gives no share of its own: 0.25 of its 80 is 20, four punches of 5.
             SwallowedBy("vorehalla_wolf", said =>
             {
-                Game.Type("vorehalla_room escape 0.25");
+                VoreStomachWalls.EscapeShare = 0.25f;   // as `vorehalla_vorekyrie_attack escape 0.25` sets it
                 for (int i = 0; i < 3; i++) { Hit(); Game.Type("wait 0.5"); }
                 Assert.True(Inside);
                 Assert.Contains("broke free", Hit());
@@ -76,7 +76,7 @@ namespace Vorehalla.Tests
             // A Draugr lets go at 0.15 of its 100 whatever the default: three punches.
             SwallowedBy("vorehalla_draugr", said =>
             {
-                Game.Type("vorehalla_room escape 0.5");
+                VoreStomachWalls.EscapeShare = 0.5f;   // as `vorehalla_vorekyrie_attack escape 0.5` sets it
                 for (int i = 0; i < 2; i++) { Hit(); Game.Type("wait 0.5"); }
                 Assert.True(Inside);
                 Assert.Contains("broke free", Hit());

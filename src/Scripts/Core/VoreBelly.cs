@@ -139,21 +139,10 @@ namespace Vorehalla.Core
             {
                 var kid = _kids[i];
                 if (kid == null) continue;
-                var felt = Through(kid.localRotation, scale);
-                var back = new Vector3(_kidSize[i].x / felt.x, _kidSize[i].y / felt.y, _kidSize[i].z / felt.z);
+                var back = Dev.CreatureBelly.Divide(_kidSize[i], Dev.CreatureBelly.Through(kid.localRotation, scale));
                 kid.localScale = Vector3.Lerp(_kidSize[i], back, counter);
             }
         }
-
-        /// <summary>How the given scale is felt along each axis of a rotated frame.</summary>
-        static Vector3 Through(Quaternion turn, Vector3 scale)
-        {
-            Vector3 x = turn * Vector3.right, y = turn * Vector3.up, z = turn * Vector3.forward;
-            return new Vector3(Along(x, scale), Along(y, scale), Along(z, scale));
-        }
-
-        static float Along(Vector3 axis, Vector3 scale) =>
-            axis.x * axis.x * scale.x + axis.y * axis.y * scale.y + axis.z * axis.z * scale.z;
 
         void OnDisable()
         {

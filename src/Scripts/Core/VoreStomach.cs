@@ -254,7 +254,7 @@ namespace Vorehalla.Core
         {
             if (!_grabPending) return;
             _grabTimer += dt;
-            if (_grabTimer < 0.48f * VorehallaPlugin.Instance.CfgGrabAnimScale.Value) return;
+            if (_grabTimer < 0.48f) return;
             _grabPending = false;
 
             var target = FindTarget();

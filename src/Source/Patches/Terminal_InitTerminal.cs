@@ -58,7 +58,6 @@ namespace Vorehalla.Patches
                 else if (word == "shroud" && i + 1 < args.Length) { VoreStomachRoom.Shroud = args[i + 1].ToLowerInvariant() == "on"; i++; changed = true; }
                 else if (word == "shroudscale" && Number(args, i + 1, out v)) { VoreStomachRoom.ShroudScale = v; i++; changed = true; }
                 else if (word == "hold" && Number(args, i + 1, out v)) { VoreStomachRoom.HoldWithin = v; i++; }
-                else if (word == "escape" && Number(args, i + 1, out v)) { VoreStomachWalls.EscapeShare = v; i++; }
                 else if (word == "follow" && Number(args, i + 1, out v)) { VoreStomachRoom.FollowWithin = v; i++; }
                 else if (word == "margin" && Number(args, i + 1, out v)) { VoreStomachRoom.ColliderMargin = v; i++; changed = true; }
                 else if (word == "camera" && Number(args, i + 1, out v)) { VoreStomachRoom.CameraWithin = v; i++; }

@@ -10,7 +10,6 @@ namespace Vorehalla.Core
         public const int SitMove = 1;
 
         public override string Title => "Eikthyr";
-        public override Type BellyKind => typeof(Dev.EikthyrBelly);
 
         public override float SecondsPerHealthPoint => 2f / 3f;
         public override float MaxPrey => 20f;
