@@ -1,14 +1,19 @@
 // The host's part, and no more: plays BepInEx's loader, starts the game stand-in, then passes what the
 // person at the keyboard types: "press KEY" holds a key for one frame ("press KEY SECONDS" that long),
 // "pvp on|off" sets the players' PvP toggle, "skill SKILL LEVEL" the other players' level in a skill,
-// "wait SECONDS" runs frames, and any other line goes to the
+// "wait SECONDS" runs frames, "skills" opens the Skills window, "screen" prints the texts on screen,
+// "slide VALUE" drags the open window's slider, "language NAME" switches the game's language, "relog" leaves
+// the world and enters it again with the same character, and any other line goes to the
 // game console.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Vorehalla;
 
 namespace Example
@@ -56,17 +61,69 @@ namespace Example
                      && float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float level))
             {
                 // The other people's own progress, which their saves bring into the game; the local player's is left alone.
-                foreach (Player player in Player.GetAllPlayers())
-                    if (player != Player.m_localPlayer) player.GetSkills().m_skillData[skill].m_level = level;
+                if (!Player.m_localPlayer.GetSkills().m_skillData.ContainsKey(skill))
+                    System.Console.WriteLine("No such skill: " + words[1]);
+                else
+                    foreach (Player player in Player.GetAllPlayers())
+                        if (player != Player.m_localPlayer) player.GetSkills().m_skillData[skill].m_level = level;
             }
             else if (words[0] == "wait" && words.Length == 2
                      && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds))
                 Frames.RunSeconds(seconds);
+            else if (line == "skills")
+            {
+                // The inventory's Skills button.
+                StandInWorld.OpenSkills();
+                Frames.Step();
+            }
+            else if (line == "screen")
+            {
+                Screen(Hud.instance.transform.parent);
+                // The inventory's weight line: what is carried against what can be.
+                Player me = Player.m_localPlayer;
+                System.Console.WriteLine($"[screen] weight {Mathf.CeilToInt(me.GetInventory().GetTotalWeight())}/"
+                                         + Mathf.CeilToInt(me.GetMaxCarryWeight()));
+            }
+            else if (words[0] == "slide" && words.Length == 2
+                     && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float value))
+            {
+                foreach (Slider slider in StandInWorld.SkillsWindow.GetComponentsInChildren<Slider>()) slider.value = value;
+                Frames.Step();
+            }
+            else if (words[0] == "language" && words.Length == 2)
+            {
+                // The settings' language choice.
+                Localization.instance.SetLanguage(words[1]);
+                Frames.Step();
+            }
+            else if (line == "relog")
+            {
+                StandInWorld.Respawn(afterDeath: false);
+                Frames.Step();
+            }
             else
             {
                 StandInWorld.Type(line);
                 Frames.Step();
             }
+        }
+
+        /// <summary>Prints the shown texts under <paramref name="at"/> as a player reads them: the texts side by side
+        /// on one line, then each slider's value.</summary>
+        static void Screen(Transform at)
+        {
+            if (!at.gameObject.activeInHierarchy) return;
+            var texts = new List<string>();
+            foreach (Transform child in at)
+            {
+                TMP_Text text = child.GetComponent<TMP_Text>();
+                if (text != null && child.gameObject.activeSelf && !string.IsNullOrEmpty(text.text)) texts.Add(text.text);
+            }
+            if (texts.Count > 0) System.Console.WriteLine("[screen] " + string.Join(" | ", texts));
+            Slider slider = at.GetComponent<Slider>();
+            if (slider != null)
+                System.Console.WriteLine($"[screen] slider {slider.value:0.##} ({slider.minValue:0.##} to {slider.maxValue:0.##})");
+            foreach (Transform child in at) Screen(child);
         }
 
         public static void Main(string[] args)

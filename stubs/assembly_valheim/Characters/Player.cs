@@ -1,5 +1,6 @@
 // Stand-in for Valheim's Player, Skills and SoftReference (not the real game): the local player, foods that
-// burn down and raise max health, skills that level up, messages printed through MessageHud, a grave on death.
+// burn down and raise max health, skills that level up, messages printed through MessageHud, a grave on death
+// and a respawn, the data its character file keeps.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -28,6 +29,12 @@ public class Player : Humanoid
     public bool m_pvp, m_debugFly, m_ghostMode, m_teleporting;
     public string m_emoteState = "";
     public float m_foodUpdateTimer;
+    public float m_maxCarryWeight = 300f;
+    public float m_timeSinceDeath;
+    public EffectList m_skillLevelupEffects = new EffectList();
+
+    /// <summary>Seconds from the local player's death to its respawn, as the game waits.</summary>
+    public const float RespawnDelay = 10f;
 
     public static List<Player> GetAllPlayers() => s_players;
 
@@ -53,12 +60,19 @@ public class Player : Humanoid
 
     public void SetLocalPlayer() => m_localPlayer = this;
 
-    /// <summary>The local player walks forward while W is held and attacks with the primary mouse button, as the
-    /// game's input does.</summary>
+    /// <summary>The local player walks forward while W is held, blocks while the secondary mouse button is held and
+    /// attacks with the primary one, as the game's input does; dead, it spawns again after <see cref="RespawnDelay"/>.</summary>
     void Update()
     {
-        if (this != m_localPlayer || IsDead()) return;
+        if (this != m_localPlayer) return;
+        if (IsDead())
+        {
+            m_timeSinceDeath += Time.deltaTime;
+            if (m_timeSinceDeath >= RespawnDelay) StandInWorld.Respawn(afterDeath: true);
+            return;
+        }
         SetMoveDir(Input.GetKey(KeyCode.W) ? transform.forward : Vector3.zero);
+        m_blocking = Input.GetKey(KeyCode.Mouse1);
         if (Input.GetKeyDown(KeyCode.Mouse0)) StartAttack(null, false);
     }
 
@@ -74,11 +88,12 @@ public class Player : Humanoid
     public override string GetHoverName() => m_playerName;
     public bool IsPVPEnabled() => m_pvp;
     public void SetPVP(bool enabled) => m_pvp = enabled;
-    public bool TakeInput() => true;
+    public bool TakeInput() => !IsDead() && !IsTeleporting();
     public Skills GetSkills() => m_skills;
     public bool InDebugFlyMode() => m_debugFly;
     public bool InGhostMode() => m_ghostMode;
     public bool IsTeleporting() => m_teleporting;
+    public float GetMaxCarryWeight() => m_maxCarryWeight;
 
     public void ResetCloth()
     {
@@ -143,8 +158,9 @@ public class Player : Humanoid
         if (m_skills != null) m_skills.RaiseSkill(skill, value);
     }
 
+    /// <summary>The level-up effect at the head.</summary>
     public void OnSkillLevelup(Skills.SkillType skill, float level) =>
-        Message(MessageHud.MessageType.TopLeft, "$msg_skillup $skill_" + skill.ToString().ToLowerInvariant() + ": " + (int)level);
+        m_skillLevelupEffects.Create(m_head.position, m_head.rotation, m_head);
 
     public bool InEmote() => m_emoteState.Length > 0;
 
@@ -176,7 +192,47 @@ public class Player : Humanoid
         m_deathEffects.Create(transform.position, transform.rotation, transform);
         CreateTombStone();
         m_foods.Clear();
+        m_timeSinceDeath = 0f;
         Message(MessageHud.MessageType.Center, "$msg_youdied");
+    }
+
+    /// <summary>What the character file keeps of the player: its custom data, foods and skills.</summary>
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_customData.Count);
+        foreach (KeyValuePair<string, string> pair in m_customData)
+        {
+            pkg.Write(pair.Key);
+            pkg.Write(pair.Value);
+        }
+        pkg.Write(m_foods.Count);
+        foreach (Food food in m_foods)
+        {
+            pkg.Write(food.m_name);
+            pkg.Write(food.m_time);
+        }
+        m_skills.Save(pkg);
+    }
+
+    /// <summary>Reads what <see cref="Save"/> wrote; a food takes its item from the ObjectDB by name.</summary>
+    public void Load(ZPackage pkg)
+    {
+        m_customData.Clear();
+        for (int i = pkg.ReadInt(); i > 0; i--)
+        {
+            string key = pkg.ReadString();
+            m_customData[key] = pkg.ReadString();
+        }
+        m_foods.Clear();
+        for (int i = pkg.ReadInt(); i > 0; i--)
+        {
+            var food = new Food { m_name = pkg.ReadString(), m_time = pkg.ReadSingle() };
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(food.m_name);
+            if (prefab == null) continue;
+            food.m_item = prefab.GetComponent<ItemDrop>().m_itemData;
+            m_foods.Add(food);
+        }
+        m_skills.Load(pkg);
     }
 
     void CreateTombStone()
@@ -243,7 +299,34 @@ public class Skills : MonoBehaviour
         if (skill.m_accumulator < need) return;
         skill.m_accumulator -= need;
         skill.m_level += 1f;
-        if (m_player != null) m_player.OnSkillLevelup(skillType, skill.m_level);
+        if (m_player == null) return;
+        m_player.OnSkillLevelup(skillType, skill.m_level);
+        m_player.Message(MessageHud.MessageType.TopLeft,
+            "$msg_skillup $skill_" + skillType.ToString().ToLower() + ": " + (int)skill.m_level, 0, skill.m_info.m_icon);
+    }
+
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_skillData.Count);
+        foreach (Skill skill in m_skillData.Values)
+        {
+            pkg.Write((int)skill.m_info.m_skill);
+            pkg.Write(skill.m_level);
+            pkg.Write(skill.m_accumulator);
+        }
+    }
+
+    /// <summary>Reads what <see cref="Save"/> wrote into the skills this player has.</summary>
+    public void Load(ZPackage pkg)
+    {
+        for (int i = pkg.ReadInt(); i > 0; i--)
+        {
+            var type = (SkillType)pkg.ReadInt();
+            float level = pkg.ReadSingle(), accumulator = pkg.ReadSingle();
+            if (!m_skillData.TryGetValue(type, out Skill skill)) continue;
+            skill.m_level = level;
+            skill.m_accumulator = accumulator;
+        }
     }
 }
 

@@ -25,6 +25,12 @@ public class Hud : MonoBehaviour
         if (instance == this) instance = null;
     }
 
+    /// <summary>Shows the local player's health, as the game's HUD does each frame.</summary>
+    void Update()
+    {
+        if (Player.m_localPlayer != null) m_healthText.text = Mathf.CeilToInt(Player.m_localPlayer.GetHealth()).ToString();
+    }
+
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
 }
 

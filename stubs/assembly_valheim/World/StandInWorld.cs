@@ -1,5 +1,6 @@
 // Stand-in for Valheim's scenes (not the real game): the start menu and a world's scene objects, built in
-// plain code, and the local player's spawn, so the example and the tests start the same way.
+// plain code, and the local player's spawn from its character file (again after a death or on leaving and
+// entering), so the example and the tests start the same way.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -7,6 +8,9 @@ using UnityEngine.UI;
 public static class StandInWorld
 {
     public static SkillsDialog SkillsWindow;
+
+    /// <summary>The local character's file, as the game's player profile keeps it between sessions.</summary>
+    static byte[] s_characterFile;
 
     /// <summary>Starts the game's input and texts and opens the main menu, then runs a frame.</summary>
     public static FejdStartup OpenMenu()
@@ -67,12 +71,35 @@ public static class StandInWorld
         new GameObject("Main Camera").AddComponent<GameCamera>();
 
         ZoneSystem.instance.GetLocationIcon("StartTemple", out Vector3 spawnPoint);
+        Player player = SpawnPlayer(spawnPoint);
+        Frames.Step();
+        return player;
+    }
+
+    /// <summary>The local player as the game spawns it: from the prefab, with the character file's data loaded.</summary>
+    static Player SpawnPlayer(Vector3 spawnPoint)
+    {
         GameObject playerObject = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), spawnPoint, Quaternion.identity);
         var player = playerObject.GetComponent<Player>();
         Player.m_localPlayer = player;
+        if (s_characterFile != null) player.Load(new ZPackage(s_characterFile));
         player.OnSpawned(false);
-        Frames.Step();
         return player;
+    }
+
+    /// <summary>The local player leaves the world and spawns again: its data saved to the character file, the body
+    /// removed, a new one spawned from the file; after a death at the start temple, else where it left. The world's
+    /// objects stay.</summary>
+    public static Player Respawn(bool afterDeath)
+    {
+        Player old = Player.m_localPlayer;
+        var file = new ZPackage();
+        old.Save(file);
+        s_characterFile = file.GetArray();
+        Vector3 spawnPoint = old.transform.position;
+        if (afterDeath) ZoneSystem.instance.GetLocationIcon("StartTemple", out spawnPoint);
+        ZNetScene.instance.Destroy(old.gameObject);
+        return SpawnPlayer(spawnPoint);
     }
 
     /// <summary>Runs one line in the game's console.</summary>

@@ -123,7 +123,11 @@ public class Localization
             "enemy_asksvin=Asksvin;enemy_troll=Troll;enemy_trollfrost=Frost Troll;enemy_bjorn=Bear;enemy_unbjorn=Vile;" +
             "enemy_lox=Lox;enemy_goblinbrute=Fuling Berserker;enemy_goblinbrute_hildir=Thungr;enemy_fallenvalkyrie=Fallen Valkyrie;" +
             "enemy_serpent=Serpent;enemy_bonemawserpent=Bonemaw;enemy_eikthyr=Eikthyr;enemy_bonemass=Bonemass;" +
-            "enemy_dragon=Moder;enemy_fader=Fader"),
+            "enemy_dragon=Moder;enemy_fader=Fader;skill_swords=Swords;skill_knives=Knives;skill_clubs=Clubs;" +
+            "skill_polearms=Polearms;skill_spears=Spears;skill_axes=Axes;skill_bows=Bows;skill_elementalmagic=Elemental Magic;" +
+            "skill_bloodmagic=Blood Magic;skill_unarmed=Unarmed;skill_pickaxes=Pickaxes;skill_woodcutting=Wood Cutting;" +
+            "skill_crossbows=Crossbows;skill_jump=Jump;skill_sneak=Sneak;skill_run=Run;skill_swim=Swim;skill_fishing=Fishing;" +
+            "skill_cooking=Cooking;skill_farming=Farming;skill_crafting=Crafting;skill_ride=Riding"),
         ["Russian"] = Words("msg_youdied=Вы погибли;msg_skillup=Навык улучшен;skill_blocking=Блокирование"),
     };
 
