@@ -101,7 +101,8 @@ public class Character : MonoBehaviour
             transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(look),
                 (m_run ? m_runTurnSpeed : m_turnSpeed) * dt);
         Vector3 move = m_flying ? m_moveDir : new Vector3(m_moveDir.x, 0f, m_moveDir.z);
-        float speed = move.sqrMagnitude > 1e-6f && !IsStaggering() ? (m_flying ? (m_run ? m_flyFastSpeed : m_flySlowSpeed) : m_run ? m_runSpeed : m_speed) : 0f;
+        bool swimming = Swimming(transform.position);
+        float speed = move.sqrMagnitude > 1e-6f && !IsStaggering() ? (m_flying ? (m_run ? m_flyFastSpeed : m_flySlowSpeed) : swimming ? m_swimSpeed : m_run ? m_runSpeed : m_speed) : 0f;
         m_currentVel = move.normalized * speed;
         if (m_zanim != null) m_zanim.SetFloat("forward_speed", speed);
         if (m_body != null && m_body.isKinematic) return;
@@ -113,9 +114,16 @@ public class Character : MonoBehaviour
             m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, pos.y);
             if (pos.y <= m_jumpFrom && m_verticalVel < 0f) { pos.y = m_jumpFrom; m_airborne = false; }
         }
+        // A swimmer floats with its root its swim depth under the surface, and swimming out over land stands on it.
+        if (swimming) pos.y = Swimming(pos) ? GetLiquidLevel() - m_swimDepth : Mathf.Max(pos.y, ZoneSystem.instance.GetGroundHeight(pos));
         transform.position = pos;
         if (m_body != null) m_body.linearVelocity = m_currentVel + Vector3.up * (m_airborne ? m_verticalVel : 0f);
     }
+
+    /// <summary>Whether a walker there swims, as in the game: over water deeper than its swim depth, and not above the
+    /// land (the stand-in has no falling, so a walker keeps the land's height as it steps off the shore).</summary>
+    bool Swimming(Vector3 at) => !m_flying && !m_airborne && ZoneSystem.instance != null && at.y <= WorldGenerator.LandHeight &&
+        ZoneSystem.instance.GetGroundHeight(at) < GetLiquidLevel() - m_swimDepth;
 
     bool IsOwner() => m_nview == null || !m_nview.IsValid() || m_nview.IsOwner();
 

@@ -43,7 +43,12 @@ public static class StandInPrefabs
     const string Cultist = "^Hips,Spine,Spine1,Spine2,Neck,Head,Jaw|Spine2>{Side}Shoulder,{Side}Arm,{Side}ForeArm,{Side}Hand" +
         "|Hips>{Side}UpLeg,{Side}midleg,{Side}LowLeg,{Side}Foot,{Side}ToeBase|Hips>Tail1,Tail2,Tail3,Tail4";
     static readonly string Valk = "^spine0,spine1,spine2,neck,head|spine2>{s}_arm0,{s}_arm1,{s}_hand|spine2>{s}_wing0,{s}_wing1" +
-        "|spine0>{s}_leg0,{s}_leg1,{s}_leg2,{s}_toe|spine0>" + string.Join(",", Enumerable.Range(1, 15).Select(i => "spine0." + i.ToString("000"))) + ",tail";
+        "|spine0>{s}_leg0,{s}_leg1,{s}_leg2,{s}_toe|spine0>" + Chain("spine0.", 15, "000") + ",tail";
+    // The intro valkyrie's own rig: the names the plug-in reads on her look (trunk, arms, legs, toes, belt, tail) among
+    // more of her own (hands, wing feathers, a braid), so that most of her bone names are not the fallen valkyrie's.
+    static readonly string IntroValk = "^spine0,spine1,spine2,neck,head|head>" + Chain("ponytail", 10) +
+        "|spine2>{s}_arm0,{s}_arm1,{s}_arm2,{s}_finger0,{s}_finger1|spine2>" + Chain("{s}_wingfeather", 10) +
+        "|spine0>{s}_leg0,{s}_leg1,{s}_leg2,{s}_toe|spine0>" + Chain("spine0.", 15, "000") + ",tail";
     const string Insect = "root,body,thorax,neck,head,jaw|body>tail|thorax>{s}_arm0,{s}_arm1|thorax>{s}_leg0_0,{s}_leg0_1|body>{s}_leg1_0,{s}_leg1_1";
     const string Serpent = "Root,Spine1,Spine2,Spine3,Spine4,Neck,Head,Jaw|Root>Tail1,Tail2,Tail3";
     const string Blob = "Root,Body,Top";
@@ -96,6 +101,10 @@ public static class StandInPrefabs
         new Creature("Dragon", Drake, F.Boss, 7500, 3f, 6f, "attack_bite:4:3:120", "attack_breath:20:6:80", "attack_spit:25:8:60") { Boss = true },
         new Creature("Fader", Drake, F.Boss, 20000, 5f, 10f, "attack_bite:5:3:150", "attack_fireball:25:6:100", "attack_stomp:6:5:120") { Boss = true },
     };
+
+    /// <summary>"name1,name2,...": a chain of numbered bones.</summary>
+    static string Chain(string name, int count, string format = "0") =>
+        string.Join(",", Enumerable.Range(1, count).Select(i => name + i.ToString(format)));
 
     static GameObject s_holder;
     static readonly List<GameObject> s_prefabs = new List<GameObject>();
@@ -403,7 +412,7 @@ public static class StandInPrefabs
         return go;
     }
 
-    /// <summary>The intro valkyrie model the player's m_valkyrie refers to; its rig is the fallen valkyrie's.</summary>
+    /// <summary>The intro valkyrie model the player's m_valkyrie refers to, on a rig of its own.</summary>
     static GameObject Valkyrie()
     {
         GameObject go = Prefab("Valkyrie", s_holder.transform);
@@ -418,7 +427,7 @@ public static class StandInPrefabs
         look.isReadable = false;
         Material mat = Mat("valkyrie", Color.white);
         mat.mainTexture = look;
-        Visual(go, Valk, 3f, mat, Controller("Valkyrie", new Dictionary<string, string>(), new[] { "Fly", "Glide" }), out _);
+        Visual(go, IntroValk, 3f, mat, Controller("Valkyrie", new Dictionary<string, string>(), new[] { "Fly", "Glide" }), out _);
         return go;
     }
 
@@ -445,6 +454,7 @@ public static class StandInPrefabs
         player.m_name = "Human";
         player.m_faction = F.Players;
         player.m_health = 25f;
+        player.m_swimDepth = 1.4f;   // swims with its head above the water
         Skills skills = go.AddComponent<Skills>();
         foreach (Skills.SkillType type in System.Enum.GetValues(typeof(Skills.SkillType)))
             if (type != Skills.SkillType.None && type != Skills.SkillType.All) skills.m_skills.Add(new Skills.SkillDef { m_skill = type });

@@ -1,6 +1,6 @@
 // Stand-in for Valheim's world (not the real game): biomes in plain rings around the origin, flat land one
-// metre above the water and a flat sea floor, the start temple at the origin, zones placed around the local
-// player, and a day with an environment that sets the light.
+// metre above the water and a flat sea floor, the start temple at the origin with a sound of the sea just north
+// of it, zones placed around the local player, and a day with an environment that sets the light.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -36,21 +36,24 @@ public class WorldGenerator
 {
     public static WorldGenerator instance;
     public const float LandHeight = 31f;
-    public const float SeaFloorHeight = 10f;
+    public const float SeaFloorHeight = -10f;
+    /// <summary>The sound's south and north shores, across the meadows north of the start.</summary>
+    const float SoundSouth = 80f, SoundNorth = 160f;
     readonly int m_seed;
 
     public WorldGenerator(int seed) { m_seed = seed; instance = this; }
 
     public int GetSeed() => m_seed;
 
-    /// <summary>Meadows within 1000 m; then rings: forest and swamp, a sea, mountains and plains, the
-    /// Mistlands, Ash Lands in the south and the Deep North in the north, and the ocean beyond 10 km.
+    /// <summary>Meadows within 1000 m, crossed by a sound of the sea from 80 to 160 m north; then rings: forest
+    /// and swamp, a sea, mountains and plains, the Mistlands, Ash Lands in the south and the Deep North in the
+    /// north, and the ocean beyond 10 km.
     /// Alternating rings are split into 45° sectors.</summary>
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
     {
         float r = Mathf.Sqrt(wx * wx + wy * wy);
         bool even = Mathf.FloorToInt((Mathf.Atan2(wy, wx) * Mathf.Rad2Deg + 360f) / 45f) % 2 == 0;
-        if (r < 1000f) return Heightmap.Biome.Meadows;
+        if (r < 1000f) return wy >= SoundSouth && wy < SoundNorth ? Heightmap.Biome.Ocean : Heightmap.Biome.Meadows;
         if (r < 2000f) return even ? Heightmap.Biome.BlackForest : Heightmap.Biome.Swamp;
         if (r < 2400f) return Heightmap.Biome.Ocean;
         if (r < 4000f) return even ? Heightmap.Biome.Mountain : Heightmap.Biome.Plains;
@@ -174,7 +177,6 @@ public class EnvMan : MonoBehaviour
         new EnvSetup { m_name = "ThunderStorm", m_ambColor = new Color(0.2f, 0.2f, 0.25f), m_fogDensity = 0.03f, m_lightIntensity = 0.3f },
         new EnvSetup { m_name = "Snow", m_isCold = true, m_isFreezing = true, m_ambColor = new Color(0.45f, 0.5f, 0.6f), m_fogDensity = 0.02f },
     };
-    float m_lastSet;
 
     public class EnvSetup
     {
@@ -195,7 +197,7 @@ public class EnvMan : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    /// <summary>Sets the environment when it changes (forced, or by the biome under the local player) and once an in-game hour.</summary>
+    /// <summary>Sets the environment (forced, or by the biome under the local player) each frame, as the game does.</summary>
     void Update()
     {
         EnvSetup env = GetEnv(m_forceEnv);
@@ -206,7 +208,7 @@ public class EnvMan : MonoBehaviour
             Heightmap.Biome biome = WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(at.x, at.z) : Heightmap.Biome.Meadows;
             env = GetEnv((biome & (Heightmap.Biome.Mountain | Heightmap.Biome.DeepNorth)) != 0 ? "Snow" : "Clear");
         }
-        if (env != m_currentEnv || Time.time - m_lastSet >= m_dayLengthSec / 24f) SetEnv(env, Time.deltaTime);
+        SetEnv(env, Time.deltaTime);
     }
 
     public EnvSetup GetEnv(string name) => m_environments.Find(e => e.m_name == name);
@@ -218,7 +220,6 @@ public class EnvMan : MonoBehaviour
     public void SetEnv(EnvSetup env, float dt)
     {
         m_currentEnv = env;
-        m_lastSet = Time.time;
         float light = IsNight() ? 0.25f : 1f;
         Color ambient = env.m_ambColor * light;
         RenderSettings.ambientLight = ambient;
