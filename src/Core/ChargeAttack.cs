@@ -151,7 +151,7 @@ internal abstract class ChargeAttack : MonoBehaviour, IPredatorAttack, IVoreShow
       if (c == null || c == _self || c.IsDead() || c.IsPlayer()) continue;
       if (Vector3.Distance(c.transform.position, transform.position) > Set.PreyRange) continue;
       if (Higher(c) > Set.MaxHeight) continue;
-      if (!_stomach.Edible(c, out _)) continue;
+      if (_stomach.Friendly(c) || !_stomach.Edible(c, out _)) continue;
       return c;
     }
     return null;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace Vorehalla.Core;
@@ -16,9 +17,8 @@ internal static class DeerSpawns {
   public static float DeerChance = 1.5f;    // multiplier on the stock spawn chance
   public static float DeerCap = 2f;         // multiplier on the stock local cap
 
-  public static int HerdSizeWas, Herds, Seen;   // size before / herds with a predator / herds seen — inspector readouts
-  public static float DeerChanceWas;            // spawn chance before
-  public static int DeerCapWas;                 // local cap before
+  public static int Herds, Seen;   // herds with a predator / herds seen — inspector readouts
+  public static readonly Dictionary<SpawnSystem.SpawnData, (int HerdSize, float Chance, int Cap)> Was = new();   // each entry's own size, spawn chance and local cap before
 
   public static void Attach(SpawnSystem system) {
     if (HerdSize <= 0 || system?.m_spawnLists == null) return;
@@ -26,14 +26,20 @@ internal static class DeerSpawns {
       if (list?.m_spawners == null) continue;
       foreach (var c in list.m_spawners) {
         if (c?.m_prefab == null || c.m_prefab.name != Template) continue;
-        if (HerdSizeWas == 0) { HerdSizeWas = c.m_groupSizeMax; DeerChanceWas = c.m_spawnChance; DeerCapWas = c.m_maxSpawned; }
+        if (!Was.TryGetValue(c, out var was)) Was[c] = was = (c.m_groupSizeMax, c.m_spawnChance, c.m_maxSpawned);
         c.m_groupSizeMax = HerdSize;
-        c.m_spawnChance = DeerChanceWas * Mathf.Max(0.01f, DeerChance);
-        c.m_maxSpawned = Mathf.CeilToInt(DeerCapWas * Mathf.Max(0.01f, DeerCap));
-        VorehallaPlugin.Log.LogInfo("Deer spawn: " + c.m_biome + " — herd " + c.m_groupSizeMin + ".." + HerdSizeWas + " -> "
-          + c.m_groupSizeMin + ".." + c.m_groupSizeMax + ", chance " + DeerChanceWas.ToString("0.#") + " -> " + c.m_spawnChance.ToString("0.#") + ", local cap " + DeerCapWas + " -> " + c.m_maxSpawned + ". Predator: roll " + MemberChance.ToString("P0") + " per deer, guaranteed from #" + Forced + ".");
+        c.m_spawnChance = was.Chance * Mathf.Max(0.01f, DeerChance);
+        c.m_maxSpawned = Mathf.CeilToInt(was.Cap * Mathf.Max(0.01f, DeerCap));
+        VorehallaPlugin.Log.LogInfo("Deer spawn: " + Describe(c) + ". Predator: roll " + MemberChance.ToString("P0") + " per deer, guaranteed from #" + Forced + ".");
       }
     }
+  }
+
+  /// <summary>One stock entry's herd, chance and local cap, before -> after.</summary>
+  public static string Describe(SpawnSystem.SpawnData c) {
+    var was = Was[c];
+    return c.m_biome + " — herd " + c.m_groupSizeMin + ".." + was.HerdSize + " -> "
+      + c.m_groupSizeMin + ".." + c.m_groupSizeMax + ", chance " + was.Chance.ToString("0.#") + " -> " + c.m_spawnChance.ToString("0.#") + ", local cap " + was.Cap + " -> " + c.m_maxSpawned;
   }
 
   public static void Opened(SpawnSystem.SpawnData spawner) {   // a new herd starts

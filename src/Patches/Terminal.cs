@@ -425,7 +425,6 @@ namespace Vorehalla.Patches
                         return;
                     }
 
-                    VorekyrieTrim.Bones = new List<string>();
                     if (args[1].ToLowerInvariant() == "share" && Number(args, 2, out var amount))
                     {
                         VorekyrieTrim.Share = amount;
@@ -462,8 +461,8 @@ namespace Vorehalla.Patches
                     else if (args[1].ToLowerInvariant() == "patch") VorekyrieTrim.PatchColor = true;
                     else if (args[1].ToLowerInvariant() == "hole") VorekyrieTrim.PatchColor = false;
                     else if (args[1].ToLowerInvariant() == "extras")
-                        VorekyrieTrim.Bones.AddRange(trims[0].Extras());
-                    else for (int i = 1; i < args.Length; i++) VorekyrieTrim.Bones.Add(args[i]);
+                        VorekyrieTrim.Bones = new List<string>(trims[0].Extras());
+                    else { VorekyrieTrim.Bones = new List<string>(); for (int i = 1; i < args.Length; i++) VorekyrieTrim.Bones.Add(args[i]); }
                     VorekyrieTrim.UseBox = false;   // a box left over from the other command would hide the change
                     VorekyrieTrim.Enabled = true;
                     int removed = 0;
@@ -994,11 +993,11 @@ namespace Vorehalla.Patches
                         $"  a herd of one — {c:P0}, " +
                         $"of two — {1f - (1f - c) * (1f - c):P0}, " +
                         $"of three or more — {1f:P0}");
-                    args.Context?.AddString(DeerSpawns.HerdSizeWas == 0
+                    args.Context?.AddString(DeerSpawns.Was.Count == 0
                         ? $"  deer herd untouched (wants {DeerSpawns.HerdSize})"
-                        : $"  deer herd stretched to {DeerSpawns.HerdSize} " +
-                          $"(was {DeerSpawns.HerdSizeWas}) — the bigger the herd, " +
+                        : $"  deer herd stretched to {DeerSpawns.HerdSize} — the bigger the herd, " +
                           "the more likely a predator is in it");
+                    foreach (var entry in DeerSpawns.Was.Keys) args.Context?.AddString("  " + DeerSpawns.Describe(entry));
                     args.Context?.AddString(seen == 0
                         ? "  no herds spawned yet — go walk the plains"
                         : $"  herds this session {seen}, with a predator {DeerSpawns.Herds} " +
@@ -1376,10 +1375,11 @@ namespace Vorehalla.Patches
                 "Vorehalla: Fuling Berserker swing mirror — the same strike, but from the other arm. Without arguments shows the current state. Words: on, off, clip <clip name>, move <attack0|attack1>, axis <x|y|z>, shift <on|off>, skip <comma-separated bone-name fragments, a dash clears it>",
                 args =>
                 {
-                    for (int i = 1; i + 1 < args.Length; i += 2)
+                    for (int i = 1; i < args.Length; i++)
                     {
                         string key = args[i].ToLowerInvariant();
-                        string word = args[i + 1];
+                        if (key != "on" && key != "off" && ++i >= args.Length) break;   // on and off stand alone
+                        string word = args[i];
                         switch (key)
                         {
                             case "on":   BruteMirror.Enabled = true; break;

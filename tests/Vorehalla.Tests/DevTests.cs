@@ -74,6 +74,29 @@ namespace Vorehalla.Tests
         }
 
         [Fact]
+        public void CutShareWorksOnTheBonesChosenBefore()
+        {
+            Game.Clear();
+            var bones = VorekyrieTrim.Bones;
+            float share = VorekyrieTrim.Share;
+            try
+            {
+                Game.Type("vorehalla_vorekyrie still", "wait 0.5", "vorehalla_vorekyrie_cut spine0.005 spine0.006");
+                Assert.Matches(@"weight threshold 0.4, triangles removed [1-9]", Game.Type("vorehalla_vorekyrie_cut share 0.4"));
+                Assert.Equal(new[] { "spine0.005", "spine0.006" }, VorekyrieTrim.Bones);
+            }
+            finally
+            {
+                Game.Type("vorehalla_vorekyrie_cut restore");
+                VorekyrieTrim.Bones = bones;
+                VorekyrieTrim.Share = share;
+                VorekyrieTrim.Enabled = true;
+                VorekyrieSwallow.Enabled = true;
+                Game.Clear();
+            }
+        }
+
+        [Fact]
         public void PaintWithoutAVorekyrieSaysSo()
         {
             Game.Clear();
@@ -107,6 +130,32 @@ namespace Vorehalla.Tests
                 Game.Me.TeleportTo(at, facing, false);
                 Game.Type("wait 5");   // past the respite after the release
             }
+        }
+
+        [Fact]
+        public void ChargePassesItsOwnHerdForOtherPrey()
+        {
+            Game.Clear();
+            float trigger = DeerCharge.Setup.TriggerRange;
+            try
+            {
+                string said = Game.Type("vorehalla_deer_attack trigger 0", "vorehalla_creature Deer still",
+                    "vorehalla_creature Neck still", "vorehalla_deer", "wait 5");
+                Assert.DoesNotContain("swallowed Deer(Clone)", said);
+                Assert.Contains("Deer: swallowed Neck(Clone) with a charge.", said);
+            }
+            finally
+            {
+                DeerCharge.Setup.TriggerRange = trigger;
+                Game.Clear();
+            }
+        }
+
+        [Fact]
+        public void DeerSpawnScalesEachEntryFromItsOwnStock()
+        {
+            // The stand-in's Black Forest entry has its own stock: herd 1, chance 30, cap 2.
+            Assert.Contains("BlackForest — herd 1..1 -> 1..4, chance 30 -> 45, local cap 2 -> 4", Game.Type("vorehalla_deer_spawns"));
         }
     }
 }

@@ -72,6 +72,62 @@ namespace Vorehalla.Tests
         }
 
         [Fact]
+        public void MirrorOnAndOffStandAlone()
+        {
+            try
+            {
+                Assert.Contains("mirror off,", Game.Type("vorehalla_brute_mirror off"));
+                Assert.Matches("mirror on, .*, axis y,", Game.Type("vorehalla_brute_mirror on axis y"));
+            }
+            finally { Game.Type("vorehalla_brute_mirror on axis x"); }
+        }
+
+        [Fact]
+        public void StoppedPredatorTakesNobodyUntilItHuntsAgain()
+        {
+            var me = Game.Me;
+            Vector3 at = me.transform.position;
+            Quaternion facing = me.transform.rotation;
+            Game.Clear();
+            try
+            {
+                // The bite under way when it stops still lands, as a plain bite.
+                string said = Game.Type("wait 5", "vorehalla_lox", "wait 0.1", "vorehalla_lox_stop", "wait 3");
+                Assert.DoesNotContain("swallowed the player", said);
+                me.m_dead = false;
+                me.SetHealth(me.GetMaxHealth());
+                Assert.Contains("Lox: swallowed the player with a bite.", Game.Type("vorehalla_lox_stop go", "wait 5"));
+            }
+            finally
+            {
+                Game.Clear();
+                Game.Type("vorehalla_room remove");
+                me.SetHealth(me.GetMaxHealth());
+                me.TeleportTo(at, facing, false);
+                Game.Type("wait 5");   // past the respite after the release
+            }
+        }
+
+        [Fact]
+        public void SpitMutesTheStrikeOfItsOwnClip()
+        {
+            var me = Game.Me;
+            Game.Clear();
+            try
+            {
+                Game.Type("vorehalla_bonemass still", "wait 1.5");
+                me.m_dead = false;   // a punch under way when it froze
+                me.SetHealth(me.GetMaxHealth());
+                var bonemass = Object.FindFirstObjectByType<BonemassSpit>().GetComponent<Humanoid>();
+                bonemass.EquipItem(bonemass.GetInventory().GetAllItems().First(i => i.m_shared.m_name == BonemassSpit.Marker), false);
+                Assert.True(bonemass.StartAttack(me, false));
+                Game.Type("wait 1");
+                Assert.Equal(me.GetMaxHealth(), me.GetHealth());   // the clip's own strike is muted
+            }
+            finally { Game.Clear(); }
+        }
+
+        [Fact]
         public void StrokeReportPrintsAndLogsEachLine()
         {
             string said = Game.Type("vorehalla_stroke");

@@ -99,5 +99,27 @@ namespace Vorehalla.Tests
                 Assert.Contains("broke free", Hit());
             });
         }
+
+        [Fact]
+        public void RoomBuiltAfterLeavingIsEnteredAndRemoved()
+        {
+            var me = Game.Me;
+            Vector3 at = me.transform.position;
+            Quaternion facing = me.transform.rotation;
+            try
+            {
+                // Built after leaving: filed under the predator left (Host), where the room is looked up.
+                Game.Type("vorehalla_gut", "vorehalla_gut out", "wait 1", "vorehalla_room radius 1", "vorehalla_room out", "wait 1");
+                Assert.Contains("Vorehalla: you were swallowed", Game.Type("vorehalla_room", "wait 1"));
+                Assert.True(Inside);
+                Assert.Contains("you were carried outside", Game.Type("vorehalla_room remove", "wait 1"));
+                Assert.False(Inside);
+            }
+            finally
+            {
+                me.TeleportTo(at, facing, false);
+                Game.Type("wait 1");
+            }
+        }
     }
 }

@@ -22,7 +22,7 @@ namespace Vorehalla.Core
             if (attacker == null) return false;
 
             PredatorStomach stomach = attacker.GetComponent<PredatorStomach>();
-            if (stomach == null || string.IsNullOrEmpty(stomach.SwallowAnimation)) return false;
+            if (stomach == null || !stomach.enabled || string.IsNullOrEmpty(stomach.SwallowAnimation)) return false;
             if (VoreStomachRoom.Swallowed(attacker.transform.position)) return false; // inside ourselves
 
             // Only a bite is a bite; a swing or a stone is just damage.

@@ -4,7 +4,7 @@ using Vorehalla.Core;
 namespace Vorehalla.Patches
 {
     // While the spit is muting, the character's own animation attack trigger is skipped.
-    [HarmonyPatch(typeof(Character), nameof(Character.OnAttackTrigger))]
+    [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.OnAttackTrigger))]
     internal static class Character_OnAttackTrigger_Spit
     {
         private static bool Prefix(Character __instance)

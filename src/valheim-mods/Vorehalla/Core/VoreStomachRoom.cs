@@ -199,7 +199,7 @@ namespace Vorehalla.Core
         /// Builds the chamber for the current predator, tearing down an existing one first.
         /// Returns false with the reason why it could not be built.
         /// </summary>
-        public static bool Build(out string error) => Build(CentreFor(Predator), out error);
+        public static bool Build(out string error) => Build(CentreFor(Owner), out error);
         /// <summary>
         /// Builds around an explicit centre.
         /// </summary>
@@ -221,7 +221,7 @@ namespace Vorehalla.Core
 
             if (Mine != null) Dismantle(Mine, "rebuilding");
 
-            var home = new Room { Owner = Predator, Anchor = centre };
+            var home = new Room { Owner = VoreStomachRoom.Owner, Anchor = centre };
             _raising = new GameObject("VH_StomachRoom");
             _raising.transform.position = centre;
             Object.DontDestroyOnLoad(_raising);
@@ -316,7 +316,7 @@ namespace Vorehalla.Core
 
             var go = new GameObject("Shell");
             go.transform.SetParent(_raising.transform, false);
-            go.AddComponent<VoreStomachWalls>().Owner = Predator;
+            go.AddComponent<VoreStomachWalls>().Owner = Owner;
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             var mr = go.AddComponent<MeshRenderer>();
             mr.sharedMaterial = material;
@@ -646,7 +646,7 @@ namespace Vorehalla.Core
             Style style = null;
             if (Mine == null) style = VoreHost.For(Owner)?.Style
                    ?? (Predator != ZDOID.None ? new Style() : null);
-            if (Mine == null && !Build(CentreFor(Predator), style, out error)) return false;
+            if (Mine == null && !Build(CentreFor(Owner), style, out error)) return false;
 
             // The return point is remembered only when entering from outside.
             if (!IsInside(player.transform.position))
