@@ -29,7 +29,7 @@ namespace Vorehalla.Tests
         {
             string said = Game.Type("vorehalla_attacks Troll");
             Assert.Contains("Troll: health 600, items 2", said);
-            Assert.Contains("Troll_attack_throw (default): 'attack_throw', reach 15.5, AI range 0..15, interval 6 s, damage slash 50", said);
+            Assert.Contains("Troll_attack_throw (default): 'attack_throw', reach 16.66, AI range 0..15, interval 6 s, damage slash 50", said);
             Assert.Contains("prefab 'Nobody' not found", Game.Type("vorehalla_attacks Nobody"));
         }
 

@@ -37,8 +37,8 @@ namespace Vorehalla.Tests
             }
         }
 
-        /// <summary>Hits the wall once and waits for the hit to land.</summary>
-        static string Hit() => Game.Type("press Mouse0", "wait 0.5");
+        /// <summary>Hits the wall once and waits for the punch to land and end.</summary>
+        static string Hit() => Game.Type("press Mouse0", "wait 1.5");
 
         [Fact]
         public void SwallowedPlayerStandsInTheRoomWithItsBoilingLiquid()
@@ -90,7 +90,7 @@ namespace Vorehalla.Tests
             SwallowedBy("vorehalla_wolf", said =>
             {
                 Hit();
-                Game.Type("vorehalla_room out");
+                Game.Type("wait 3", "vorehalla_room out");   // past its swallow's interval, or it bites with its other attack
                 for (int i = 0; i < 40 && !Inside; i++) Game.Type("wait 0.5");
                 Assert.True(Inside);
                 Hit();

@@ -1,9 +1,11 @@
 // Stand-in for Unity's UnityEngine (not the real engine): animation assets and an Animator that holds
-// its parameter values, the triggers set and the state it plays (one state per clip, on layer 0); the clips hold
-// the rest pose, which a humanoid's animator writes back on its bones each frame.
+// its parameter values, the triggers set and the state it plays (one state per clip, on layer 0), calling the
+// playing clips' events as their times pass; the clips hold the rest pose, which a humanoid's animator writes
+// back on its bones each frame.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 
 namespace UnityEngine
@@ -132,6 +134,8 @@ namespace UnityEngine
         // Layer 0's state: the state's own clip (null before the entry state), its time, and a cross-fade's target.
         AnimationClip _state, _next, _triggered;
         float _time, _nextTime, _fade, _fadeLeft;
+        // The playing clips' events whose times have passed, called at the next update.
+        List<AnimationEvent> _events;
 
         internal static readonly List<Animator> s_all = new List<Animator>();
         Transform[] _bones;
@@ -263,12 +267,15 @@ namespace UnityEngine
             _fade = _fadeLeft = fixedTransitionDuration;
         }
 
-        /// <summary>Stand-in: run by Frames between Update and LateUpdate; a triggered state starts, and the human
-        /// bones go back to the pose they had on the first run (the clips' pose), as an animator writes its pose every frame.</summary>
+        /// <summary>Stand-in: run by Frames between Update and LateUpdate; a triggered state starts, the events passed
+        /// are called, and the human bones go back to the pose they had on the first run (the clips' pose), as an
+        /// animator writes its pose every frame.</summary>
         internal void WritePose()
         {
             if (!isActiveAndEnabled) return;
             StartTriggered();
+            Advance();
+            CallEvents();
             if (!isHuman || _controller == null) return;
             if (_bones == null)
             {
@@ -300,6 +307,7 @@ namespace UnityEngine
         void Restart()
         {
             _state = _next = _triggered = null;
+            _events = null;
             _stamp = Time.time;
         }
 
@@ -335,16 +343,41 @@ namespace UnityEngine
             var entry = States != null && States.Clips.Length > 0 ? States.Clips[0] : null;
             if (_state == null) { if (entry != null) Enter(entry, 0f); return; }
             if (!isActiveAndEnabled || dt <= 0f) return;
-            _time += dt;
+            Passed(_state, _time, _time += dt);
             if (_next != null)
             {
-                _nextTime += dt;
+                Passed(_next, _nextTime, _nextTime += dt);
                 _fadeLeft -= dt;
                 if (_fadeLeft > 0f) return;
                 Enter(_next, _nextTime);
             }
             var length = _controller.Resolve(_state).length;
             if (_state != entry && length > 0f && _time >= length) Enter(entry, 0f);
+        }
+
+        /// <summary>Keeps the events of the clip the state plays whose times lie in (from, to].</summary>
+        void Passed(AnimationClip state, float from, float to)
+        {
+            foreach (var e in _controller.Resolve(state).events)
+                if (e.time > from && e.time <= to) (_events ??= new List<AnimationEvent>()).Add(e);
+        }
+
+        /// <summary>Each event calls its function on every MonoBehaviour of this object that has one, with the event
+        /// if the function takes it (Unity's SendMessage).</summary>
+        void CallEvents()
+        {
+            if (_events == null || _events.Count == 0) return;
+            var events = _events.ToArray();
+            _events.Clear();
+            foreach (var e in events)
+                foreach (var b in GetComponents<MonoBehaviour>())
+                {
+                    var method = b.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                        .FirstOrDefault(m => m.Name == e.functionName && m.GetParameters().Length <= 1);
+                    if (method == null) continue;
+                    try { method.Invoke(b, method.GetParameters().Length == 1 ? new object[] { e } : null); }
+                    catch (TargetInvocationException x) { Debug.LogException(x.InnerException ?? x); }
+                }
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for Valheim's BaseAI and MonsterAI (not the real game): enemies by faction, sensing by range and
-// view cone, and a monster that takes the nearest enemy it senses, walks to it, turns to it and attacks it
-// with its weapon's animation when in reach.
+// view cone, and a monster that takes the nearest enemy it senses, picks a weapon each second, walks to it,
+// turns to it and attacks it with its weapon's animation when in reach.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -97,7 +97,7 @@ public class BaseAI : MonoBehaviour
 public class MonsterAI : BaseAI
 {
     public Character m_targetCreature;
-    public float m_timeSinceAttacking = 1000f, m_timeSinceSensedTargetCreature;
+    public float m_timeSinceAttacking = 1000f, m_timeSinceSensedTargetCreature, m_updateWeaponTimer;
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
     public float m_alertRange = 9999f, m_wakeupRange = 5f, m_maxNoiseWakeupRange = 30f;
     public float m_circleTargetDistance = 10f, m_circleTargetInterval = 10f, m_circleTargetDuration = 5f;
@@ -170,8 +170,12 @@ public class MonsterAI : BaseAI
         if (!m_character.m_flying) to.y = 0f;
         LookTowards(to);
         if (humanoid == null || humanoid.InAttack()) { StopMoving(); return; }
+        if ((m_updateWeaponTimer -= dt) <= 0f)
+        {
+            m_updateWeaponTimer = 1f;
+            humanoid.EquipBestWeapon(m_targetCreature, null, null, null);
+        }
         ItemDrop.ItemData weapon = humanoid.GetCurrentWeapon();
-        if (weapon == null) { humanoid.EquipBestWeapon(m_targetCreature, null, null, null); weapon = humanoid.GetCurrentWeapon(); }
         if (weapon == null) return;
         float reach = to.magnitude - m_character.GetRadius() - m_targetCreature.GetRadius();
         if (reach > weapon.m_shared.m_aiAttackRange)
@@ -180,9 +184,8 @@ public class MonsterAI : BaseAI
             return;
         }
         StopMoving();
-        if (m_timeSinceAttacking < weapon.m_shared.m_aiAttackInterval) return;
+        if (Time.time - weapon.m_lastAttackTime < weapon.m_shared.m_aiAttackInterval) return;
         if (Vector3.Angle(transform.forward, to) > weapon.m_shared.m_aiAttackMaxAngle) return;
-        humanoid.EquipBestWeapon(m_targetCreature, null, null, null);
         if (humanoid.StartAttack(m_targetCreature, false)) m_timeSinceAttacking = 0f;
     }
 }

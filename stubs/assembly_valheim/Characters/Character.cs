@@ -53,7 +53,7 @@ public class Character : MonoBehaviour
     public bool m_dead;
     public float m_staggerTimer;
     public bool m_airborne;
-    public float m_verticalVel, m_jumpFrom;
+    public float m_jumpFrom;
 
     public static List<Character> GetAllCharacters() => s_characters;
 
@@ -105,16 +105,16 @@ public class Character : MonoBehaviour
         m_currentVel = move.normalized * speed;
         if (m_zanim != null) m_zanim.SetFloat("forward_speed", speed);
         if (m_body != null && m_body.isKinematic) return;
-        Vector3 pos = transform.position + m_currentVel * dt;
+        // In the air the body keeps its velocity, under gravity; on the ground it walks.
+        Vector3 vel = m_airborne ? (m_body != null ? m_body.linearVelocity : Vector3.zero) + Physics.gravity * dt : m_currentVel;
+        Vector3 pos = transform.position + vel * dt;
         if (m_airborne)
         {
-            m_verticalVel += Physics.gravity.y * dt;
-            pos.y += m_verticalVel * dt;
             m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, pos.y);
-            if (pos.y <= m_jumpFrom && m_verticalVel < 0f) { pos.y = m_jumpFrom; m_airborne = false; }
+            if (pos.y <= m_jumpFrom && vel.y < 0f) { pos.y = m_jumpFrom; m_airborne = false; vel = m_currentVel; }
         }
         transform.position = pos;
-        if (m_body != null) m_body.linearVelocity = m_currentVel + Vector3.up * (m_airborne ? m_verticalVel : 0f);
+        if (m_body != null) m_body.linearVelocity = vel;
     }
 
     bool IsOwner() => m_nview == null || !m_nview.IsValid() || m_nview.IsOwner();
@@ -240,7 +240,7 @@ public class Character : MonoBehaviour
         if (!IsOnGround() && !force) return;
         m_airborne = true;
         m_jumpFrom = transform.position.y;
-        m_verticalVel = m_jumpForce;
+        if (m_body != null) m_body.linearVelocity = new Vector3(m_currentVel.x, m_jumpForce, m_currentVel.z);
         if (m_zanim != null) m_zanim.SetTrigger("jump");
     }
 

@@ -1,5 +1,6 @@
 // Stand-in for Valheim's Humanoid and Inventory (not the real game): a character with an inventory filled
-// from its default items, items in hand, and attacks that fire their animation and hit a moment later.
+// from its default items, items in hand, and attacks that play their animation, strike at its clip's hit event
+// and last while it plays.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -20,8 +21,8 @@ public class Humanoid : Character
         public float m_chance = 0.5f;
     }
 
-    /// <summary>Seconds from an attack's start to its hit, and to its end.</summary>
-    public const float AttackHitTime = 0.4f, AttackEndTime = 1f;
+    /// <summary>Seconds an attack waits for its animation to show before it is given up.</summary>
+    public const float AttackShowTime = 1f;
 
     public GameObject[] m_defaultItems = new GameObject[0];
     public GameObject[] m_randomWeapon = new GameObject[0];
@@ -35,6 +36,8 @@ public class Humanoid : Character
     public Attack m_currentAttack;
     public Attack m_previousAttack;
     public float m_attackTimer;
+    int m_attackFrom;   // the animator's state when the attack began
+    bool m_attackShown; // the animator has played another since
     public Inventory m_inventory;
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
@@ -104,22 +107,26 @@ public class Humanoid : Character
 
     public override bool InAttack() => m_currentAttack != null;
 
-    /// <summary>Equips the first weapon the AI is told to prefer, else the first weapon carried; a weapon kept for
-    /// low health waits until health is that low.</summary>
+    /// <summary>Among the weapons whose AI interval has passed since their last attack, the target no nearer than
+    /// their least range, equips one the AI is told to prefer, else one at random; a weapon kept for low health
+    /// waits until health is that low. With none such, the weapon in hand stays.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void EquipBestWeapon(Character targetCreature, StaticTarget targetStatic, Character hurtFriend, Character friend)
     {
-        ItemDrop.ItemData best = null;
+        if (InAttack()) return;
+        float distance = targetCreature != null ? Vector3.Distance(targetCreature.transform.position, transform.position) - targetCreature.GetRadius() : 0f;
+        var weapons = new List<ItemDrop.ItemData>();
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
         {
             if (!item.IsWeapon() || GetHealthPercentage() > item.m_shared.m_aiMaxHealthPercentage) continue;
-            if (item.m_shared.m_aiPrioritized) { best = item; break; }
-            if (best == null) best = item;
+            if (Time.time - item.m_lastAttackTime < item.m_shared.m_aiAttackInterval || distance < item.m_shared.m_aiAttackRangeMin) continue;
+            if (item.m_shared.m_aiPrioritized) { EquipItem(item); return; }
+            weapons.Add(item);
         }
-        if (best != null && best != m_rightItem) EquipItem(best);
+        if (weapons.Count > 0) EquipItem(weapons[Random.Range(0, weapons.Count)]);
     }
 
-    /// <summary>Starts the current weapon's attack: its animation now, its hit after <see cref="AttackHitTime"/>.</summary>
+    /// <summary>Starts the current weapon's attack: its animation now; the clip's hit event strikes.</summary>
     public bool StartAttack(Character target, bool secondaryAttack)
     {
         if (IsDead() || InAttack()) return false;
@@ -129,6 +136,8 @@ public class Humanoid : Character
         Attack attack = source.Clone();
         m_currentAttack = attack;
         m_attackTimer = 0f;
+        m_attackFrom = State();
+        m_attackShown = false;
         attack.Start(this, weapon);
         weapon.m_lastAttackTime = Time.time;
         return true;
@@ -139,15 +148,17 @@ public class Humanoid : Character
         base.CustomFixedUpdate(dt);
         m_blockTimer = m_blocking ? Mathf.Max(0f, m_blockTimer) + dt : -1f;
         if (m_currentAttack == null) return;
-        float was = m_attackTimer;
         m_attackTimer += dt;
-        if (was < AttackHitTime && m_attackTimer >= AttackHitTime) OnAttackTrigger();
-        if (m_attackTimer >= AttackEndTime && m_currentAttack != null)
+        // The attack lasts while the animator plays another state than when it began, until that has played out.
+        if (m_animator != null && (m_animator.IsInTransition(0) || State() != m_attackFrom)) m_attackShown = true;
+        else if (m_attackShown || m_attackTimer >= AttackShowTime)
         {
             m_previousAttack = m_currentAttack;
             m_currentAttack = null;
         }
     }
+
+    int State() => m_animator != null ? m_animator.GetCurrentAnimatorStateInfo(0).fullPathHash : 0;
 
     /// <summary>The running attack's hit; the game's own override, which does not call Character's.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -27,7 +27,8 @@ public class ItemDrop : MonoBehaviour
         public int m_stack = 1;
         public int m_quality = 1;
         public bool m_equipped;
-        public float m_lastAttackTime;
+        /// <summary>Long ago at first, as in the game, whose clock has run since it started (the stand-in's starts with the world).</summary>
+        public float m_lastAttackTime = -1000f;
         public GameObject m_dropPrefab;
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public SharedData m_shared = new SharedData();
@@ -107,22 +108,25 @@ public class Attack
         return true;
     }
 
-    /// <summary>Hits every character in reach and in the attack's arc in front: the player's attacks hit anyone
-    /// but players, a creature's only its enemies.</summary>
+    /// <summary>The hit area starts <see cref="m_attackHeight"/> above the attacker and <see cref="m_attackOffset"/>
+    /// ahead, and reaches <see cref="m_attackRange"/> (the rays' width more) within <see cref="m_attackAngle"/> of its
+    /// facing. Hits every character whose body is in it: the player's attacks hit anyone but players, a creature's
+    /// only its enemies. An attack of type None hits nothing.</summary>
     public void OnAttackTrigger()
     {
         if (m_character == null || m_weapon == null) return;
         Transform self = m_character.transform;
-        Vector3 from = self.position + self.forward * m_attackOffset;
+        Vector3 from = self.position + Vector3.up * m_attackHeight + self.forward * m_attackOffset;
         m_weapon.m_shared.m_triggerEffect.Create(from, self.rotation, self);
+        if (m_attackType == AttackType.None) return;
         foreach (Character target in new List<Character>(Character.GetAllCharacters()))
         {
             if (target == m_character || target.IsDead()) continue;
             if (m_character.IsPlayer() ? target.IsPlayer() : !BaseAI.IsEnemy(m_character, target)) continue;
-            Vector3 to = target.transform.position - from;
-            if (Mathf.Abs(to.y) > m_attackHeight + target.GetRadius() * 2f) continue;
+            Vector3 to = (target.m_collider != null ? target.m_collider.ClosestPoint(from) : target.transform.position) - from;
+            if (to.magnitude > m_attackRange + m_attackRayWidth) continue;
             to.y = 0f;
-            if (to.magnitude - target.GetRadius() - m_character.GetRadius() > m_attackRange || Vector3.Angle(self.forward, to) > m_attackAngle * 0.5f) continue;
+            if (to.sqrMagnitude > 1e-6f && Vector3.Angle(self.forward, to) > m_attackAngle * 0.5f) continue;
             var hit = new HitData
             {
                 m_damage = m_weapon.m_shared.m_damages,

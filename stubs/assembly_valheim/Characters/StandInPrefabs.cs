@@ -49,7 +49,9 @@ public static class StandInPrefabs
     const string Blob = "Root,Body,Top";
 
     // One row per creature: name, rig, faction, health, collider radius and height, then its attacks, each
-    // "trigger[#numbered triggers][>clip;clip]:AI range:interval:damage[:max health share]".
+    // "trigger[#numbered triggers][>clip;clip][/clip length]:AI range:interval:damage[:max health share[:reach]]",
+    // the reach (beyond the body, as the AI range) where the strike reaches farther than the AI range; Clips are
+    // more clips, each "name[/length]".
     static readonly Creature[] Creatures =
     {
         new Creature("Boar", Quad, F.ForestMonsters, 10, 0.5f, 1f, "attack:1.5:2:10"),
@@ -77,12 +79,12 @@ public static class StandInPrefabs
         new Creature("Fenring_Cultist", Cultist, F.MountainMonsters, 300, 0.5f, 2.4f, "attack_claw>ClawAttackCultist:2:2:50", "attack_flames:6:5:40"),
         new Creature("Fenring_Cultist_Hildir", Cultist, F.Boss, 2500, 0.6f, 2.8f, "attack_claw>ClawAttackCultist:2:2:70", "attack_flames:6:5:60")
             { Boss = true, Token = "$enemy_fenringcultist_hildir" },
-        new Creature("Asksvin", Lizard, F.Demon, 250, 0.8f, 2f, "attack_bite:2.5:2:50", "attack_tail:3:4:40"),
+        new Creature("Asksvin", Lizard, F.Demon, 250, 0.8f, 2f, "attack_bite:2.5:2:50:1:4.5", "attack_tail:3:4:40"),
         new Creature("Troll", Troll, F.ForestMonsters, 600, 1f, 4.5f, "punch>Zombie Attack2:2.5:2:70", "attack_throw:15:6:50")
-            { Clips = new[] { "Idle_oooh a piece of Candy" } },
+            { Clips = new[] { "Idle_oooh a piece of Candy/7" } },
         new Creature("TrollFrost", Troll, F.MountainMonsters, 800, 1.1f, 5f, "swing_l>Attack Backhand L:2.5:2:80", "swing_r:2.5:2:80"),
-        new Creature("Bjorn", Bear, F.ForestMonsters, 600, 1.2f, 2.2f, "attack_bite:2.5:2:60", "attack_swipe:2.5:2:60"),
-        new Creature("Unbjorn", Bear, F.PlainsMonsters, 1200, 1.3f, 2.4f, "attack_bite:2.5:2:80", "attack_swipe:2.5:2:80"),
+        new Creature("Bjorn", Bear, F.ForestMonsters, 600, 1.2f, 2.2f, "attack_bite:2.5:2:60:1:4", "attack_swipe:2.5:2:60"),
+        new Creature("Unbjorn", Bear, F.PlainsMonsters, 1200, 1.3f, 2.4f, "attack_bite:2.5:2:80:1:4", "attack_swipe:2.5:2:80"),
         new Creature("Lox", Quad, F.PlainsMonsters, 1000, 1.6f, 3.5f, "attack_bite:3:3:80", "attack_stomp:3:4:90"),
         new Creature("GoblinBrute", Brute, F.PlainsMonsters, 800, 0.9f, 3f, "attack#2>attack0;attack1:2.5:2:90"),
         new Creature("GoblinBrute_Hildir", Brute, F.Boss, 2500, 1f, 3.3f, "attack#2>attack0;attack1:2.5:2:110")
@@ -92,10 +94,13 @@ public static class StandInPrefabs
         new Creature("BonemawSerpent", Serpent, F.SeaMonsters, 2500, 2.5f, 2.5f, "attack_bite:5:3:100", "attack_breath:15:6:60", "taunt:20:10:0")
             { Group = "sea_serpents" },
         new Creature("Eikthyr", Quad, F.Boss, 500, 1.2f, 3.5f, "attack1:3:3:20", "attack2:12:6:20") { Boss = true },
-        new Creature("Bonemass", Troll, F.Boss, 5000, 2.5f, 7f, "punch:4:2:100", "aoe:6:6:60") { Boss = true },
+        new Creature("Bonemass", Troll, F.Boss, 5000, 2.5f, 7f, "punch:4:2:100", "aoe/6:6:6:60") { Boss = true },
         new Creature("Dragon", Drake, F.Boss, 7500, 3f, 6f, "attack_bite:4:3:120", "attack_breath:20:6:80", "attack_spit:25:8:60") { Boss = true },
         new Creature("Fader", Drake, F.Boss, 20000, 5f, 10f, "attack_bite:5:3:150", "attack_fireball:25:6:100", "attack_stomp:6:5:120") { Boss = true },
     };
+
+    /// <summary>An attack clip's length, unless its spec gives one, and the time of its hit, in seconds.</summary>
+    const float SwingLength = 1.5f, SwingHit = 0.6f;
 
     static GameObject s_holder;
     static readonly List<GameObject> s_prefabs = new List<GameObject>();
@@ -205,23 +210,28 @@ public static class StandInPrefabs
         food.m_foodBurnTime = burnTime;
     }
 
-    /// <summary>An attack item from its spec; adds the animation triggers it fires and the clips they play.</summary>
-    static GameObject AttackItem(string owner, string spec, GameObject sound, Dictionary<string, string> moves)
+    /// <summary>An attack item from its spec; adds the animation triggers it fires and the clips they play. The
+    /// strike starts at mid-body and reaches the ground at its reach beyond the body.</summary>
+    static GameObject AttackItem(Creature row, string spec, GameObject sound, Dictionary<string, string> moves, List<AnimationClip> swings)
     {
         string[] p = spec.Split(':');
         string head = p[0];
         string[] clips = null;
-        int random = 0, at = head.IndexOf('>');
-        if (at >= 0) { clips = head.Substring(at + 1).Split(';'); head = head.Substring(0, at); }
+        float length = SwingLength;
+        int random = 0, at = head.IndexOf('/');
+        if (at >= 0) { length = float.Parse(head.Substring(at + 1), CultureInfo.InvariantCulture); head = head.Substring(0, at); }
+        if ((at = head.IndexOf('>')) >= 0) { clips = head.Substring(at + 1).Split(';'); head = head.Substring(0, at); }
         if ((at = head.IndexOf('#')) >= 0) { random = int.Parse(head.Substring(at + 1)); head = head.Substring(0, at); }
         float Num(int i) => float.Parse(p[i], CultureInfo.InvariantCulture);
-        string name = owner + "_" + head;
+        string name = row.Name + "_" + head;
+        float height = row.Height * 0.5f, reach = (p.Length > 5 ? Num(5) : Num(1)) + row.Radius;
         ItemDrop.ItemData.SharedData s = Item(name, ItemDrop.ItemData.ItemType.OneHandedWeapon);
         s.m_attack = new Attack
         {
             m_attackAnimation = head,
             m_attackRandomAnimations = random,
-            m_attackRange = Num(1) + 0.5f,
+            m_attackHeight = height,
+            m_attackRange = Mathf.Sqrt(reach * reach + height * height) + 0.5f,
             m_attackType = head.StartsWith("taunt") ? Attack.AttackType.None : Attack.AttackType.Horizontal,
         };
         s.m_aiAttackRange = Num(1);
@@ -230,20 +240,33 @@ public static class StandInPrefabs
         if (p.Length > 4) s.m_aiMaxHealthPercentage = Num(4);
         s.m_startEffect = List(sound);
         s.m_triggerEffect = List(sound);
-        if (random > 1)
-            for (int i = 0; i < random; i++) moves[head + i] = clips != null && i < clips.Length ? clips[i] : head + i;
-        else moves[head] = clips != null ? clips[0] : head;
+        string[] triggers = random > 1 ? Enumerable.Range(0, random).Select(i => head + i).ToArray() : new[] { head };
+        for (int i = 0; i < triggers.Length; i++)
+        {
+            moves[triggers[i]] = clips != null && i < clips.Length ? clips[i] : triggers[i];
+            swings.Add(Swing(moves[triggers[i]], length, sound));
+        }
         return s_named[name];
     }
 
-    static RuntimeAnimatorController Controller(string name, Dictionary<string, string> moves, IEnumerable<string> clips)
+    /// <summary>An attack clip: its hit event and, with a sound, the effect event that plays it on the swing.</summary>
+    static AnimationClip Swing(string name, float length, GameObject sound)
+    {
+        var hit = new AnimationEvent { time = SwingHit, functionName = "OnAttackTrigger" };
+        var effect = new AnimationEvent { time = SwingHit * 0.5f, functionName = "Effect", objectReferenceParameter = sound };
+        return new AnimationClip { name = name, length = length, events = sound != null ? new[] { effect, hit } : new[] { hit } };
+    }
+
+    /// <summary>A controller of the clips named, the attack clips given, and a clip for each other move.</summary>
+    static RuntimeAnimatorController Controller(string name, Dictionary<string, string> moves, IEnumerable<string> clips, params AnimationClip[] swings)
     {
         var all = new List<AnimationClip>();
         void Clip(string clip, float length)
         {
             if (!all.Exists(c => c.name == clip)) all.Add(new AnimationClip { name = clip, length = length });
         }
-        foreach (string clip in clips) Clip(clip, 2f);
+        foreach (string[] clip in clips.Select(c => c.Split('/')))
+            Clip(clip[0], clip.Length > 1 ? float.Parse(clip[1], CultureInfo.InvariantCulture) : 2f);
         var parameters = new List<AnimatorControllerParameter>
         {
             new AnimatorControllerParameter { name = "forward_speed", type = AnimatorControllerParameterType.Float },
@@ -251,7 +274,9 @@ public static class StandInPrefabs
         };
         foreach (string trigger in new[] { "stagger", "jump" }.Concat(moves.Keys))
             parameters.Add(new AnimatorControllerParameter { name = trigger, type = AnimatorControllerParameterType.Trigger });
-        foreach (string clip in moves.Values) Clip(clip, Humanoid.AttackEndTime);
+        foreach (AnimationClip swing in swings)
+            if (!all.Exists(c => c.name == swing.name)) all.Add(swing);
+        foreach (string clip in moves.Values) Clip(clip, 1f);
         var controller = new RuntimeAnimatorController
         {
             name = name,
@@ -369,11 +394,12 @@ public static class StandInPrefabs
         ai.m_alertedEffects = List(sound);
         ai.m_idleSound = List(sound);
         var moves = new Dictionary<string, string>();
-        var items = row.Attacks.Select(a => AttackItem(row.Name, a, sound, moves)).ToArray();
+        var swings = new List<AnimationClip>();
+        var items = row.Attacks.Select(a => AttackItem(row, a, sound, moves, swings)).ToArray();
         if (ch is Humanoid humanoid) humanoid.m_defaultItems = items;
 
         Material mat = Mat(row.Name == "Bonemass" ? "mud" : row.Name.ToLowerInvariant(), Color.gray);
-        RuntimeAnimatorController controller = Controller(row.Name, moves, new[] { "Idle", "Walk", "Run" }.Concat(row.Clips));
+        RuntimeAnimatorController controller = Controller(row.Name, moves, new[] { "Idle", "Walk", "Run" }.Concat(row.Clips), swings.ToArray());
         SkinnedMeshRenderer body = Visual(go, row.Rig, row.Height, mat, controller, out List<Transform> bones);
         ch.m_eye = bones.Find(b => b.name.ToLowerInvariant() == "head");
         ch.m_hitEffects = List(s_named["vfx_hit"], sound);
@@ -452,9 +478,9 @@ public static class StandInPrefabs
         go.AddComponent<ZSyncAnimation>();
         go.AddComponent<ZSyncTransform>();
 
-        var moves = new Dictionary<string, string> { ["emote_kneel"] = "Kneel", ["emote_stop"] = "Idle" };
+        var moves = new Dictionary<string, string> { ["emote_kneel"] = "Kneel", ["emote_stop"] = "Idle", ["unarmed_attack"] = "unarmed_attack" };
         SkinnedMeshRenderer body = Visual(go, Human, 1.85f, Mat("player_body", new Color(0.8f, 0.6f, 0.5f)),
-            Controller("Player", moves, new[] { "Idle", "Walk", "Run" }), out List<Transform> bones);
+            Controller("Player", moves, new[] { "Idle", "Walk", "Run" }, Swing("unarmed_attack", SwingLength, null)), out List<Transform> bones);
         var avatar = new Avatar { name = "PlayerAvatar" };
         foreach (HumanBodyBones bone in System.Enum.GetValues(typeof(HumanBodyBones)))
             if (bones.Exists(b => b.name == bone.ToString())) avatar.HumanBones[bone] = bone.ToString();
