@@ -115,10 +115,11 @@ namespace Vorehalla.Tests
             Game.Clear();
             try
             {
-                Game.Type("vorehalla_bonemass still", "wait 1.5");
-                me.m_dead = false;   // a punch under way when it froze
-                me.SetHealth(me.GetMaxHealth());
+                Game.Type("vorehalla_bonemass still");
                 var bonemass = Object.FindFirstObjectByType<BonemassSpit>().GetComponent<Humanoid>();
+                for (int i = 0; i < 20 && bonemass.InAttack(); i++) Game.Type("wait 0.5");   // a punch under way when it froze
+                me.m_dead = false;
+                me.SetHealth(me.GetMaxHealth());
                 bonemass.EquipItem(bonemass.GetInventory().GetAllItems().First(i => i.m_shared.m_name == BonemassSpit.Marker), false);
                 Assert.True(bonemass.StartAttack(me, false));
                 Game.Type("wait 1");

@@ -258,11 +258,12 @@ public static class StandInPrefabs
         return s_named[name];
     }
 
-    /// <summary>An attack clip: its hit event and, with a sound, the effect event that plays it on the swing.</summary>
+    /// <summary>An attack clip: its hit event, at the same share of every swing, and, with a sound, the effect event
+    /// that plays it on the swing.</summary>
     static AnimationClip Swing(string name, float length, GameObject sound)
     {
-        var hit = new AnimationEvent { time = SwingHit, functionName = "OnAttackTrigger" };
-        var effect = new AnimationEvent { time = SwingHit * 0.5f, functionName = "Effect", objectReferenceParameter = sound };
+        var hit = new AnimationEvent { time = SwingHit / SwingLength * length, functionName = "OnAttackTrigger" };
+        var effect = new AnimationEvent { time = hit.time * 0.5f, functionName = "Effect", objectReferenceParameter = sound };
         return new AnimationClip { name = name, length = length, events = sound != null ? new[] { effect, hit } : new[] { hit } };
     }
 
