@@ -341,7 +341,8 @@ public static class StandInPrefabs
         if (Has("jaw")) return new Vector3(0f, -0.1f, 0.15f);
         if (Has("wing")) return new Vector3(side * 0.4f, 0.1f, 0f);
         bool arm = Has("arm", "hand", "finger", "thumb", "middle", "shoulder");
-        if (upright && arm) return new Vector3(side * 0.3f, 0f, 0f);
+        // An upright body stands with its upper arms out and its forearms and hands held before it.
+        if (upright && arm) return Has("fore", "lower", "hand", "finger", "thumb", "middle") ? new Vector3(0f, 0f, 0.3f) : new Vector3(side * 0.3f, 0f, 0f);
         if (arm || Has("leg", "thigh", "calf", "foot", "horselink", "hoof", "toe")) return new Vector3(side * 0.15f, -0.35f, 0f);
         return upright ? new Vector3(0f, 0.3f, 0f) : new Vector3(0f, 0.05f, 0.3f);
     }
