@@ -117,7 +117,8 @@ public class Localization
     {
         ["English"] = Words("msg_youdied=You died;msg_skillup=Skill improved;skill_blocking=Blocking;enemy_boar=Boar;" +
             "enemy_neck=Neck;enemy_greyling=Greyling;enemy_deer=Deer;enemy_moose=Moose;enemy_leech=Leech;" +
-            "enemy_deathsquito=Deathsquito;enemy_drake=Drake;enemy_seekerbrute=Seeker Soldier;enemy_seekerqueen=The Queen;" +
+            "enemy_deathsquito=Deathsquito;enemy_drake=Drake;enemy_seeker=Seeker;enemy_seekerbrood=Brood;" +
+            "enemy_seekerbrute=Seeker Soldier;enemy_seekerqueen=The Queen;" +
             "enemy_blob=Blob;enemy_blobelite=Oozer;enemy_blobtar=Growth;enemy_draugr=Draugr;enemy_draugrelite=Draugr Elite;" +
             "enemy_wolf=Wolf;enemy_fenring=Fenring;enemy_fenringcultist=Cultist;enemy_fenringcultist_hildir=Geirrhafa;" +
             "enemy_asksvin=Asksvin;enemy_troll=Troll;enemy_trollfrost=Frost Troll;enemy_bjorn=Bear;enemy_unbjorn=Vile;" +
