@@ -101,6 +101,62 @@ namespace Vorehalla.Tests
         }
 
         [Fact]
+        public void PredatorsDeathSpillsThePlayerAndAGoneHoldersWallGivesWayAtOnce()
+        {
+            SwallowedBy("vorehalla_wolf", said =>
+            {
+                ZDOID wolf = VoreStomachRoom.Predator;
+                var body = ZNetScene.instance.FindInstance(wolf).GetComponent<Character>();
+                var hit = new HitData();
+                hit.m_damage.m_damage = body.GetMaxHealth();
+                body.Damage(hit);
+                Game.Type("wait 0.5");
+                Assert.False(Inside);
+                Assert.False(VoreStomachRoom.Exists);   // its room went with it
+                // The swallow message of a peer whose predator is gone here: no body, no health to get through.
+                Game.Me.GetComponent<ZNetView>().InvokeRPC("VH_Swallowed", wolf, 0);
+                Assert.True(Inside);
+                string broke = Game.Type("press Mouse0");
+                for (int i = 0; i < 10 && Inside; i++) broke += Game.Type("wait 0.2");
+                Assert.Contains("broke free", broke);
+            });
+        }
+
+        [Fact]
+        public void SwallowedPlayerIsLeftAloneWarmInViewAndItsHolderStays()
+        {
+            var me = Game.Me;
+            Vector3 at = me.transform.position;
+            Quaternion facing = me.transform.rotation;
+            var env = EnvMan.instance;
+            string was = env.m_forceEnv;
+            env.SetForceEnvironment("Snow");
+            // 40 m east of the start, clear of the rooms left above it (the player's own, for one).
+            me.TeleportTo(new Vector3(40f, at.y, 0f), Quaternion.identity, false);
+            try
+            {
+                SwallowedBy("vorehalla_wolf", said =>
+                {
+                    // Flagged as the game flags raiders and night spawns, the holder is still not despawned.
+                    var wolf = ZNetScene.instance.FindInstance(VoreStomachRoom.Predator).GetComponent<MonsterAI>();
+                    wolf.m_nview.GetZDO().Set(ZDOVars.s_eventCreature, true);
+                    wolf.m_despawnInDay = true;
+                    Game.Type("vorehalla_creature Greyling", "wait 1");   // a monster within earshot
+                    Assert.True(Inside);
+                    Assert.DoesNotContain(BaseAI.BaseAIInstances, ai => ai.GetTargetCreature() == Game.Me);
+                    Assert.False(EnvMan.IsCold() || EnvMan.IsFreezing());
+                    Vector3 camera = GameCamera.instance.transform.position;
+                    Assert.InRange((camera - VoreStomachRoom.Center).magnitude, 0f, VoreStomachRoom.Here.Span);
+                });
+            }
+            finally
+            {
+                env.SetForceEnvironment(was);
+                me.TeleportTo(at, facing, false);
+            }
+        }
+
+        [Fact]
         public void RoomBuiltAfterLeavingIsEnteredAndRemoved()
         {
             var me = Game.Me;
