@@ -94,9 +94,14 @@ namespace Vorehalla.Tests
                 // The bite under way when it stops still lands, as a plain bite.
                 string said = Game.Type("wait 5", "vorehalla_lox", "wait 0.1", "vorehalla_lox_stop", "wait 3");
                 Assert.DoesNotContain("swallowed the player", said);
-                me.m_dead = false;
-                me.SetHealth(me.GetMaxHealth());
-                Assert.Contains("Lox: swallowed the player with a bite.", Game.Type("vorehalla_lox_stop go", "wait 5"));
+                said = Game.Type("vorehalla_lox_stop go");
+                for (int i = 0; i < 10 && !said.Contains("swallowed the player"); i++)
+                {
+                    me.m_dead = false;   // a stomp instead of the bite
+                    me.SetHealth(me.GetMaxHealth());
+                    said += Game.Type("wait 1");
+                }
+                Assert.Contains("Lox: swallowed the player with a bite.", said);
             }
             finally
             {
