@@ -183,9 +183,7 @@ namespace UnityEngine
         }
 
         public void SetFloat(string name, float value) => (_floats ??= new Dictionary<string, float>())[name] = value;
-        public float GetFloat(string name) => _floats != null && _floats.TryGetValue(name, out var v) ? v : 0f;
         public void SetBool(string name, bool value) => (_bools ??= new Dictionary<string, bool>())[name] = value;
-        public bool GetBool(string name) => _bools != null && _bools.TryGetValue(name, out var v) && v;
 
         /// <summary>Records the trigger; if the controller maps it to a state, that state starts at the animator's
         /// next update, as in Unity.</summary>

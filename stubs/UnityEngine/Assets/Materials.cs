@@ -32,7 +32,6 @@ namespace UnityEngine
         }
 
         public static void SetGlobalColor(int nameID, Color value) => GlobalColors[nameID] = value;
-        public static void SetGlobalColor(string name, Color value) => SetGlobalColor(PropertyToID(name), value);
         public static Color GetGlobalColor(int nameID) => GlobalColors.TryGetValue(nameID, out var c) ? c : default;
         public static Color GetGlobalColor(string name) => GetGlobalColor(PropertyToID(name));
     }
@@ -60,7 +59,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => _values[name] = value;
         public Color GetColor(string name) => Get<Color>(name);
         public void SetFloat(string name, float value) => _values[name] = value;
-        public float GetFloat(string name) => Get<float>(name);
         public void SetTexture(string name, Texture value) => _values[name] = value;
         public Texture GetTexture(string name) => Get<Texture>(name);
 
@@ -93,12 +91,9 @@ namespace UnityEngine
 
         /// <summary>False for a read-locked game texture: GetPixels then fails as in Unity. Set by the game stand-in.</summary>
         public bool isReadable { get; internal set; } = true;
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : base(width, height) => format = textureFormat;
 
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
 
         public Color[] GetPixels()

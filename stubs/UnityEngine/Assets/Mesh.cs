@@ -39,7 +39,6 @@ namespace UnityEngine
         T[] Read<T>(T[] data) => isReadable ? (T[])data.Clone() : new T[0];
 
         public Vector3[] vertices { get => Read(_vertices); set => _vertices = (Vector3[])value.Clone(); }
-        public Vector3[] normals { get => Read(_normals); set => _normals = (Vector3[])value.Clone(); }
         public Vector2[] uv { get => Read(_uv); set => _uv = (Vector2[])value.Clone(); }
         public BoneWeight[] boneWeights { get => Read(_boneWeights); set => _boneWeights = (BoneWeight[])value.Clone(); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])_bindposes.Clone(); set => _bindposes = (Matrix4x4[])value.Clone(); }
@@ -164,6 +163,6 @@ namespace UnityEngine.Rendering
 
     public struct SubMeshDescriptor
     {
-        public int indexStart, indexCount;
+        public int indexCount;
     }
 }

@@ -128,8 +128,8 @@ namespace UnityEngine
         public struct MinMaxGradient
         {
             public ParticleSystemGradientMode mode;
-            public Color colorMax, colorMin;
-            public Gradient gradientMax, gradientMin;
+            public Color colorMax;
+            public Gradient gradientMax;
 
             public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; colorMax = color; }
             public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; gradientMax = gradient; }
@@ -138,18 +138,17 @@ namespace UnityEngine
             public Gradient gradient { get => gradientMax; set => gradientMax = value; }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
     }
 
     public struct ClothSkinningCoefficient
     {
-        public float maxDistance, collisionSphereDistance;
+        public float maxDistance;
     }
 
     public struct ClothSphereColliderPair
     {
-        public SphereCollider first, second;
+        public SphereCollider second;
     }
 
     public class Cloth : Component
@@ -179,8 +178,6 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
         public bool isPlaying { get; private set; }
-
-        public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;
 
         /// <summary>A copy of the curve of that type (an empty curve if none was set).</summary>
@@ -198,11 +195,6 @@ namespace UnityEngine
     public struct Keyframe
     {
         public float time, value, inTangent, outTangent;
-        public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
-        public Keyframe(float time, float value, float inTangent, float outTangent)
-        {
-            this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent;
-        }
     }
 
     /// <summary>Keys sorted by time; evaluated by cubic Hermite between keys and clamped outside them.</summary>

@@ -42,19 +42,6 @@ namespace UnityEngine
         public static void Press(KeyCode key) => Input.s_pressed.Add(key);
         /// <summary>The key is held from the next frame on, until released with false.</summary>
         public static void Hold(KeyCode key, bool held) { if (held) Input.s_held.Add(key); else Input.s_held.Remove(key); }
-
-        /// <summary>Destroys every live object at once and starts time and input again (for tests).</summary>
-        public static void Reset()
-        {
-            foreach (var go in GameObject.s_live.ToArray()) if (go.m_transform.m_parent == null) Object.DestroyImmediate(go);
-            GameObject.s_live.Clear();
-            MonoBehaviour.s_all.Clear();
-            Animator.s_all.Clear();
-            Object.s_doomed.Clear();
-            Physics.s_ignored.Clear();
-            Time.Reset();
-            Input.Reset();
-        }
     }
 
     public static class Time
@@ -65,7 +52,6 @@ namespace UnityEngine
         public static int frameCount { get; private set; }
 
         internal static void Begin(float dt) { frameCount++; deltaTime = fixedDeltaTime = dt; time += dt; }
-        internal static void Reset() { time = deltaTime = 0f; frameCount = 0; fixedDeltaTime = Frames.DefaultStep; }
     }
 
     public static class Input
@@ -75,7 +61,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => s_now.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
 
         internal static void Begin()
         {
@@ -89,7 +74,6 @@ namespace UnityEngine
             s_up.ExceptWith(s_now);
             s_pressed.Clear();
         }
-        internal static void Reset() { s_held.Clear(); s_pressed.Clear(); s_now.Clear(); s_down.Clear(); s_up.Clear(); }
     }
 
     public enum KeyCode
@@ -123,8 +107,6 @@ namespace UnityEngine
     /// <summary>Prints to standard output.</summary>
     public static class Debug
     {
-        public static void Log(object message) => Application.Emit(message?.ToString() ?? "Null", "", LogType.Log);
-        public static void LogWarning(object message) => Application.Emit(message?.ToString() ?? "Null", "", LogType.Warning);
         public static void LogError(object message) => Application.Emit(message?.ToString() ?? "Null", "", LogType.Error);
         public static void LogException(System.Exception exception) =>
             Application.Emit($"{exception.GetType().Name}: {exception.Message}", exception.StackTrace ?? "", LogType.Exception);

@@ -6,17 +6,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    /// <summary>AddComponent adds the listed components first when they are missing.</summary>
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public Type m_Type0, m_Type1, m_Type2;
-        public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) => m_Type1 = requiredComponent2;
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-            : this(requiredComponent, requiredComponent2) => m_Type2 = requiredComponent3;
-    }
-
     public sealed class GameObject : Object
     {
         internal static readonly List<GameObject> s_live = new List<GameObject>();
@@ -39,7 +28,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => m_activeInHierarchy;
         public int layer { get; set; }
@@ -80,9 +68,6 @@ namespace UnityEngine
 
         public Component AddComponent(Type componentType)
         {
-            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var need in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
-                    if (need != null && GetComponent(need) == null) AddComponent(need);
             if (typeof(Transform).IsAssignableFrom(componentType))
                 return componentType.IsInstanceOfType(m_transform) ? m_transform : ReplaceTransform(componentType);
             var c = (Component)Activator.CreateInstance(componentType, true);
@@ -127,8 +112,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -149,8 +132,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
@@ -163,8 +144,6 @@ namespace UnityEngine
             foreach (var c in m_components) if (c is T t) result.Add(t);
             foreach (var ch in m_transform.m_children) ch.m_gameObject.GetComponentsInChildren(includeInactive, result);
         }
-
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (var t = m_transform; t != null; t = t.m_parent)
@@ -186,14 +165,11 @@ namespace UnityEngine
         public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => m_gameObject.GetComponentsInChildren(includeInactive, result);
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
     }

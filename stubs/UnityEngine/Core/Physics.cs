@@ -12,15 +12,12 @@ namespace UnityEngine
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public float mass { get; set; } = 1f;
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
 
         /// <summary>World-space box around the collider.</summary>
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
@@ -121,7 +118,7 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int AllLayers = -1, DefaultRaycastLayers = ~4, IgnoreRaycastLayer = 4;
+        public const int AllLayers = -1, DefaultRaycastLayers = ~4;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         internal static readonly HashSet<(Collider, Collider)> s_ignored = new HashSet<(Collider, Collider)>();
 
@@ -148,6 +145,5 @@ namespace UnityEngine
             if (ignore) { s_ignored.Add((collider1, collider2)); s_ignored.Add((collider2, collider1)); }
             else { s_ignored.Remove((collider1, collider2)); s_ignored.Remove((collider2, collider1)); }
         }
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => s_ignored.Contains((collider1, collider2));
     }
 }

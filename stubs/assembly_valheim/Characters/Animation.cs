@@ -100,13 +100,6 @@ public class VisEquipment : MonoBehaviour
     /// <summary>0 is the male body, 1 the female.</summary>
     public int GetModelIndex() => m_modelIndex;
 
-    public void SetModel(int index)
-    {
-        if (m_modelIndex == index) return;
-        m_modelIndex = index;
-        UpdateBaseModel();
-    }
-
     /// <summary>Puts the chosen model's mesh and material on the body.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateBaseModel()

@@ -130,14 +130,10 @@ public class Character : MonoBehaviour
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
     public void SetRun(bool run) => m_run = run;
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) => m_lookDir = dir;
-    public Vector3 GetLookDir() => m_lookDir;
-    public Vector3 GetMoveDir() => m_moveDir;
 
     public virtual bool IsPlayer() => false;
     public bool IsDead() => m_dead;
     public bool IsTamed() => m_tamed;
-    public bool IsBoss() => m_boss;
-    public bool IsFlying() => m_flying;
     public bool IsOnGround() => !m_flying && !m_airborne;
     public bool IsStaggering() => m_staggerTimer > 0f;
     public virtual bool InAttack() => false;
@@ -145,7 +141,6 @@ public class Character : MonoBehaviour
     public string GetGroup() => m_group;
     public SEMan GetSEMan() => m_seman;
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
-    public virtual string GetHoverName() => m_name;
 
     public int GetLevel() => m_level;
 

@@ -10,7 +10,6 @@ public class Humanoid : Character
     [System.Serializable]
     public class ItemSet
     {
-        public string m_name = "";
         public GameObject[] m_items = new GameObject[0];
     }
 
@@ -189,8 +188,6 @@ public class Inventory
         m_inventory.Add(item);
         return true;
     }
-
-    public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetTotalWeight()

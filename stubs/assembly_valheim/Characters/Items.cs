@@ -25,7 +25,6 @@ public class ItemDrop : MonoBehaviour
         }
 
         public int m_stack = 1;
-        public int m_quality = 1;
         public bool m_equipped;
         /// <summary>Long ago at first, as in the game, whose clock has run since it started (the stand-in's starts with the world).</summary>
         public float m_lastAttackTime = -1000f;
@@ -49,11 +48,9 @@ public class ItemDrop : MonoBehaviour
         public class SharedData
         {
             public string m_name = "";
-            public string m_description = "";
             public Sprite[] m_icons = new Sprite[0];
             public ItemType m_itemType = ItemType.Misc;
             public float m_weight = 1f;
-            public int m_maxStackSize = 1;
             public float m_food, m_foodStamina, m_foodEitr, m_foodBurnTime;
             public float m_timedBlockBonus = 1.5f;
             public HitData.DamageTypes m_damages;
@@ -352,8 +349,6 @@ public class SEMan
     }
 
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.Find(se => se.NameHash() == nameHash);
-
-    public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
 
     public void Update(float dt)
     {

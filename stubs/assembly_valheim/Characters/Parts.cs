@@ -11,7 +11,6 @@ public class LevelEffects : MonoBehaviour
         public float m_scale = 1f, m_hue, m_saturation, m_value;
         public bool m_setEmissiveColor;
         public Color m_emissiveColor = Color.white;
-        public GameObject m_enableObject;
     }
 
     public Renderer m_mainRender;
@@ -79,7 +78,6 @@ public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, E
 /// <summary>What an attack can hit besides characters.</summary>
 public interface IDestructible
 {
-    DestructibleType GetDestructibleType();
     void Damage(HitData hit);
 }
 public class WearNTear : MonoBehaviour { }

@@ -58,8 +58,6 @@ public class Player : Humanoid
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
-    public void SetLocalPlayer() => m_localPlayer = this;
-
     /// <summary>The local player walks forward while W is held, blocks while the secondary mouse button is held and
     /// attacks with the primary one, as the game's input does; dead, it spawns again after <see cref="RespawnDelay"/>.</summary>
     void Update()
@@ -85,7 +83,6 @@ public class Player : Humanoid
 
     public override bool IsPlayer() => true;
     public string GetPlayerName() => m_playerName;
-    public override string GetHoverName() => m_playerName;
     public bool IsPVPEnabled() => m_pvp;
     public void SetPVP(bool enabled) => m_pvp = enabled;
     public bool TakeInput() => !IsDead() && !IsTeleporting();
@@ -262,7 +259,6 @@ public class Skills : MonoBehaviour
     {
         public SkillType m_skill = SkillType.Swords;
         public Sprite m_icon;
-        public string m_description = "";
         public float m_increseStep = 1f;
     }
 
@@ -346,7 +342,6 @@ public struct SoftReference<T> where T : Object
     }
 
     public bool IsValid => m_asset != null;
-    public bool IsLoaded => m_loaded;
     public string Name => m_asset != null ? m_asset.name : "";
     public T Asset => m_loaded ? m_asset : null;
     public void Load() => m_loaded = IsValid;

@@ -27,7 +27,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public uint ID;
 
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0 && ID == 0;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID * 397;
@@ -60,52 +59,29 @@ public class ZDO
     public void SetPrefab(int prefab) => m_prefab = prefab;
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
-    public bool HasOwner() => m_owner != 0;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) => m_position = pos;
-    public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) => m_rotation = rot;
 
     T Get<T>(int key, T defaultValue) => m_values.TryGetValue(key, out object v) && v is T t ? t : defaultValue;
 
     public void Set(int hash, float value) => m_values[hash] = value;
-    public void Set(int hash, int value) => m_values[hash] = value;
-    public void Set(int hash, long value) => m_values[hash] = value;
     public void Set(int hash, bool value) => m_values[hash] = value;
     public void Set(int hash, string value) => m_values[hash] = value;
     public void Set(int hash, Vector3 value) => m_values[hash] = value;
-    public void Set(int hash, Quaternion value) => m_values[hash] = value;
     public void Set(int hash, byte[] value) => m_values[hash] = value;
-    public void Set(int hash, ZDOID value) => m_values[hash] = value;
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, ZDOID value) => Set(name.GetStableHashCode(), value);
 
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
-    public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
-    public long GetLong(int hash, long defaultValue = 0) => Get(hash, defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
-    public ZDOID GetZDOID(int hash) => Get(hash, ZDOID.None);
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public long GetLong(string name, long defaultValue = 0) => GetLong(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
-    public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
 
     public bool GetByteArray(string name, out byte[] value)
     {
@@ -175,7 +151,6 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => true;
-    public long GetUID() => ZDOMan.GetSessionID();
     public int GetNrOfPlayers() => Player.GetAllPlayers().Count;
 }
 
@@ -229,8 +204,6 @@ public class ZNetView : MonoBehaviour
     public void Register(string name, Action<long> f) => m_functions[name] = (s, a) => f(s);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (s, a) => f(s, (T)a[0]);
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = (s, a) => f(s, (T)a[0], (U)a[1]);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2]);
-    public void Unregister(string name) => m_functions.Remove(name);
 
     /// <summary>Sends to the ZDO's owner.</summary>
     public void InvokeRPC(string method, params object[] parameters)
@@ -260,10 +233,7 @@ public class ZRoutedRpc
     readonly Dictionary<string, Action<long, object[]>> m_functions = new Dictionary<string, Action<long, object[]>>();
 
     public ZRoutedRpc() { instance = this; }
-
-    public void Register(string name, Action<long> f) => m_functions[name] = (s, a) => f(s);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (s, a) => f(s, (T)a[0]);
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = (s, a) => f(s, (T)a[0], (U)a[1]);
 
     /// <summary>Routed to the server, which is this peer.</summary>
     public void InvokeRoutedRPC(string methodName, params object[] parameters)
@@ -304,32 +274,19 @@ public class ZPackage
     public ZPackage(string base64String) : this(Convert.FromBase64String(base64String)) { }
 
     public void Write(int data) => m_writer.Write(data);
-    public void Write(uint data) => m_writer.Write(data);
-    public void Write(long data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
-    public void Write(bool data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data);
-    public void Write(byte[] array) { m_writer.Write(array.Length); m_writer.Write(array); }
     public void Write(ZDOID id) { m_writer.Write(id.UserID); m_writer.Write(id.ID); }
     public void Write(Vector3 v3) { m_writer.Write(v3.x); m_writer.Write(v3.y); m_writer.Write(v3.z); }
-    public void Write(Quaternion q) { m_writer.Write(q.x); m_writer.Write(q.y); m_writer.Write(q.z); m_writer.Write(q.w); }
-    public void Write(ZPackage pkg) => Write(pkg.GetArray());
 
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
-    public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
     public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
     public string GetBase64() => Convert.ToBase64String(GetArray());
     public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) => m_stream.Position = pos;
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
 }

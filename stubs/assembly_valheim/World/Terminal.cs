@@ -171,8 +171,6 @@ public class Localization
         OnLanguageChange?.Invoke();
     }
 
-    public string GetSelectedLanguage() => m_language;
-
     public void AddWord(string key, string text) => m_translations[key] = text;
 
     /// <summary>Replaces each known $token; unknown tokens stay as they are.</summary>

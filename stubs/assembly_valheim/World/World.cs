@@ -27,8 +27,6 @@ public struct Vector2s : System.IEquatable<Vector2s>
     public bool Equals(Vector2s other) => x == other.x && y == other.y;
     public override bool Equals(object obj) => obj is Vector2s other && Equals(other);
     public override int GetHashCode() => x * 92821 ^ y;
-    public static bool operator ==(Vector2s a, Vector2s b) => a.Equals(b);
-    public static bool operator !=(Vector2s a, Vector2s b) => !a.Equals(b);
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 
@@ -212,7 +210,6 @@ public class EnvMan : MonoBehaviour
     }
 
     public EnvSetup GetEnv(string name) => m_environments.Find(e => e.m_name == name);
-    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
     public void SetForceEnvironment(string env) => m_forceEnv = env ?? "";
 
     /// <summary>Applies the environment's light and fog, dimmed at night.</summary>

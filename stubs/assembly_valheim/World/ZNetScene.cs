@@ -53,8 +53,6 @@ public class ZNetScene : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
 
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
-
     public void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
     public void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
 
