@@ -2,10 +2,7 @@ namespace Vorehalla.Dev;
 
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Text;
 
 using UnityEngine;
 
@@ -31,17 +28,7 @@ internal static class CreatureDumper
         }
         rows.Sort();
 
-        var directory = Path.Combine(
-            Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? ".",
-            "dump");
-        Directory.CreateDirectory(directory);
-        var file = Path.Combine(directory, "creatures.csv");
-
-        using (var writer = new StreamWriter(file, false, new UTF8Encoding(true)))
-        {
-            writer.WriteLine("prefab;name;faction;humanoid;health;mass;size_x;size_y;size_z;drops");
-            foreach (var row in rows) writer.WriteLine(row);
-        }
+        var file = PrefabDumper.Write("creatures.csv", "prefab;name;faction;humanoid;health;mass;size_x;size_y;size_z;drops", rows);
 
         VorehallaPlugin.Log.LogInfo($"Creature dump: {rows.Count} creatures -> {file}");
         return (file, rows.Count);

@@ -34,22 +34,29 @@ internal static class PrefabDumper
         }
         rows.Sort();
 
+        var file = Write("prefabs.csv",
+                "prefab;name;kinds;renderers;particles;triangles;"
+                + "size_x;size_y;size_z;readable;materials;shaders", rows);
+
+        VorehallaPlugin.Log.LogInfo($"Prefab dump: {rows.Count} visible -> {file}");
+        return (file, rows.Count);
+    }
+
+    // The header and the rows into dump/ beside the assembly; the file's path.
+    internal static string Write(string name, string header, List<string> rows)
+    {
         var directory = Path.Combine(
             Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? ".",
             "dump");
         Directory.CreateDirectory(directory);
-        var file = Path.Combine(directory, "prefabs.csv");
+        var file = Path.Combine(directory, name);
 
         using (var writer = new StreamWriter(file, false, new UTF8Encoding(true)))
         {
-            writer.WriteLine(
-                "prefab;name;kinds;renderers;particles;triangles;"
-                + "size_x;size_y;size_z;readable;materials;shaders");
+            writer.WriteLine(header);
             foreach (var row in rows) writer.WriteLine(row);
         }
-
-        VorehallaPlugin.Log.LogInfo($"Prefab dump: {rows.Count} visible -> {file}");
-        return (file, rows.Count);
+        return file;
     }
 
     // One row: names, kinds, counts, size and the first materials and
