@@ -10,7 +10,7 @@ namespace Vorehalla.Tests
         static bool Inside => VoreStomachRoom.IsInside(Game.Me.transform.position);
 
         /// <summary>Spawns a predator, lets it swallow the local player, runs the test, then puts all back.</summary>
-        static void SwallowedBy(string spawn, Action<string> test)
+        internal static void SwallowedBy(string spawn, Action<string> test)
         {
             var me = Game.Me;
             Vector3 at = me.transform.position;
