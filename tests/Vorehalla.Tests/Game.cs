@@ -62,6 +62,33 @@ namespace Vorehalla.Tests
             return found;
         }
 
+        /// <summary>Runs the test on a cleared world and puts the player back as it was, out of any stomach.</summary>
+        public static void Kept(Action test)
+        {
+            var me = Me;
+            Vector3 at = me.transform.position;
+            Quaternion facing = me.transform.rotation;
+            Type("wait 5");   // past any respite left from an earlier escape
+            Clear();          // and without what the world spawned meanwhile
+            try { test(); }
+            finally
+            {
+                Clear();
+                Type("vorehalla_room remove");
+                me.SetHealth(me.GetMaxHealth());
+                Back(at, facing);
+                Type("wait 5");   // past the respite after the release
+            }
+        }
+
+        /// <summary>Puts the player back on the spot and makes that the way out of a stomach again: the way out of the last
+        /// swallow (up in a hand, out at sea) is kept, and `vorehalla_gut out` takes it too.</summary>
+        public static void Back(Vector3 at, Quaternion facing)
+        {
+            Me.TeleportTo(at, facing, false);
+            Type("vorehalla_gut", "wait 1", "vorehalla_gut out", "wait 0.1");   // out once the entry's pin is over
+        }
+
         /// <summary>Destroys every character but the local player, gets the player up whole if something
         /// killed it, and lets a frame carry it out.</summary>
         public static void Clear()

@@ -19,33 +19,6 @@ namespace Vorehalla.Tests
             return said;
         }
 
-        /// <summary>Runs the test on a cleared world and puts the player back as it was, out of any stomach.</summary>
-        static void Kept(Action test)
-        {
-            var me = Game.Me;
-            Vector3 at = me.transform.position;
-            Quaternion facing = me.transform.rotation;
-            Game.Type("wait 5");   // past any respite left from an earlier escape
-            Game.Clear();          // and without what the world spawned meanwhile
-            try { test(); }
-            finally
-            {
-                Game.Clear();
-                Game.Type("vorehalla_room remove");
-                me.SetHealth(me.GetMaxHealth());
-                Back(at, facing);
-                Game.Type("wait 5");   // past the respite after the release
-            }
-        }
-
-        /// <summary>Puts the player back on the spot and makes that the way out of a stomach again: the way out of the last
-        /// swallow (up in a hand, out at sea) is kept, and `vorehalla_gut out` takes it too.</summary>
-        static void Back(Vector3 at, Quaternion facing)
-        {
-            Game.Me.TeleportTo(at, facing, false);
-            Game.Type("vorehalla_gut", "wait 1", "vorehalla_gut out", "wait 0.1");   // out once the entry's pin is over
-        }
-
         /// <summary>The AI of <paramref name="prefab"/> picks the attack <paramref name="which"/> first while the test runs,
         /// as the attacks the plug-in favours are marked, so that a random other attack does not come first.</summary>
         static void Favouring(string prefab, Func<ItemDrop.ItemData.SharedData, bool> which, Action test)
@@ -58,7 +31,7 @@ namespace Vorehalla.Tests
         }
 
         [Fact]
-        public void TrollCarriesThePlayerInHandAndSwallowsIt() => Kept(() => Favouring("Troll", s => s.m_attack.m_attackAnimation == "punch", () =>
+        public void TrollCarriesThePlayerInHandAndSwallowsIt() => Game.Kept(() => Favouring("Troll", s => s.m_attack.m_attackAnimation == "punch", () =>
         {
             var me = Game.Me;
             float ground = me.transform.position.y;
@@ -100,7 +73,7 @@ namespace Vorehalla.Tests
         }
 
         [Fact]
-        public void VorekyrieClawsThePlayerTwice() => Kept(() =>
+        public void VorekyrieClawsThePlayerTwice() => Game.Kept(() =>
         {
             var me = Game.Me;
             float lunge = VorekyrieSwallow.LungeChance, damage = VorekyrieClaw.DamageMax;
@@ -131,7 +104,7 @@ namespace Vorehalla.Tests
         });
 
         [Fact]
-        public void EikthyrSitsOnWhoeverStepsBehindIt() => Kept(() =>
+        public void EikthyrSitsOnWhoeverStepsBehindIt() => Game.Kept(() =>
         {
             float crouch = EikthyrSit.Crouch;
             try
@@ -148,7 +121,7 @@ namespace Vorehalla.Tests
         });
 
         /// <summary>A Moose that always charges, spawned in front of the player; its usual share put back after.</summary>
-        static void MooseCharges(Action<Character, string> test) => Kept(() =>
+        static void MooseCharges(Action<Character, string> test) => Game.Kept(() =>
         {
             float chance = MooseCharge.Setup.Chance;
             try
@@ -201,7 +174,7 @@ namespace Vorehalla.Tests
                     Assert.Contains($"{title}: swallowed the player with a bite.", said);
                 });
             }
-            finally { Back(at, facing); }
+            finally { Game.Back(at, facing); }
         }
     }
 }

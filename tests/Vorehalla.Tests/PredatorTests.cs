@@ -83,35 +83,21 @@ namespace Vorehalla.Tests
         }
 
         [Fact]
-        public void StoppedPredatorTakesNobodyUntilItHuntsAgain()
+        public void StoppedPredatorTakesNobodyUntilItHuntsAgain() => Game.Kept(() =>
         {
             var me = Game.Me;
-            Vector3 at = me.transform.position;
-            Quaternion facing = me.transform.rotation;
-            Game.Clear();
-            try
+            // The bite under way when it stops still lands, as a plain bite.
+            string said = Game.Type("vorehalla_lox", "wait 0.1", "vorehalla_lox_stop", "wait 3");
+            Assert.DoesNotContain("swallowed the player", said);
+            said = Game.Type("vorehalla_lox_stop go");
+            for (int i = 0; i < 10 && !said.Contains("swallowed the player"); i++)
             {
-                // The bite under way when it stops still lands, as a plain bite.
-                string said = Game.Type("wait 5", "vorehalla_lox", "wait 0.1", "vorehalla_lox_stop", "wait 3");
-                Assert.DoesNotContain("swallowed the player", said);
-                said = Game.Type("vorehalla_lox_stop go");
-                for (int i = 0; i < 10 && !said.Contains("swallowed the player"); i++)
-                {
-                    me.m_dead = false;   // a stomp instead of the bite
-                    me.SetHealth(me.GetMaxHealth());
-                    said += Game.Type("wait 1");
-                }
-                Assert.Contains("Lox: swallowed the player with a bite.", said);
-            }
-            finally
-            {
-                Game.Clear();
-                Game.Type("vorehalla_room remove");
+                me.m_dead = false;   // a stomp instead of the bite
                 me.SetHealth(me.GetMaxHealth());
-                me.TeleportTo(at, facing, false);
-                Game.Type("wait 5");   // past the respite after the release
+                said += Game.Type("wait 1");
             }
-        }
+            Assert.Contains("Lox: swallowed the player with a bite.", said);
+        });
 
         [Fact]
         public void SpitMutesTheStrikeOfItsOwnClip()
