@@ -29,6 +29,7 @@ namespace Vorehalla.Tests
                 if (_started) return;
                 _started = true;
                 string root = Path.Combine(Path.GetTempPath(), "vorehalla-tests-" + Guid.NewGuid().ToString("N"));
+                UnityEngine.Random.InitState(1);   // the AI's rolls the same in every run of the suite
                 StartLog = Caught(() => Example.Host.Start(root));
             }
         }
