@@ -65,7 +65,13 @@ namespace Example
                     System.Console.WriteLine("No such skill: " + words[1]);
                 else
                     foreach (Player player in Player.GetAllPlayers())
-                        if (player != Player.m_localPlayer) player.GetSkills().m_skillData[skill].m_level = level;
+                    {
+                        if (player == Player.m_localPlayer) continue;
+                        Dictionary<Skills.SkillType, Skills.Skill> theirs = player.GetSkills().m_skillData;
+                        // A skill they have not gained yet starts now, as the game adds it on first use.
+                        if (!theirs.ContainsKey(skill)) theirs[skill] = new Skills.Skill(Player.m_localPlayer.GetSkills().m_skillData[skill].m_info);
+                        theirs[skill].m_level = level;
+                    }
             }
             else if (words[0] == "wait" && words.Length == 2
                      && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds))

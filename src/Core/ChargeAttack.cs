@@ -284,6 +284,7 @@ internal abstract class ChargeAttack : MonoBehaviour, IPredatorAttack, IVoreShow
 
   private void Release() {
     _ai?.StopMoving();              // wherever the run left the agent
+    _holding = false;
     _phase = Phase.Idle;
     _prey = null;
     _timer = 0f;

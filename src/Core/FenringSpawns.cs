@@ -79,6 +79,8 @@ internal static class FenringSpawns
 			Touched[data] = was;
 		}
 
+		// Switched off: the entry as it was.
+		if (!Enabled) { data.m_spawnInterval = was.Interval; data.m_maxSpawned = was.MaxSpawned; data.m_spawnAtDay = was.AtDay; data.m_spawnAtNight = was.AtNight; return; }
 		data.m_spawnInterval = was.Interval / Mathf.Max(0.01f, Faster);
 		data.m_maxSpawned    = Mathf.CeilToInt(was.MaxSpawned * Mathf.Max(0.01f, Denser));
 		data.m_spawnAtDay    = AnyTime || was.AtDay;

@@ -101,6 +101,7 @@ namespace Vorehalla.Dev
             _anchor = FindOverride(Model) ?? PickAnchor(Model);
             if (_anchor == null)
             {
+                ReleaseBone();
                 VorehallaPlugin.Log.LogWarning($"Belly {Title}: no bone found suitable as anchor — no deformation will happen.");
                 return false;
             }
@@ -170,6 +171,7 @@ namespace Vorehalla.Dev
         private void OnEnable()
         {
             _live.Add(this);
+            if (_anchor != null && !Ready) Rebuild();   // the bone given back on disable is taken again
         }
 
         private void OnDisable()
@@ -196,6 +198,7 @@ namespace Vorehalla.Dev
             // The weight is shared between the belly, side and along axes as the creature's tuning asks.
             var weight    = bulge * Set.BoneGrowth;
             var axes      = Axes(Pose);
+            if (Set.Backwards) axes.Belly = -axes.Belly;
             var belly     = (Vector3)transform.TransformDirection(axes.Belly);
             var side      = (Vector3)transform.TransformDirection(axes.Side);
             var along     = (Vector3)transform.TransformDirection(axes.Along);

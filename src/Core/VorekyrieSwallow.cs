@@ -174,11 +174,14 @@ namespace Vorehalla.Core
 
         private void Update()
         {
+            // Handed over mid pounce: the new owner runs it, this copy lets go of what it took.
+            if (_phase != Phase.Idle && !Mine) { Finish(); AnyBusy = false; }
             if (!_self || !_nview || !_nview.IsValid() || !_nview.IsOwner()) return;
             Publish();
             if (_self.IsDead())
             {
                 Hunting = false; _phase = Phase.Idle; Publish();
+                AnyBusy = false;
                 Release();
                 return;
             }

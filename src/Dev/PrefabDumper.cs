@@ -123,15 +123,20 @@ internal static class PrefabDumper
             : renderer.GetComponent<MeshFilter>()?.sharedMesh;
     }
 
-    // Bounds are local to the mesh; the centre and the extents are
-    // carried through both transforms into the prefab's own space.
+    // Bounds are local to the mesh; the centre and each axis of the extents
+    // are carried through both transforms into the prefab's own space, where
+    // the axes' spans add up.
     private static Bounds TransformBounds(Bounds local, Transform root, Transform from)
     {
         var center = root.InverseTransformPoint(from.TransformPoint(local.center));
-        var extents = root.InverseTransformVector(from.TransformVector(local.extents));
+        var x = root.InverseTransformVector(from.TransformVector(new Vector3(local.extents.x, 0f, 0f)));
+        var y = root.InverseTransformVector(from.TransformVector(new Vector3(0f, local.extents.y, 0f)));
+        var z = root.InverseTransformVector(from.TransformVector(new Vector3(0f, 0f, local.extents.z)));
         return new Bounds(
             center,
-            new Vector3(Mathf.Abs(extents.x) * 2f, Mathf.Abs(extents.y) * 2f, Mathf.Abs(extents.z) * 2f));
+            new Vector3(Mathf.Abs(x.x) + Mathf.Abs(y.x) + Mathf.Abs(z.x),
+                        Mathf.Abs(x.y) + Mathf.Abs(y.y) + Mathf.Abs(z.y),
+                        Mathf.Abs(x.z) + Mathf.Abs(y.z) + Mathf.Abs(z.z)) * 2f);
     }
 
     internal static IEnumerable<string> DescribeMaterials(string prefabName)

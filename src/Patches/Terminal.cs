@@ -177,7 +177,7 @@ namespace Vorehalla.Patches
                     { args.Context?.AddString("Vorehalla: didn't understand the number — " + args[1]); return; }
 
                     belly.DebugOverride = Mathf.Max(0f, b);
-                    args.Context?.AddString($"Vorehalla: belly locked at bulge {b:0.##}");
+                    args.Context?.AddString($"Vorehalla: belly locked at bulge {belly.DebugOverride:0.##}");
                 });
 
             new Terminal.ConsoleCommand(
@@ -193,8 +193,8 @@ namespace Vorehalla.Patches
                     for (int i = 1; i < args.Length; i++)
                     {
                         if (args[i].ToLowerInvariant() == "still") still = true;
-                        else float.TryParse(args[i], NumberStyles.Float,
-                            CultureInfo.InvariantCulture, out bulge);
+                        else if (float.TryParse(args[i], NumberStyles.Float,
+                            CultureInfo.InvariantCulture, out var size)) bulge = size;
                     }
 
                     // The command's "still" is its own to decide: applying it straight

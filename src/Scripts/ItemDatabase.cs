@@ -28,7 +28,8 @@ namespace Vorehalla.Core
         private void LateUpdate()
         {
             if (_animator == null) return;
-            if (Idle(Pace) && Idle(Striking)) return;
+            // Back at the game's own pace, the speed it last set goes back to the base it scaled.
+            if (Idle(Pace) && Idle(Striking)) { if (Mathf.Abs(_animator.speed - _mine) < 1e-4f) _animator.speed = _base; return; }
             if (_view != null && _view.IsValid() && !_view.IsOwner()) return;
 
             float speed = _animator.speed;

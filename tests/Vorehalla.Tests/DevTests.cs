@@ -25,6 +25,29 @@ namespace Vorehalla.Tests
         }
 
         [Fact]
+        public void PrefabDumpMeasuresATurnedRendererInThePrefabsSpace()
+        {
+            Game.Start();
+            // A 2 x 1 x 1 box turned by 45 degrees: 2.12 both ways across, 1 high.
+            var prefab = new GameObject("VH_TurnedBox");
+            prefab.SetActive(false);
+            var box = new GameObject("Box");
+            box.transform.SetParent(prefab.transform, false);
+            box.transform.localRotation = Quaternion.Euler(0f, 45f, 0f);
+            box.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(2f, 1f, 1f)) };
+            box.AddComponent<MeshRenderer>();
+            ZNetScene.instance.m_prefabs.Add(prefab);
+            try
+            {
+                Game.Type("vorehalla_prefabs");
+                string file = Path.Combine(Path.GetDirectoryName(typeof(VorehallaPlugin).Assembly.Location), "dump", "prefabs.csv");
+                string row = File.ReadAllLines(file).Single(r => r.StartsWith("VH_TurnedBox;"));
+                Assert.Contains(";2.12;1;2.12;", row);
+            }
+            finally { ZNetScene.instance.m_prefabs.Remove(prefab); Object.Destroy(prefab); }
+        }
+
+        [Fact]
         public void AttacksListTheTrollsItems()
         {
             string said = Game.Type("vorehalla_attacks Troll");

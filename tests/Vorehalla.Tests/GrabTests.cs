@@ -41,6 +41,16 @@ namespace Vorehalla.Tests
         }
 
         [Fact]
+        public void DraugrsSwingIsPacedToTheGestureAndThenGivenBack() =>
+            RoomTests.SwallowedBy("vorehalla_draugr", said =>
+            {
+                Assert.Contains("matched to gesture 1.10 s", said);
+                var animator = Object.FindFirstObjectByType<DraugrGrab>().GetComponentInChildren<Animator>();
+                Game.Type("wait 2");
+                Assert.Equal(1f, animator.speed);
+            });
+
+        [Fact]
         public void GestureLengthFollowsTheScaleExceptOnACreature()
         {
             Game.Clear();

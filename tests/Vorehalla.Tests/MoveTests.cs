@@ -88,11 +88,15 @@ namespace Vorehalla.Tests
             {
                 string said = Game.Type("vorehalla_vorekyrie");
                 var claw = UnityEngine.Object.FindFirstObjectByType<VorekyrieClaw>();
-                said += Until(() => claw.Busy, 2f) + Until(() => !claw.Busy, 15f);
+                said += Until(() => claw.Busy, 2f) + Until(() => me.GetHealth() < me.GetMaxHealth(), 15f);
+                // A practice swing asked for between the two blows leaves the real one alone.
+                Assert.Contains("it's already attacking", Game.Type("vorehalla_vorekyrie_attack swipe"));
+                said += Until(() => !claw.Busy, 15f);
                 Assert.Contains("[valkyrie] took aim at Player(Clone), waiting", said);
                 Assert.Equal(2, said.Split("[valkyrie] claws: 25 damage").Length - 1);
                 Assert.Equal(me.GetMaxHealth() - 50f, me.GetHealth());
                 Assert.False(Inside);
+                Assert.True(claw.GetComponent<BaseAI>().enabled);
             }
             finally
             {

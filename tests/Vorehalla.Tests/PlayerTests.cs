@@ -99,8 +99,10 @@ namespace Vorehalla.Tests
             Game.Clear();
             try
             {
-                string said = Game.Type("vorehalla_skill swallows 32 digested 97", "vorehalla_creature Player", "skill Swords 40",
-                    "pvp on", "press W 0.75", "press V", "wait 1", "skills", "screen");
+                Game.Type("vorehalla_skill swallows 32 digested 97", "vorehalla_creature Player");
+                // Someone who never used a sword has no Swords skill in the game's table yet.
+                Player.GetAllPlayers().Find(p => p != me).GetSkills().m_skillData.Remove(Skills.SkillType.Swords);
+                string said = Game.Type("skill Swords 40", "pvp on", "press W 0.75", "press V", "wait 1", "skills", "screen");
                 Assert.Contains("[screen] Swords | 0 | +30", said);
                 Assert.Contains("Digestion pace | Inside 5 of 7.6, prey up to 5.3 | Pace 1.89 (up to 1.9)", said);
                 Assert.Contains("[screen] slider 1.89 (0 to 1.89)", said);

@@ -44,6 +44,48 @@ namespace Vorehalla.Tests
         }
 
         [Fact]
+        public void FlippedBellyOnBoneScaleDropsTowardTheBack()
+        {
+            try
+            {
+                Game.Type("vorehalla_seeker still", "wait 0.5");
+                var seeker = Object.FindFirstObjectByType<SeekerStomach>();
+                var tail = seeker.GetComponentsInChildren<Transform>().First(t => t.name == "tail");
+                Game.Type("vorehalla_seeker_belly 8 bdrop 0.1", "wait 0.1");
+                Assert.Equal("bone scale", seeker.GetComponent<SeekerBelly>().Method);
+                var ahead = tail.position;
+                Game.Type("vorehalla_seeker_belly 8 flip 1", "wait 0.1");
+                // 0.8 m toward the belly each time: ahead of the body, then behind it.
+                Assert.Equal(-1.6f, Vector3.Dot(tail.position - ahead, seeker.transform.forward), 2);
+            }
+            finally { Game.Type("vorehalla_seeker_belly 0 flip 0 bdrop 0"); Game.Clear(); }
+        }
+
+        [Fact]
+        public void FireStomachKeepsEveryoneInsideBurning() => Game.Kept(() =>
+        {
+            Game.Type("vorehalla_creature Boar", "vorehalla_creature Neck", "vorehalla_cultist");
+            var cultist = Object.FindFirstObjectByType<CultistStomach>();
+            var prey = Character.GetAllCharacters().Where(c => c.name.StartsWith("Boar") || c.name.StartsWith("Neck")).ToArray();
+            for (int i = 0; i < 20 && !prey.All(cultist.Holds); i++) Game.Type("wait 0.5");
+            Game.Type("wait 0.5");
+            Assert.All(prey, p => Assert.NotNull(p.GetSEMan().GetStatusEffect(SEMan.s_statusEffectBurning)));
+        });
+
+        [Fact]
+        public void DigestedCreatureLeavesTheStomach() => Game.Kept(() =>
+        {
+            Game.Type("vorehalla_creature Neck", "vorehalla_wolf");
+            var wolf = Object.FindFirstObjectByType<WolfStomach>();
+            var neck = Character.GetAllCharacters().First(c => c.name.StartsWith("Neck"));
+            for (int i = 0; i < 20 && !wolf.Holds(neck); i++) Game.Type("wait 0.5");
+            Assert.True(wolf.Holds(neck));
+            for (int i = 0; i < 60 && neck != null; i++) Game.Type("wait 0.5");
+            Game.Type("wait 1");
+            Assert.Equal(wolf.Holds(Game.Me) ? 1 : 0, wolf.Count);
+        });
+
+        [Fact]
         public void BellyCommandWithoutTheCreatureOrASizeSaysSo()
         {
             Game.Clear();

@@ -92,6 +92,15 @@ namespace Vorehalla.Tests
                 Assert.Equal(VoreStrokeRole.None, mine.Role);
                 Assert.Equal(VoreStrokeRole.None, theirs.Role);
                 Assert.False(Stroke.Active);
+
+                // Paired again, and this time the carrier ends it: the giver gets up and looks away all the same.
+                other.GetComponent<VoreBellyStroke>().SetActive(true);
+                Game.Type("press H", "wait 1");
+                Assert.True(me.InEmote());
+                theirs.Stop();
+                Game.Type("wait 0.1");
+                Assert.False(me.InEmote());
+                Assert.Null(me.GetComponentInChildren<CharacterAnimEvent>().m_lookAt);
             }
             finally
             {

@@ -593,7 +593,7 @@ namespace Vorehalla.Core
                 index += 1;
             }
             RebuildSustainedFoods();
-            foreach (var entry in candidates) DropFoodOf(entry);
+            foreach (var entry in candidates) if (!_stack.Contains(entry)) DropFoodOf(entry);
             SaveState();
             return index;
         }

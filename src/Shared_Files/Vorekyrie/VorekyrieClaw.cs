@@ -222,7 +222,7 @@ namespace Vorehalla.Core
         public bool Rehearse(Character prey)
         {
             if (!_ready) return false;
-            if (_phase == Phase.Ready || _phase == Phase.Approach) return false;
+            if (_phase != Phase.Idle && !_harmless) return false;   // a real attack, swipe and all, is not cut into
             _prey = prey;
             _harmless = true;
             if (_ai != null) _aiWas = _ai.enabled;

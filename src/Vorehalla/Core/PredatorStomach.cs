@@ -143,7 +143,7 @@ abstract class PredatorStomach : MonoBehaviour, IVoreHost {
   /// </summary>
   const float Patience = 15f;
 
-  float _fireAt;
+  readonly Dictionary<Character, float> _fireAt = new Dictionary<Character, float>();   // each victim's own fire clock
   float _mineAt;
   float _poisonAt;
   float _rereadAt;
@@ -217,8 +217,8 @@ abstract class PredatorStomach : MonoBehaviour, IVoreHost {
                         as SE_Burning;
     // Hold it at full while inside, so nothing ticks down into the hole.
     if (burn != null) burn.ResetTime();
-    if (Time.time < _fireAt) return;
-    _fireAt = Time.time + FireEvery;
+    if (_fireAt.TryGetValue(victim, out float due) && Time.time < due) return;
+    _fireAt[victim] = Time.time + FireEvery;
     if (FireTint.HasValue) FirePaint.Paint(burn, FireTint.Value);
     float ttl = burn != null ? burn.m_ttl : 5f;
     float interval =
@@ -584,7 +584,8 @@ abstract class PredatorStomach : MonoBehaviour, IVoreHost {
       GameObject go = scene.FindInstance(id);
       Character victim = go != null ? go.GetComponent<Character>() : null;
       Afflict(victim, dose);
-      if (victim != null && victim.IsDead()) {
+      // Dead, or finished off and gone before it was seen dead.
+      if (victim != null ? victim.IsDead() : _finished.Contains(id)) {
         _victims.RemoveAt(i);
         _spots.Remove(id);
         _unseen.Remove(id);

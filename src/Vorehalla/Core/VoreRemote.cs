@@ -101,7 +101,7 @@ namespace Vorehalla.Core
 					$"we are {ZDOMan.GetSessionID()}, server: {(ZNet.instance != null && ZNet.instance.IsServer() ? "yes" : "no")}. " +
 					"On release it would double — removing it again.");
 				ZNetView view = stale.GetComponent<ZNetView>();
-				if (view != null && view.IsValid()) Remove(view);
+				if (view != null && view.IsValid()) { view.ClaimOwnership(); scene.Destroy(stale); }
 			}
 		}
 

@@ -155,6 +155,7 @@ namespace Vorehalla.Core
             foreach (var t in _targets)
             {
                 if (t.Patched != null && t.Patched.m_mesh == t.Clone) t.Patched.m_mesh = t.Source;
+                if (t.Clone != null) UnityEngine.Object.Destroy(t.Clone);
                 if (t.Renderer == null || t.Source == null) continue;
                 t.Renderer.sharedMesh = t.Source;
             }
@@ -267,6 +268,7 @@ namespace Vorehalla.Core
 
             anchor += up * (ShiftAlong * unitsPerAxisMeter) + forward * (ShiftBelly * unitsPerAxisMeter);
             if (hasExtra) extraPlace += up * (ShiftAlong * unitsPerAxisMeter) + forward * (ShiftBelly * unitsPerAxisMeter);
+            if (hasThird) thirdPlace += up * (ShiftAlong * unitsPerAxisMeter) + forward * (ShiftBelly * unitsPerAxisMeter);
             unitsPerAxisMeter *= Mathf.Max(0.01f, RegionScale);
             var along = Mathf.Max(0.05f, AlongScale);
             var coreTop = CoreTop * unitsPerAxisMeter * along;
@@ -469,6 +471,7 @@ namespace Vorehalla.Core
         void Forget(Target t)
         {
             if (t.Patched != null && t.Patched.m_mesh == t.Clone) t.Patched.m_mesh = t.Source;
+            if (t.Clone != null) UnityEngine.Object.Destroy(t.Clone);
             _targets.Remove(t);
             if (t.Renderer != null) _processed.Remove(t.Renderer.GetInstanceID());
         }

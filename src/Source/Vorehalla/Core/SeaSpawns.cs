@@ -127,9 +127,23 @@ namespace Vorehalla.Core
             }
         }
 
-        /// <summary>Re-reads the settings into the entries already made.</summary>
+        /// <summary>Re-reads the settings into the entries already made; switched off, puts the tuned entries back
+        /// as they were and takes the added ones out.</summary>
         public static void Refresh()
         {
+            if (!Enabled)
+            {
+                foreach (KeyValuePair<SpawnSystem.SpawnData, Original> was in Touched)
+                {
+                    was.Key.m_spawnInterval = was.Value.Interval;
+                    was.Key.m_spawnChance = was.Value.Chance;
+                    was.Key.m_maxSpawned = was.Value.MaxSpawned;
+                }
+                foreach (SpawnSystemList list in Lists) list?.m_spawners?.RemoveAll(Added.Contains);
+                foreach (SpawnSystem.SpawnData entry in Added) Touched.Remove(entry);
+                Added.Clear();
+                return;
+            }
             foreach (SpawnSystemList list in Lists)
             {
                 if (list?.m_spawners != null)

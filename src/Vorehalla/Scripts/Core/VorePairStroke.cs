@@ -54,6 +54,11 @@ namespace Vorehalla.Core
         {
             if (role != VoreStrokeRole.None && Role == VoreStrokeRole.None)
                 _facing = transform.rotation;
+            if (role == VoreStrokeRole.None && Role == VoreStrokeRole.Giver && _self is Player seated && seated == Player.m_localPlayer)
+            {
+                Watch(seated, null);                        // whichever side ended it, the giver stops looking and kneeling
+                seated.StopEmote();
+            }
             Role    = role;
             Partner = with;
             _heard  = Time.time;

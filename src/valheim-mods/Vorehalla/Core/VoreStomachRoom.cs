@@ -691,12 +691,12 @@ namespace Vorehalla.Core
             if (player == null) { error = "no player"; return false; }
             if (!_hasReturn) { error = "nowhere to return to — exit point not remembered"; return false; }
 
-            Untrack(player);
             if (!player.TeleportTo(_returnPos, _returnRot, true))
             {
                 error = "teleport busy, try again in a couple of seconds";
                 return false;
             }
+            Untrack(player);   // only once out: refused, the player is still held
             return true;
         }
 
