@@ -1,14 +1,26 @@
 // Test helper: one world for the whole run, started through the example's own start, with what the
 // console prints caught for the test that typed it.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
+using Xunit.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("Vorehalla.Tests.ByName", "Vorehalla.Tests")]
 
 namespace Vorehalla.Tests
 {
+    /// <summary>The test classes in the order of their names, so that every run of the suite takes the same steps
+    /// in the one world, with the same rolls (xunit would take them in another order each run).</summary>
+    public class ByName : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+            collections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
+    }
+
     internal static class Game
     {
         private static readonly object Gate = new object();
