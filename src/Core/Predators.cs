@@ -32,7 +32,7 @@ namespace Vorehalla.Core
             { "Fenring_Cultist_Hildir", typeof(GeirrhafaStomach) },
             { "Fenring_Cultist", typeof(CultistStomach) },
             { "GoblinBrute", typeof(BruteStomach) },
-            { "GoblinBrute_Hildir", typeof(TangrStomach) },
+            { "GoblinBrute_Hildir", typeof(ThungrStomach) },
             { "FallenValkyrie", typeof(FallenValkyrieStomach) },
             { "Bonemass", typeof(BonemassStomach) },
             { "Dragon", typeof(ModerStomach) },

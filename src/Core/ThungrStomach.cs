@@ -3,7 +3,7 @@ namespace Vorehalla.Core
     /// <summary>
     /// A Thungr's stomach: a brute's, with black water.
     /// </summary>
-    internal sealed class TangrStomach : BruteStomach
+    internal sealed class ThungrStomach : BruteStomach
     {
         public override string Title => "Thungr";
 
