@@ -71,8 +71,7 @@ abstract class PredatorStomach : MonoBehaviour, IVoreHost {
 
   public virtual string Group => null;
 
-  public virtual Character.Faction? Faction => new Character.Faction?(
-    (Character.Faction)100);
+  public virtual Character.Faction? Faction => Predators.Predator;
 
   public virtual VoreStomachRoom.Style Style => new VoreStomachRoom.Style();
 
