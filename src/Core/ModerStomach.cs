@@ -9,7 +9,7 @@ namespace Vorehalla.Core
         public override string Title => "Moder";
         public override bool Female => true;
         public override string SwallowAnimation => Bite;
-        public override System.Nullable<Character.Faction> Faction => null; // no faction of her own
+        public override Character.Faction? Faction => null; // no faction of her own
 
         public override bool Fits(float volume) => volume <= MaxPrey;
         public override float MaxPrey => 8f;
