@@ -154,7 +154,7 @@ namespace Vorehalla.Core
             // Whose belly: the partner's for the giver, else one's own.
             var role = Pair != null ? Pair.Role : VoreStrokeRole.None;
             Character owner = role == VoreStrokeRole.Giver && Pair.Other != null ? Pair.Other : _self;
-            var ownerAnimator = owner == (Character)_self ? _animator : owner.GetComponentInChildren<Animator>();
+            var ownerAnimator = owner == _self ? _animator : owner.GetComponentInChildren<Animator>();
             var chest = ownerAnimator != null ? ownerAnimator.GetBoneTransform(HumanBodyBones.Chest) : null;
             if (chest == null) chest = _chest;
             var belly = owner.GetComponent<VoreBelly>();

@@ -105,7 +105,7 @@ namespace Vorehalla.Core
 			if (player == null) return;
 
 			// The stock level-up effect, with no skill of the game's own behind it.
-			player.OnSkillLevelup(Skills.SkillType.None, (float)level);
+			player.OnSkillLevelup(Skills.SkillType.None, level);
 
 			MessageHud.MessageType kind = level <= 1 ? MessageHud.MessageType.Center : MessageHud.MessageType.TopLeft;
 			player.Message(kind, L.Get("vorehalla_skill_level", ("level", level.ToString())));
