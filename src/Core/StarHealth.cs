@@ -19,7 +19,7 @@ namespace Vorehalla.Core
                 return;
             }
 
-            character.m_onLevelSet = (Action<int>)Delegate.Combine(character.m_onLevelSet, new Action<int>(OnLevel));
+            character.m_onLevelSet += OnLevel;
             OnLevel(character.GetLevel());
         }
 
