@@ -203,7 +203,7 @@ abstract class PredatorStomach : MonoBehaviour, IVoreHost {
   /// above zero.
   /// </summary>
   public virtual float FirePerSecond => 0f;
-  public virtual Color? FireTint => default(Color?);
+  public virtual Color? FireTint => null;
 
   /// <summary>
   /// Keeps the vanilla burning effect topped up on a victim while it is held.
@@ -323,8 +323,7 @@ abstract class PredatorStomach : MonoBehaviour, IVoreHost {
     ZNetView nv = target.GetComponent<ZNetView>();
     if (nv == null || !nv.IsValid()) return false;
     int prefab = nv.GetZDO().GetPrefab();
-    CreatureBonus b;
-    if (!BonusTable.TryGet(prefab, out b)) return false;           // not editable
+    if (!BonusTable.TryGet(prefab, out CreatureBonus _)) return false;           // not editable
     return CreatureTable.TryGet(prefab, out info);                  // has bounds
   }
 

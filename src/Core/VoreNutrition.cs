@@ -153,7 +153,7 @@ namespace Vorehalla.Core
                 if (string.IsNullOrEmpty(s.Icon))
                     continue;
 
-                ItemDrop? icon = FindItem(StringExtensionMethods.GetStableHashCode(s.Icon));
+                ItemDrop? icon = FindItem(s.Icon.GetStableHashCode());
                 if (icon == null)
                 {
                     VorehallaPlugin.Log.LogWarning($"Food: item '{s.Icon}' not found — food slot not restored.");
