@@ -65,10 +65,10 @@ namespace Vorehalla.Core
         /// Serpent in the ocean; the Bonemaw in the Ashlands and the ocean; the Deep Terror in the ocean.
         private static readonly Plan[] Plans =
         {
-            new Plan("Serpent", Heightmap.Biome.Ocean),
-            new Plan("BonemawSerpent", Heightmap.Biome.AshLands),
-            new Plan("BonemawSerpent", Heightmap.Biome.Ocean),
-            new Plan("DeepTerror", Heightmap.Biome.Ocean),
+            new Plan(Serpent, Heightmap.Biome.Ocean),
+            new Plan(Bonemaw, Heightmap.Biome.AshLands),
+            new Plan(Bonemaw, Heightmap.Biome.Ocean),
+            new Plan(Terror, Heightmap.Biome.Ocean),
         };
 
         private static readonly List<string> Storms = new List<string>() { "ThunderStorm", "Rain" };
