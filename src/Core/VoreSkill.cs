@@ -41,7 +41,7 @@ namespace Vorehalla.Core
 
 		/// <summary>Growth between the two ends, by how far the dweller has come — of the capacity, for room and prey; of the digestion, for speed.</summary>
 		private static float Grown(float start, float cap, int level) =>
-			Mathf.Lerp(start, Mathf.Max(start, cap), Mathf.Clamp01(level / 100f));
+			Mathf.Lerp(start, Mathf.Max(start, cap), Mathf.Clamp01(level / (float)MaxLevel));
 
 		public static void Swallowed()
 		{
