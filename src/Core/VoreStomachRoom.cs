@@ -121,10 +121,10 @@ namespace Vorehalla.Core
             }
 
             // A peer that is not the owner reads the point off the sync record.
-            if (sync != null && !sync.Owner && sync.TryCentre(out var honest))
+            if (sync != null && !sync.Owner && sync.TryCentre(out var told))
             {
-                _centres[predator] = honest;
-                return honest;
+                _centres[predator] = told;
+                return told;
             }
 
             var scene = ZNetScene.instance;
@@ -168,10 +168,10 @@ namespace Vorehalla.Core
             var c = Mathf.Cos(Turn * Mathf.Deg2Rad);
 
             var k1 = 1f / (a * a);
-            var k = 1f / (b * b);
-            var A = c * c * k1 + s * s * k;
-            var B = height * 2f * s * c * (k1 - k);
-            var C = height * height * (s * s * k1 + c * c * k);
+            var k2 = 1f / (b * b);
+            var A = c * c * k1 + s * s * k2;
+            var B = height * 2f * s * c * (k1 - k2);
+            var C = height * height * (s * s * k1 + c * c * k2);
             var d = Mathf.Max(0.0001f, 1f - C + B * B / (4f * A));
             alongX = Mathf.Sqrt(d / A);
             alongZ = a * Mathf.Sqrt(d);
@@ -792,19 +792,19 @@ namespace Vorehalla.Core
             error = null;
             if (player == null) { error = "no player"; return false; }
 
-            var mine = VoreHost.Holder(Predator);
-            if (mine != null)
+            var holder = VoreHost.Holder(Predator);
+            if (holder != null)
             {
                 Untrack(player);
-                if (mine.Take(player))
+                if (holder.Take(player))
                 {
                     VorehallaPlugin.Log.LogInfo(
                         $"Stomach: player broke through — and ended up in the belly of whoever " +
-                        $"ate their predator ({mine.Title}).");
+                        $"ate their predator ({holder.Title}).");
                     return true;
                 }
                 VorehallaPlugin.Log.LogWarning(
-                    $"Stomach: {mine.Title} did not accept the player — exiting to the open.");
+                    $"Stomach: {holder.Title} did not accept the player — exiting to the open.");
             }
 
             // The stomach's owner: the current predator, else the last one.
@@ -894,10 +894,10 @@ namespace Vorehalla.Core
             if (player == null || Predator == ZDOID.None) return;
             var scene = ZNetScene.instance;
             var go = scene != null ? scene.FindInstance(Predator) : null;
-            var reaction = player.GetComponent<ZNetView>();
-            if (go != null && reaction != null && reaction.IsValid())
+            var view = player.GetComponent<ZNetView>();
+            if (go != null && view != null && view.IsValid())
             {
-                var zid = reaction.GetZDO().m_uid;
+                var zid = view.GetZDO().m_uid;
                 go.GetComponent<PredatorStomach>()?.Forget(zid);
                 go.GetComponent<VoreStomach>()?.Forget(zid);
             }
@@ -1179,10 +1179,10 @@ namespace Vorehalla.Core
             // retires exactly the room remembered for this predator
             if (!_rooms.TryGetValue(owner, out var room) || room.Root == null) return;
 
-            var occupant = VoreHost.For(owner);
-            if (occupant != null && occupant.Count > 0)
+            var host = VoreHost.For(owner);
+            if (host != null && host.Count > 0)
             {
-                VorehallaPlugin.Trace($"[stomach] not dismantling room: {occupant.Count} still inside");
+                VorehallaPlugin.Trace($"[stomach] not dismantling room: {host.Count} still inside");
                 return;
             }
             var me = Player.m_localPlayer;
@@ -1532,17 +1532,17 @@ namespace Vorehalla.Core
 
             // Whether the player is still held: always without an owner or during the entry
             // grace; a missing host is waited for HostPatience seconds.
-            static bool StillHeld(Player player, IVoreHost owner)
+            static bool StillHeld(Player player, IVoreHost host)
             {
                 if (VoreStomachRoom.Owner == ZDOID.None) return true;
                 if (JustEntered) return true;
-                if (owner == null)
+                if (host == null)
                 {
                     if (_hostLostAt < 0f) _hostLostAt = Time.time;
                     return Time.time - _hostLostAt < Mathf.Max(1f, HostPatience);
                 }
                 _hostLostAt = -1f;
-                return owner.Holds(player);
+                return host.Holds(player);
             }
 
             static void Digest(Player player, float dt)
