@@ -452,8 +452,8 @@ namespace Vorehalla.Core
             float upper = Vector3.Distance(leg.Thigh.position, leg.Calf.position);
             float lower = Vector3.Distance(leg.Calf.position, leg.Tip.position);
             if (upper < 0.001f || lower < 0.001f) return;
-            Vector3 shoulder = leg.Thigh.position;
-            Vector3 along = leg.Plant - shoulder;
+            Vector3 hip = leg.Thigh.position;
+            Vector3 along = leg.Plant - hip;
             float reach = along.magnitude;
             if (reach < 0.0001f) return;  // nothing to aim at — leave the foot where it is
             Vector3 want = along / reach;
@@ -466,10 +466,10 @@ namespace Vorehalla.Core
             Vector3 toSide = Vector3.Cross(along / reach, bow);
             if (toSide.sqrMagnitude < 1e-6f) toSide = transform.right;
             Vector3 path = Quaternion.AngleAxis(gap, toSide.normalized) * (along / reach);
-            Vector3 protoB = shoulder + path * upper;
-            Vector3 protoC = shoulder + want * span;
-            Aim(leg.Thigh, leg.Calf.position, protoB, weight);
-            Aim(leg.Calf, leg.Tip.position, protoC, weight);
+            Vector3 knee = hip + path * upper;
+            Vector3 foot = hip + want * span;
+            Aim(leg.Thigh, leg.Calf.position, knee, weight);
+            Aim(leg.Calf, leg.Tip.position, foot, weight);
         }
 
         // Turns a whole bone (and its children) so that it runs where wanted; weight decides how
