@@ -197,8 +197,8 @@ namespace Vorehalla.Core
         {
             if (Role == VoreStrokeRole.Giver && _self is Player petter)
             {
-                var stomach = other.GetComponent<VoreSync>();
-                float bulge = stomach != null ? stomach.Bulge : 0f;
+                var sync = other.GetComponent<VoreSync>();
+                float bulge = sync != null ? sync.Bulge : 0f;
 
                 if (!VoreStance.Free(VoreStance.Spot(other, petter, bulge)))
                 {
