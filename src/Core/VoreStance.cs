@@ -27,11 +27,11 @@ namespace Vorehalla.Core
 			float grow = Mathf.Clamp(bulge, 0f, VoreBellyStroke.Cap);
 			float belly = VoreBellyStroke.Flat + VoreBellyStroke.Rate * grow;
 			float size = giver != null ? giver.GetRadius() : 0.5f;
-			float reach = Bodies(carrier, giver);
+			float gap = Bodies(carrier, giver);
 			float room = belly + size + Mathf.Max(0f, Margin);
 			float pose = belly + VoreBellyStroke.Out + Flat(giver, carrier) * Comfort;
 
-			float distance = Mathf.Max(Mathf.Max(reach, room), pose);
+			float distance = Mathf.Max(Mathf.Max(gap, room), pose);
 			return carrier.transform.position + carrier.transform.forward * distance;
 		}
 
@@ -41,8 +41,8 @@ namespace Vorehalla.Core
 		private static float Bodies(Character carrier, Character giver)
 		{
 			float size = giver != null ? giver.GetRadius() : 0.5f;
-			float mine = carrier != null ? carrier.GetRadius() : 0.5f;
-			return size + mine + Mathf.Max(0f, Margin);
+			float carrierSize = carrier != null ? carrier.GetRadius() : 0.5f;
+			return size + carrierSize + Mathf.Max(0f, Margin);
 		}
 
 		/// <summary>
