@@ -16,8 +16,8 @@ namespace Vorehalla.Core
             {
                 var c = GetComponent<Character>();
                 int level = c != null ? c.GetLevel() : 1;
-                float days = level >= 3 ? 1.5f : level >= 2 ? 1f : 0.5f;
-                return 1f / days;
+                float healthPerSecond = level >= 3 ? 1.5f : level >= 2 ? 1f : 0.5f;
+                return 1f / healthPerSecond;
             }
         }
     }
