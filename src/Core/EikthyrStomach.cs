@@ -30,7 +30,5 @@ namespace Vorehalla.Core
             Radius = 1.7f, Stretch = 0.8f, Turn = 90f,
             Water = true, WaterLevel = 0f
         };
-
-        public EikthyrStomach() { }
     }
 }

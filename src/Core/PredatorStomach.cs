@@ -51,7 +51,6 @@ abstract class PredatorStomach : MonoBehaviour, IVoreHost {
   public virtual float PurgeShare => DefaultPurgeShare;
   public virtual float EscapeShare => DefaultEscapeShare;
 
-  protected PredatorStomach() { }
   /// <summary>
   /// The attack animation that counts as its mouth. Null or empty means no
   /// attack of its own.
