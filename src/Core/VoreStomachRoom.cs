@@ -656,8 +656,7 @@ namespace Vorehalla.Core
                 _hasReturn = true;
             }
 
-            Vector3 land = Mine.Stand;
-            Move(player, land);
+            Move(player, Mine.Stand);
             return true;
         }
 
