@@ -6,7 +6,7 @@ using Vorehalla.Data;
 
 namespace Vorehalla.Core
 {
-    internal static class VoreNutrition                                  // unified: the single, capped, natural food effect
+    internal static class VoreNutrition                                  // the single, capped, natural food effect
     {
         private const string Marker = "VH_vore";                        // on a food item, this means: ours
 
