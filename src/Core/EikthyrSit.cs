@@ -9,7 +9,7 @@ namespace Vorehalla.Core
     // rises again. Prey that is still behind him at the bottom of the crouch gets swallowed.
     //
     // The pose is written onto the pelvis, the spine and the legs after the animation has
-    // written every bone. AttackReactions calls Tick once per frame for this. The legs are
+    // written every bone. The CharacterAnimEvent.CustomLateUpdate patch calls Tick once per frame for this. The legs are
     // folded with a two-bone solve that uses each bone's own length, and the bend follows the
     // side the animation already bows them to.
     internal sealed class EikthyrSit : MonoBehaviour, IPredatorAttack, IVoreShown
@@ -333,7 +333,7 @@ namespace Vorehalla.Core
             }
         }
 
-        // From AttackReactions, once per frame, after the animation
+        // From the CharacterAnimEvent.CustomLateUpdate patch, once per frame, after the animation
         public void Tick()
         {
             // A move still playing when he dies is ended

@@ -31,7 +31,7 @@ namespace Vorehalla.Core
             // A tame predator doesn't eat the player.
             if (attacker.IsTamed() && victim.IsPlayer()) return false;
 
-            // Something nobody saw and nobody's looking at isn't there yet (see Unseen).
+            // A player in debug-fly or ghost mode is not really there (see Unseen).
             if (Unseen.Is(victim)) return false;
 
             // The direction of the bite, along the ground.
