@@ -5,7 +5,7 @@ namespace Vorehalla.Patches
 {
     // While the spit is muting, the character's own animation attack trigger is skipped.
     [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.OnAttackTrigger))]
-    internal static class Character_OnAttackTrigger_Spit
+    internal static class Humanoid_OnAttackTrigger_Spit
     {
         private static bool Prefix(Character __instance)
         {

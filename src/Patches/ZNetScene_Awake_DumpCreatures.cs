@@ -8,7 +8,7 @@ namespace Vorehalla.Patches
     ///     Runs the creature dump once, on the first scene start, when the config asks for it.
     /// </summary>
     [HarmonyPatch(typeof(ZNetScene), "Awake")]
-    internal static class ZNetScene_Awake
+    internal static class ZNetScene_Awake_DumpCreatures
     {
         private static bool _done;
 
