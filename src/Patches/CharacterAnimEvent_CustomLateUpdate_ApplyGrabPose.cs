@@ -35,8 +35,8 @@ namespace Vorehalla.Patches
             if (claw != null) claw.Tick();
             var mirror = character.GetComponent<BruteMirror>();
             if (mirror != null) mirror.Tick();
-            var grab2 = character.GetComponent<BruteGrab>();
-            if (grab2 != null) grab2.Tick();
+            var bruteGrab = character.GetComponent<BruteGrab>();
+            if (bruteGrab != null) bruteGrab.Tick();
             var spit = character.GetComponent<BonemassSpit>();
             if (spit != null) spit.Tick();
         }

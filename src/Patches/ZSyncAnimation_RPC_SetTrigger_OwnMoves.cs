@@ -11,14 +11,14 @@ namespace Vorehalla.Patches
         private static void Postfix(ZSyncAnimation __instance, string name)
         {
             if (__instance == null || string.IsNullOrEmpty(name)) return;
-            var eikthyr = __instance.GetComponent<EikthyrSwing>();
-            if (eikthyr != null) eikthyr.Began(name);
-            var draugr = __instance.GetComponent<GrabAttack>();
-            if (draugr != null) draugr.Began(name);
-            var hatchling = __instance.GetComponent<BruteMirror>();
-            if (hatchling != null) hatchling.Began(name);
-            var abomination = __instance.GetComponent<BonemassSpit>();
-            if (abomination != null) abomination.Began(name);
+            var swing = __instance.GetComponent<EikthyrSwing>();
+            if (swing != null) swing.Began(name);
+            var grip = __instance.GetComponent<GrabAttack>();
+            if (grip != null) grip.Began(name);
+            var mirror = __instance.GetComponent<BruteMirror>();
+            if (mirror != null) mirror.Began(name);
+            var spit = __instance.GetComponent<BonemassSpit>();
+            if (spit != null) spit.Began(name);
         }
     }
 }
