@@ -14,8 +14,8 @@ namespace Vorehalla.Patches
             if (hit == null) return true;
             if (PredatorBite.Intercept(__instance, hit, out var trueFired)) return trueFired;
             // A Vorekyrie's own hit never reaches anyone, unless its claw is dealing it.
-            var attacker0 = hit.GetAttacker();
-            if (attacker0 != null && attacker0.GetComponent<VorekyrieStomach>() != null
+            var attacker = hit.GetAttacker();
+            if (attacker != null && attacker.GetComponent<VorekyrieStomach>() != null
                 && !VorekyrieClaw.Dealing)
             {
                 VorehallaPlugin.Trace("[damage] Vorekyrie attack disarmed");
@@ -31,7 +31,6 @@ namespace Vorehalla.Patches
             bool busy = VorekyrieSwallow.AnyBusy;
             bool inside = VoreStomachRoom.IsInside(__instance.transform.position);
             if (!busy && !inside) return true;
-            var attacker = hit.GetAttacker();
             var p = hit.m_damage;
             VorehallaPlugin.Log.LogWarning(
                 string.Format("[damage] {0:0.#} to player ({1:0.#} hp) — ", hit.GetTotalDamage(), __instance.GetHealth()) +
