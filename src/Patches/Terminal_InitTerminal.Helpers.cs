@@ -28,9 +28,9 @@ namespace Vorehalla.Patches
                 // "on"/"off" for whether there is any light at all, and a number for how much; 0 means off.
                 else if (word == "light" && i + 1 < args.Length)
                 {
-                    var id = args[i + 1].ToLowerInvariant();
+                    var state = args[i + 1].ToLowerInvariant();
                     if (Number(args, i + 1, out v)) { VoreStomachRoom.LightIntensity = v; VoreStomachRoom.Lit = v > 0f; }
-                    else VoreStomachRoom.Lit = id == "on";
+                    else VoreStomachRoom.Lit = state == "on";
                     i++; changed = true;
                 }
                 else if (word == "depth" && Number(args, i + 1, out v)) { VoreStomachRoom.FloorDepth = v; i++; changed = true; }
@@ -48,27 +48,27 @@ namespace Vorehalla.Patches
                 // "off" means an opaque fill.
                 else if (word == "clear" && i + 1 < args.Length) { VoreStomachWater.Transparent = args[i + 1].ToLowerInvariant() != "off"; i++; changed = true; }
                 else if (word == "waterdepth" && Number(args, i + 1, out v)) { VoreStomachWater.Depth = v; i++; changed = true; }
-                else if (word == "watercolor" && i + 3 < args.Length && Number(args, i + 1, out var r) && Number(args, i + 2, out var g) && Number(args, i + 3, out var b2))
-                { VoreStomachWater.Tint = new Color(r, g, b2, 1f); i += 3; changed = true; }
+                else if (word == "watercolor" && i + 3 < args.Length && Number(args, i + 1, out var r) && Number(args, i + 2, out var g) && Number(args, i + 3, out var b))
+                { VoreStomachWater.Tint = new Color(r, g, b, 1f); i += 3; changed = true; }
                 else if (word == "sun" && i + 1 < args.Length) { VoreStomachRoom.BlockSun = args[i + 1].ToLowerInvariant() != "on"; i++; }
                 else if (word == "reflect" && i + 1 < args.Length) { VoreStomachRoom.BlockReflections = args[i + 1].ToLowerInvariant() != "on"; i++; }
                 else if (word == "fog" && i + 1 < args.Length) { VoreStomachRoom.BlockFog = args[i + 1].ToLowerInvariant() != "on"; i++; }
-                else if (word == "sunlight" && i + 3 < args.Length && Number(args, i + 1, out r) && Number(args, i + 2, out var g2) && Number(args, i + 3, out var b3))
-                { VoreStomachRoom.SunReplacement = new Color(r, g2, b3, 1f); i += 3; }
+                else if (word == "sunlight" && i + 3 < args.Length && Number(args, i + 1, out r) && Number(args, i + 2, out g) && Number(args, i + 3, out b))
+                { VoreStomachRoom.SunReplacement = new Color(r, g, b, 1f); i += 3; }
                 else if (word == "shroud" && i + 1 < args.Length) { VoreStomachRoom.Shroud = args[i + 1].ToLowerInvariant() == "on"; i++; changed = true; }
                 else if (word == "shroudscale" && Number(args, i + 1, out v)) { VoreStomachRoom.ShroudScale = v; i++; changed = true; }
                 else if (word == "hold" && Number(args, i + 1, out v)) { VoreStomachRoom.HoldWithin = v; i++; }
                 else if (word == "follow" && Number(args, i + 1, out v)) { VoreStomachRoom.FollowWithin = v; i++; }
                 else if (word == "margin" && Number(args, i + 1, out v)) { VoreStomachRoom.ColliderMargin = v; i++; changed = true; }
                 else if (word == "camera" && Number(args, i + 1, out v)) { VoreStomachRoom.CameraWithin = v; i++; }
-                else if (word == "ambient" && i + 3 < args.Length && Number(args, i + 1, out r) && Number(args, i + 2, out g2) && Number(args, i + 3, out b3))
-                { VoreStomachRoom.Ambient = new Color(r, g2, b3, 1f); i += 3; }
+                else if (word == "ambient" && i + 3 < args.Length && Number(args, i + 1, out r) && Number(args, i + 2, out g) && Number(args, i + 3, out b))
+                { VoreStomachRoom.Ambient = new Color(r, g, b, 1f); i += 3; }
                 // "-" clears it.
                 else if (word == "matname" && i + 1 < args.Length) { VoreStomachRoom.MaterialNamed = args[i + 1] == "-" ? "" : args[i + 1]; i++; changed = true; }
                 else if (word == "mat" && i + 1 < args.Length) { VoreStomachRoom.MaterialFrom = args[i + 1]; i++; changed = true; }
-                else if (word == "color" && i + 3 < args.Length && Number(args, i + 1, out r) && Number(args, i + 2, out g) && Number(args, i + 3, out b2))
+                else if (word == "color" && i + 3 < args.Length && Number(args, i + 1, out r) && Number(args, i + 2, out g) && Number(args, i + 3, out b))
                 {
-                    VoreStomachRoom.Tint = new Color(r, g, b2, 1f); i += 3; changed = true;
+                    VoreStomachRoom.Tint = new Color(r, g, b, 1f); i += 3; changed = true;
                 }
                 else
                 {
