@@ -48,17 +48,17 @@ namespace Vorehalla.Patches
                     if (me == null) { args.Context?.AddString("Vorehalla: player not loaded"); return; }
 
                     var mine = me.GetComponent<VoreSync>();
-                    var mineStach = me.GetComponent<VoreStomach>();
+                    var mineStomach = me.GetComponent<VoreStomach>();
                     var mineBelly = me.GetComponent<VoreBelly>();
 
                     args.Context?.AddString(mine == null
                         ? "me: no messenger — belly not visible to others"
                         : "me: " + mine.Describe());
 
-                    if (mineStach != null)
-                        args.Context?.AddString($"   inside {mineStach.Count} " +
-                            $"(people {mineStach.Guests}), " +
-                            $"volume {mineStach.TotalVolume:0.##}, weight {mineStach.TotalWeight:0.#}" +
+                    if (mineStomach != null)
+                        args.Context?.AddString($"   inside {mineStomach.Count} " +
+                            $"(people {mineStomach.Guests}), " +
+                            $"volume {mineStomach.TotalVolume:0.##}, weight {mineStomach.TotalWeight:0.#}" +
                             (mineBelly != null ? $", belly shown {mineBelly.CurrentBulge:0.##} ({mineBelly.Method})" : ""));
 
                     var others = new List<VoreSync>();
@@ -595,8 +595,8 @@ namespace Vorehalla.Patches
                         // BaseAI's own update.
                         foreach (var ai in v.GetComponentsInChildren<BaseAI>(true))
                             ai.enabled = resume;
-                        var been = v.GetComponent<VorekyrieStomach>();
-                        if (been != null) been.enabled = resume;
+                        var stomach = v.GetComponent<VorekyrieStomach>();
+                        if (stomach != null) stomach.enabled = resume;
                         n++;
                     }
                     args.Context?.AddString(n == 0 ? "Vorehalla: no Vorekyrie nearby"
@@ -1816,18 +1816,18 @@ namespace Vorehalla.Patches
                     else if (word == "share" && Number(args, 2, out var s)) VoreBorrowedSkills.Share = Mathf.Max(0f, s);
 
                     var me = Player.m_localPlayer;
-                    var sh = me != null ? me.GetComponent<VoreStomach>() : null;
-                    if (sh == null) { args.Context?.AddString("Vorehalla: player has no stomach"); return; }
+                    var stomach = me != null ? me.GetComponent<VoreStomach>() : null;
+                    if (stomach == null) { args.Context?.AddString("Vorehalla: player has no stomach"); return; }
 
                     args.Context?.AddString(
                         "Vorehalla: borrowing " + (VoreBorrowedSkills.Enabled ? "on" : "off") + ", " +
                         $"share at full pace {VoreBorrowedSkills.Share:0.##}");
                     args.Context?.AddString(
-                        $"  pace {sh.Pace:0.##}" +
-                        (sh.Lent > 0.0001f ? $" + borrowed {sh.Lent:0.##} = {sh.PaceNow:0.##}" : "") +
+                        $"  pace {stomach.Pace:0.##}" +
+                        (stomach.Lent > 0.0001f ? $" + borrowed {stomach.Lent:0.##} = {stomach.PaceNow:0.##}" : "") +
                         $" of {VoreStomach.PaceMax:0.##} — " +
                         $"takes {VoreBorrowedSkills.Fraction:0.###} of another's level; " +
-                        $"people inside {sh.Guests}");
+                        $"people inside {stomach.Guests}");
 
                     // Raw levels first, then what they amount to: the raw figure is the
                     // spread between players, the applied one is that times the fraction.
@@ -2195,15 +2195,15 @@ namespace Vorehalla.Patches
                         if (key == "head" && Number(args, i + 1, out var head)) { VoreBellyStroke.HeadTilt = head; i++; continue; }
                     }
 
-                    var mineS = Player.m_localPlayer != null
+                    var mineStroke = Player.m_localPlayer != null
                         ? Player.m_localPlayer.GetComponent<VoreBellyStroke>() : null;
-                    var mineB = Player.m_localPlayer != null
+                    var mineBelly = Player.m_localPlayer != null
                         ? Player.m_localPlayer.GetComponent<VoreBelly>() : null;
-                    float bulge = mineB != null ? mineB.CurrentBulge : 0f;
+                    float bulge = mineBelly != null ? mineBelly.CurrentBulge : 0f;
                     float t = Mathf.Clamp(bulge, VoreBellyStroke.Knee,
                         Mathf.Max(VoreBellyStroke.Knee, VoreBellyStroke.Cap)) - VoreBellyStroke.Knee;
                     Show("Vorehalla: stroking " + (VoreBellyStroke.Enabled ? "on" : "OFF") +
-                        ", currently " + (mineS != null && mineS.Active ? "stroking" : "not stroking") +
+                        ", currently " + (mineStroke != null && mineStroke.Active ? "stroking" : "not stroking") +
                         "; " +
                         $"belly {bulge:0.##} -> forward " +
                         $"{VoreBellyStroke.Flat + VoreBellyStroke.Rate * t:0.###} m, " +
@@ -2214,20 +2214,20 @@ namespace Vorehalla.Patches
                         ref args);
                     // What the margin is applied to when it's chosen: the distance to the
                     // OTHER body, and whether the belly is what's pushing the spot away.
-                    if (mineS != null)
+                    if (mineStroke != null)
                     {
                         var pairHere = Player.m_localPlayer.GetComponent<VorePairStroke>();
                         if (pairHere != null && pairHere.Role == VoreStrokeRole.Giver && pairHere.Other != null)
                         {
                             // The same per-position geometry the pose uses, so this is
                             // really the point it tries to take.
-                            var h = pairHere.Other;
-                            var hb = h.GetComponent<VoreSync>();
-                            float hg = hb != null ? hb.Bulge : 0f;
-                            Show($"  stance: host belly {hg:0.##}, spot " +
-                                $"{Vector3.Distance(VoreStance.Spot(h, Player.m_localPlayer, hg), h.transform.position):0.###} m " +
-                                $"from his axis; capsules {h.GetRadius() + Player.m_localPlayer.GetRadius():0.###}, " +
-                                $"belly offset {VoreBellyStroke.Flat + VoreBellyStroke.Rate * Mathf.Min(hg, VoreBellyStroke.Cap):0.###}",
+                            var host = pairHere.Other;
+                            var hostSync = host.GetComponent<VoreSync>();
+                            float hostBulge = hostSync != null ? hostSync.Bulge : 0f;
+                            Show($"  stance: host belly {hostBulge:0.##}, spot " +
+                                $"{Vector3.Distance(VoreStance.Spot(host, Player.m_localPlayer, hostBulge), host.transform.position):0.###} m " +
+                                $"from his axis; capsules {host.GetRadius() + Player.m_localPlayer.GetRadius():0.###}, " +
+                                $"belly offset {VoreBellyStroke.Flat + VoreBellyStroke.Rate * Mathf.Min(hostBulge, VoreBellyStroke.Cap):0.###}",
                                 ref args);
                         }
                         Show(
@@ -2244,7 +2244,7 @@ namespace Vorehalla.Patches
                         float chestForward = Mathf.Lerp(VoreBellyStroke.FoldLow, VoreBellyStroke.FoldHigh,
                             Mathf.InverseLerp(VoreBellyStroke.FoldKnee - 1f, VoreBellyStroke.FoldKnee, Mathf.Max(0f, bulge)));
                         float chestUp = VoreBellyStroke.FoldUpBase + VoreBellyStroke.FoldUpRate * Mathf.Max(0f, bulge);
-                        if (mineS != null)
+                        if (mineStroke != null)
                             Show($"  arms on chest at belly {bulge:0.##}: forward {chestForward:0.###}, " +
                                 $"up {chestUp:0.###}, apart {VoreBellyStroke.FoldApart:0.###} " +
                                 $"(foldlow {VoreBellyStroke.FoldLow:0.###}, " +
@@ -2256,8 +2256,8 @@ namespace Vorehalla.Patches
                             ? "  pair: none"
                             : $"  pair: role {pairHere.Role}, partner " +
                               (pairHere.Other != null ? pairHere.Other.name : "not loaded"), ref args);
-                        Show($"  turn: hips was {mineS.TurnedLow:0.#}° -> left {mineS.LeftLow:0.#}°; " +
-                             $"shoulders was {mineS.Turned:0.#}° -> left {mineS.Left:0.#}° " +
+                        Show($"  turn: hips was {mineStroke.TurnedLow:0.#}° -> left {mineStroke.LeftLow:0.#}°; " +
+                             $"shoulders was {mineStroke.Turned:0.#}° -> left {mineStroke.Left:0.#}° " +
                              $"(passes {VoreBellyStroke.Passes}, " +
                              $"bottom {VoreBellyStroke.Stance:0.##}, top {VoreBellyStroke.Square:0.##}, " +
                              $"lower-back turn {VoreBellyStroke.Bias:0.#}°)", ref args);
@@ -2265,9 +2265,9 @@ namespace Vorehalla.Patches
                         // character coordinates so it can be checked against the model
                         // directly: sideways, forward, height.
                         var f = Player.m_localPlayer.transform;
-                        Vector3 c = f.InverseTransformPoint(mineS.CentreMark);
-                        Vector3 l = f.InverseTransformPoint(mineS.LeftMark);
-                        Vector3 r = f.InverseTransformPoint(mineS.RightMark);
+                        Vector3 c = f.InverseTransformPoint(mineStroke.CentreMark);
+                        Vector3 l = f.InverseTransformPoint(mineStroke.LeftMark);
+                        Vector3 r = f.InverseTransformPoint(mineStroke.RightMark);
                         Show($"  targets in character axes (sideways; forward; height): " +
                              $"center ({c.x:0.###}; {c.z:0.###}; {c.y:0.###}), " +
                              $"left ({l.x:0.###}; {l.z:0.###}; {l.y:0.###}), " +
@@ -2711,10 +2711,10 @@ namespace Vorehalla.Patches
                     if (me == null) { args.Context?.AddString("Vorehalla: no player"); return; }
                     bool still = args.Length > 1 && args[1].ToLowerInvariant() == "still";
 
-                    var go = SeaProbe.Spawn("Serpent", me, still, out var water, out var note);
+                    var go = SeaProbe.Spawn("Serpent", me, still, out var error, out var note);
                     args.Context?.AddString(go != null
                         ? "Vorehalla: Serpent " + (still ? "frozen" : "spawned") + " — " + note
-                        : "Vorehalla: failed — " + water);
+                        : "Vorehalla: failed — " + error);
                 });
 
             new Terminal.ConsoleCommand(
@@ -2731,10 +2731,10 @@ namespace Vorehalla.Patches
                     if (me == null) { args.Context?.AddString("Vorehalla: no player"); return; }
                     bool still = args.Length > 1 && args[1].ToLowerInvariant() == "still";
 
-                    var go = SeaProbe.Spawn("BonemawSerpent", me, still, out var water, out var note);
+                    var go = SeaProbe.Spawn("BonemawSerpent", me, still, out var error, out var note);
                     args.Context?.AddString(go != null
                         ? "Vorehalla: Bonemaw " + (still ? "frozen" : "spawned") + " — " + note
-                        : "Vorehalla: failed — " + water);
+                        : "Vorehalla: failed — " + error);
                 });
 
             new Terminal.ConsoleCommand(
@@ -2751,9 +2751,9 @@ namespace Vorehalla.Patches
                     if (me == null) { args.Context?.AddString("Vorehalla: no player"); return; }
                     bool still = args.Length > 1 && args[1].ToLowerInvariant() == "still";
 
-                    var go = SeaProbe.Spawn("DeepTerror", me, still, out var water, out var note);
+                    var go = SeaProbe.Spawn("DeepTerror", me, still, out var error, out var note);
                     if (go == null)
-                        args.Context?.AddString("Vorehalla: failed — " + water);
+                        args.Context?.AddString("Vorehalla: failed — " + error);
                     else
                     {
                         args.Context?.AddString("Vorehalla: Deep Terror " + (still ? "frozen" : "spawned") + " — " + note);
@@ -2774,9 +2774,9 @@ namespace Vorehalla.Patches
                     if (me == null) { args.Context?.AddString("Vorehalla: no player"); return; }
                     bool still = args.Length > 1 && args[1].ToLowerInvariant() == "still";
 
-                    var go = SeaProbe.Spawn("MistSerpent", me, still, out var water, out var note);
+                    var go = SeaProbe.Spawn("MistSerpent", me, still, out var error, out var note);
                     if (go == null)
-                        args.Context?.AddString("Vorehalla: failed — " + water);
+                        args.Context?.AddString("Vorehalla: failed — " + error);
                     else
                     {
                         args.Context?.AddString("Vorehalla: Mist Serpent " + (still ? "frozen" : "spawned") + " — " + note);
