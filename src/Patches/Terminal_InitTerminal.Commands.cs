@@ -2067,7 +2067,7 @@ namespace Vorehalla.Patches
                     }
                     args.Context?.AddString("Vorehalla: Draugr grab " + (DraugrGrab.Enabled ? "on" : "OFF") +
                         $", swing is {DraugrGrab.Stretch:0.##}x longer than the gesture " +
-                        $"(gesture runs {1.1f:0.##} s)");
+                        $"(gesture runs {VoreGrabAnimation.Length:0.##} s)");
                 });
 
             new Terminal.ConsoleCommand(
