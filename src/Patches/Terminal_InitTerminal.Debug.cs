@@ -235,7 +235,7 @@ namespace Vorehalla.Patches
             if (failures.Count == 0)
             {
                 args.Context?.AddString(
-                    $"Vorehalla texts selftest: {19} checks passed");
+                    "Vorehalla texts selftest: 19 checks passed");
             }
             else
             {
