@@ -55,7 +55,7 @@ namespace Vorehalla.UI
 
             Place(_root, dialog);
             Adopt(_name, dialog, SkillNameSize(dialog));
-            Adopt(_title, dialog, HandleHeight);
+            Adopt(_title, dialog, 16f);
             Adopt(_label, dialog, 13f);
             Adopt(_sizes, dialog, 13f);
             Dim(_label);
@@ -219,7 +219,7 @@ namespace Vorehalla.UI
             background.color = BackColor;
 
             // The name in large type, then the sizes, the title and the digestion speed.
-            _name = MakeText(_root, "Name", HandleHeight);
+            _name = MakeText(_root, "Name", 16f);
             Line(_name.rectTransform, -4f, 20f);
             _name.text = L.Get("vorehalla_pace_skill");
 
@@ -227,10 +227,10 @@ namespace Vorehalla.UI
             Line(_title.rectTransform, -66f, 18f);
 
             _sizes = MakeText(_root, "Sizes", 13f);
-            Line(_sizes.rectTransform, -35f, HandleHeight);
+            Line(_sizes.rectTransform, -35f, 16f);
 
             _label = MakeText(_root, "Label", 13f);
-            Line(_label.rectTransform, -97f, HandleHeight);
+            Line(_label.rectTransform, -97f, 16f);
 
             // The bar and its grabber, in the row's lower part.
             var bar = MakeRect("Bar", _root);
@@ -385,7 +385,7 @@ namespace Vorehalla.UI
             }
 
             VorehallaPlugin.Log.LogWarning("Vore skill: skill name size not found — using 16.");
-            return HandleHeight;
+            return 16f;
         }
 
         /// <summary>
