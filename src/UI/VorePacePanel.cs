@@ -93,16 +93,16 @@ namespace Vorehalla.UI
 
             var skills = Skills();
             var step = Mathf.Max(1f, dialog.m_spacing);
-            var image = dialog.m_elementPrefab != null
+            var element = dialog.m_elementPrefab != null
                 ? dialog.m_elementPrefab.GetComponent<RectTransform>() : null;
             // The panel takes the prefab's own anchors, size and pivot, so it is placed exactly
             // the way the skill rows are.
-            if (image != null)
+            if (element != null)
             {
-                rect.anchorMin = image.anchorMin;
-                rect.anchorMax = image.anchorMax;
-                rect.pivot = image.pivot;
-                rect.sizeDelta = new Vector2(image.sizeDelta.x, Tall);
+                rect.anchorMin = element.anchorMin;
+                rect.anchorMax = element.anchorMax;
+                rect.pivot = element.pivot;
+                rect.sizeDelta = new Vector2(element.sizeDelta.x, Tall);
             }
             else
             {
@@ -114,7 +114,7 @@ namespace Vorehalla.UI
 
             // The step the rows are laid out with: a prefab carries its proven one, and
             // m_spacing is only the backup.
-            var measured = image != null && image.rect.height > 1f ? image.rect.height : step;
+            var measured = element != null && element.rect.height > 1f ? element.rect.height : step;
             var inset = First + Mathf.Max(0f, Tall - measured) * (1f - rect.pivot.y);
             rect.anchoredPosition = new Vector2(0f, -inset);
 
@@ -184,7 +184,7 @@ namespace Vorehalla.UI
         /// <summary>True while no other active row, the panel aside, is above <paramref name="target" />.</summary>
         private static bool Topmost(RectTransform list, RectTransform target)
         {
-            var mine = target.anchoredPosition.y;
+            var targetY = target.anchoredPosition.y;
             for (var i = 0; i < list.childCount; i++)
             {
                 var child = list.GetChild(i) as RectTransform;
@@ -193,7 +193,7 @@ namespace Vorehalla.UI
                     continue;
                 }
 
-                if (child.gameObject.activeSelf && child.anchoredPosition.y > mine)
+                if (child.gameObject.activeSelf && child.anchoredPosition.y > targetY)
                 {
                     return false;
                 }
