@@ -250,8 +250,7 @@ internal sealed class VoreHud : MonoBehaviour
         _volume!.text = L.Get("vorehalla_hud_volume",
             ("volume", stomach.TotalVolume.ToString("0.#")),
             ("max", VoreStomach.VolumeMax.ToString("0.#")));
-        float skill = VoreSkill.Prey;
-        _biggest!.text = L.Get("vorehalla_hud_biggest", ("biggest", skill.ToString("0.#")));
+        _biggest!.text = L.Get("vorehalla_hud_biggest", ("biggest", VoreSkill.Prey.ToString("0.#")));
 
         string key = VorehallaPlugin.Instance != null ? VorehallaPlugin.Instance.CfgReleaseKey.Value.ToString() : "?";
         _buttonLabel!.text = L.Get("vorehalla_hud_release", ("key", key));

@@ -238,8 +238,6 @@ namespace Vorehalla.UI
             bar.anchorMax = new Vector2(1f, 0f);
             bar.pivot = new Vector2(0.5f, 0f);
             bar.anchoredPosition = new Vector2(0f, 8f);
-            bar.anchorMin = new Vector2(0f, 0f);
-            bar.anchorMax = new Vector2(1f, 0f);
             bar.sizeDelta = new Vector2(-16f, BarHeight);
             var frame = bar.gameObject.AddComponent<Image>();
             frame.color = BarBackColor;
