@@ -55,7 +55,7 @@ namespace Vorehalla.UI
 
             Place(_root, dialog);
             Adopt(_name, dialog, SkillNameSize(dialog));
-            Adopt(_title, dialog, HandleHeight);
+            Adopt(_title, dialog, 16f);
             Adopt(_label, dialog, 13f);
             Adopt(_sizes, dialog, 13f);
             Dim(_label);
@@ -93,16 +93,16 @@ namespace Vorehalla.UI
 
             var skills = Skills();
             var step = Mathf.Max(1f, dialog.m_spacing);
-            var image = dialog.m_elementPrefab != null
+            var element = dialog.m_elementPrefab != null
                 ? dialog.m_elementPrefab.GetComponent<RectTransform>() : null;
             // The panel takes the prefab's own anchors, size and pivot, so it is placed exactly
             // the way the skill rows are.
-            if (image != null)
+            if (element != null)
             {
-                rect.anchorMin = image.anchorMin;
-                rect.anchorMax = image.anchorMax;
-                rect.pivot = image.pivot;
-                rect.sizeDelta = new Vector2(image.sizeDelta.x, Tall);
+                rect.anchorMin = element.anchorMin;
+                rect.anchorMax = element.anchorMax;
+                rect.pivot = element.pivot;
+                rect.sizeDelta = new Vector2(element.sizeDelta.x, Tall);
             }
             else
             {
@@ -114,7 +114,7 @@ namespace Vorehalla.UI
 
             // The step the rows are laid out with: a prefab carries its proven one, and
             // m_spacing is only the backup.
-            var measured = image != null && image.rect.height > 1f ? image.rect.height : step;
+            var measured = element != null && element.rect.height > 1f ? element.rect.height : step;
             var inset = First + Mathf.Max(0f, Tall - measured) * (1f - rect.pivot.y);
             rect.anchoredPosition = new Vector2(0f, -inset);
 
@@ -184,7 +184,7 @@ namespace Vorehalla.UI
         /// <summary>True while no other active row, the panel aside, is above <paramref name="target" />.</summary>
         private static bool Topmost(RectTransform list, RectTransform target)
         {
-            var mine = target.anchoredPosition.y;
+            var targetY = target.anchoredPosition.y;
             for (var i = 0; i < list.childCount; i++)
             {
                 var child = list.GetChild(i) as RectTransform;
@@ -193,7 +193,7 @@ namespace Vorehalla.UI
                     continue;
                 }
 
-                if (child.gameObject.activeSelf && child.anchoredPosition.y > mine)
+                if (child.gameObject.activeSelf && child.anchoredPosition.y > targetY)
                 {
                     return false;
                 }
@@ -219,7 +219,7 @@ namespace Vorehalla.UI
             background.color = BackColor;
 
             // The name in large type, then the sizes, the title and the digestion speed.
-            _name = MakeText(_root, "Name", HandleHeight);
+            _name = MakeText(_root, "Name", 16f);
             Line(_name.rectTransform, -4f, 20f);
             _name.text = L.Get("vorehalla_pace_skill");
 
@@ -227,10 +227,10 @@ namespace Vorehalla.UI
             Line(_title.rectTransform, -66f, 18f);
 
             _sizes = MakeText(_root, "Sizes", 13f);
-            Line(_sizes.rectTransform, -35f, HandleHeight);
+            Line(_sizes.rectTransform, -35f, 16f);
 
             _label = MakeText(_root, "Label", 13f);
-            Line(_label.rectTransform, -97f, HandleHeight);
+            Line(_label.rectTransform, -97f, 16f);
 
             // The bar and its grabber, in the row's lower part.
             var bar = MakeRect("Bar", _root);
@@ -238,8 +238,6 @@ namespace Vorehalla.UI
             bar.anchorMax = new Vector2(1f, 0f);
             bar.pivot = new Vector2(0.5f, 0f);
             bar.anchoredPosition = new Vector2(0f, 8f);
-            bar.anchorMin = new Vector2(0f, 0f);
-            bar.anchorMax = new Vector2(1f, 0f);
             bar.sizeDelta = new Vector2(-16f, BarHeight);
             var frame = bar.gameObject.AddComponent<Image>();
             frame.color = BarBackColor;
@@ -385,7 +383,7 @@ namespace Vorehalla.UI
             }
 
             VorehallaPlugin.Log.LogWarning("Vore skill: skill name size not found — using 16.");
-            return HandleHeight;
+            return 16f;
         }
 
         /// <summary>
