@@ -51,7 +51,7 @@ internal static class AnimProbe
         yield return $"--- animator {no} of {total}: '{Where(animator)}' ---";
         bool live = animator.isActiveAndEnabled;
         yield return "controller " + (rac != null ? rac.name : "none")
-            + ", avatar " + (animator.avatar != null ? ((Object)animator.avatar).name : "none")
+            + ", avatar " + (animator.avatar != null ? animator.avatar.name : "none")
             + ", " + (live ? "active" : "disabled")
             + $", layers {animator.layerCount}, mode {animator.updateMode}, culling {animator.cullingMode}";
         yield return $"parameters ({animator.parameterCount}): " + (animator.parameterCount == 0

@@ -199,9 +199,9 @@ namespace Vorehalla.Dev
             var weight    = bulge * Set.BoneGrowth;
             var axes      = Axes(Pose);
             if (Set.Backwards) axes.Belly = -axes.Belly;
-            var belly     = (Vector3)transform.TransformDirection(axes.Belly);
-            var side      = (Vector3)transform.TransformDirection(axes.Side);
-            var along     = (Vector3)transform.TransformDirection(axes.Along);
+            var belly     = transform.TransformDirection(axes.Belly);
+            var side      = transform.TransformDirection(axes.Side);
+            var along     = transform.TransformDirection(axes.Along);
 
             // The lean grows with how full the belly is.
             var standing  = Mathf.Clamp01(bulge / Mathf.Max(0.01f, Set.TiltAtFull));
@@ -227,7 +227,7 @@ namespace Vorehalla.Dev
 
             // The bone is moved toward the belly as it fills.
             var wanted = belly * (bulge * Set.BoneDrop);
-            _bone.localPosition = _bonePlace + (_bone.parent != null ? (Vector3)_bone.parent.InverseTransformVector(wanted) : wanted);
+            _bone.localPosition = _bonePlace + (_bone.parent != null ? _bone.parent.InverseTransformVector(wanted) : wanted);
 
             var arch = Set.BoneTilt * standing;
             if (!Mathf.Approximately(arch, 0f)) _bone.rotation = Quaternion.AngleAxis(arch, transform.right) * _bone.rotation;
