@@ -39,7 +39,7 @@ namespace Vorehalla.Dev
         // overall animation pace.
         public static float Strike = 1.5f;
 
-        public static readonly int Hash = "DeepTerror".GetStableHashCode();
+        public static readonly int Hash = PrefabName.GetStableHashCode();
 
         // One line on the assembled creature, for the log.
         public static string Summary { get; private set; } = "";

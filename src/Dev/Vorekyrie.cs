@@ -58,10 +58,10 @@ namespace Vorehalla.Dev
 
         public static string Summary { get; private set; } = "";
 
-        public static readonly int Hash = "Vorekyrie".GetStableHashCode();
+        public static readonly int Hash = PrefabName.GetStableHashCode();
 
         /// <summary>Hash of the spawner's prefab name.</summary>
-        public static readonly int RoostHash = "VorekyrieRoost".GetStableHashCode();
+        public static readonly int RoostHash = RoostName.GetStableHashCode();
 
         /// <summary>Factor on the measured Troll's sound range that caps this
         /// creature's sound range.</summary>
@@ -250,7 +250,7 @@ namespace Vorehalla.Dev
             Summary = VorekyriePose.Describe(assembly, clone);
             assembly.AppendLine();
             assembly.AppendLine($"Registered in ZNetScene as '{PrefabName}' " +
-                $"(hash {PrefabName.GetStableHashCode()}).");
+                $"(hash {Hash}).");
             Write(assembly);
 
             return _prefab;

@@ -18,7 +18,7 @@ internal sealed class VorekyrieBelly : CreatureBelly
 
     protected override string Title => "Vorekyrie";
 
-    protected override Transform Model => transform.Find("VorekyrieLook");
+    protected override Transform Model => transform.Find(Vorekyrie.LookName);
 
     protected override BellyTuning Set => Setup;
 }

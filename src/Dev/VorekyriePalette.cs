@@ -67,7 +67,7 @@ internal sealed class VorekyriePose : MonoBehaviour
 
     private void Start()
     {
-        Transform look = transform.Find("VorekyrieLook");
+        Transform look = transform.Find(Vorekyrie.LookName);
         if (look == null) return;
 
         _ownAnimators = look.GetComponentsInChildren<Animator>(true)
@@ -226,7 +226,7 @@ internal sealed class VorekyriePose : MonoBehaviour
     // whether the pose transfers.
     public static string Describe(System.Text.StringBuilder report, GameObject prefab)
     {
-        Transform look = prefab.transform.Find("VorekyrieLook");
+        Transform look = prefab.transform.Find(Vorekyrie.LookName);
         if (look == null) return "";
         HashSet<string> skeleton = new();
         foreach (Transform bone in prefab.GetComponentsInChildren<Transform>(true))
@@ -283,7 +283,7 @@ internal sealed class VorekyrieTrim : MonoBehaviour
     private void Start()
     {
         // Among the model's renderers, the one with the most vertices is taken.
-        Transform look = transform.Find("VorekyrieLook");
+        Transform look = transform.Find(Vorekyrie.LookName);
         if (look == null) return;
         foreach (SkinnedMeshRenderer candidate in look.GetComponentsInChildren<SkinnedMeshRenderer>(true))
         {
