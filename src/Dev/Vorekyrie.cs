@@ -770,7 +770,7 @@ namespace Vorehalla.Dev
             var prefab = Build(player);
             if (prefab == null) return null;
 
-            var pos = player.transform.position + player.transform.forward * 4f + Vector3.up * Louder;
+            var pos = player.transform.position + player.transform.forward * 4f + Vector3.up * 1.5f;
             var rot = Quaternion.LookRotation(-player.transform.forward);
 
             var instance = Object.Instantiate(prefab, pos, rot);
