@@ -197,17 +197,17 @@ namespace Vorehalla.Dev
                 assembly.AppendLine($"Health: {character.m_health:0.#}.");
             }
 
-            var pose = clone.GetComponent<ZNetView>();
-            if (pose != null)
+            var netView = clone.GetComponent<ZNetView>();
+            if (netView != null)
             {
-                assembly.AppendLine($"Persistence: was {pose.m_persistent}, now True.");
+                assembly.AppendLine($"Persistence: was {netView.m_persistent}, now True.");
                 // Persistent, so the creature is saved with the world.
-                VorehallaPlugin.Log.LogInfo($"Vorekyrie: record persistence was {pose.m_persistent}, setting True.");
-                pose.m_persistent = true;
+                VorehallaPlugin.Log.LogInfo($"Vorekyrie: record persistence was {netView.m_persistent}, setting True.");
+                netView.m_persistent = true;
 
-                assembly.AppendLine($"Distant loading: was {pose.m_distant}, now False.");
-                VorehallaPlugin.Log.LogInfo($"Vorekyrie: record distant loading was {pose.m_distant}, clearing.");
-                pose.m_distant = false;
+                assembly.AppendLine($"Distant loading: was {netView.m_distant}, now False.");
+                VorehallaPlugin.Log.LogInfo($"Vorekyrie: record distant loading was {netView.m_distant}, clearing.");
+                netView.m_distant = false;
             }
             else
             {
