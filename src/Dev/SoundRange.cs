@@ -272,8 +272,8 @@ namespace Vorehalla.Dev
             var wasFrom = source.minDistance;
             var rolloff = source.rolloffMode;
             var blend   = source.spatialBlend;
-            var was3D   = blend < Solid;
-            if (was3D) source.spatialBlend = 1f;
+            var wasFlat = blend < Solid;
+            if (wasFlat) source.spatialBlend = 1f;
 
             if (metres > 0)
             {
@@ -285,7 +285,7 @@ namespace Vorehalla.Dev
             else if (source.rolloffMode == AudioRolloffMode.Custom) Silence(source);
 
             VorehallaPlugin.Log.LogInfo(Change(what, wasFrom, was, rolloff, source)
-                + (was3D ? ", and spatial blend raised from " + blend.ToString("0.##") + " to 1" : "") + ".");
+                + (wasFlat ? ", and spatial blend raised from " + blend.ToString("0.##") + " to 1" : "") + ".");
             return true;
         }
 
