@@ -116,8 +116,8 @@ internal static class ClothProbe
             if (smr == null) continue;
             Mesh mesh = smr.sharedMesh;
             owners.TryGetValue(smr.GetInstanceID(), out string clothes);
-            bool belliedTouched = meshes != null && meshes.Owns(smr);
-            if (clothes != null && belliedTouched) clash++;
+            bool claimed = meshes != null && meshes.Owns(smr);
+            if (clothes != null && claimed) clash++;
 
             sb.AppendLine("  " + smr.name);
             sb.AppendLine("     path:    " + Path(smr.transform));
@@ -126,7 +126,7 @@ internal static class ClothProbe
                           $"vertices={(mesh != null ? mesh.vertexCount : 0)} " +
                           $"shapes={(mesh != null ? mesh.blendShapeCount : 0)}");
             sb.AppendLine("     cloth:   " + (clothes ?? "none"));
-            sb.AppendLine("     belly:   " + (belliedTouched ? "CLAIMED" : "not touched") + (clothes != null && belliedTouched ? "   <=== THIS IS THE BREAKAGE" : ""));
+            sb.AppendLine("     belly:   " + (claimed ? "CLAIMED" : "not touched") + (clothes != null && claimed ? "   <=== THIS IS THE BREAKAGE" : ""));
             sb.AppendLine($"     drawn={smr.enabled} scale={smr.transform.lossyScale}");
         }
         sb.AppendLine();
