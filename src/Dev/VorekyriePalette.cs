@@ -541,26 +541,26 @@ internal sealed class VorekyrieTrim : MonoBehaviour
         for (int pass = 0; pass < Mathf.Max(1, PatchPasses); pass++)
         {
             Vector3[] moved = (Vector3[])positions.Clone();
-            Vector2[] moved2 = uvs != null && uvs.Length == positions.Length ? (Vector2[])uvs.Clone() : null;
+            Vector2[] movedUvs = uvs != null && uvs.Length == positions.Length ? (Vector2[])uvs.Clone() : null;
             for (int v = 0; v < positions.Length; v++)
             {
                 if (!painted[v] || neighbours[v] == null) continue;
                 Vector3 mean = Vector3.zero;
-                Vector2 mean2 = Vector2.zero;
+                Vector2 meanUv = Vector2.zero;
                 int count = 0;
                 foreach (int n in neighbours[v])
                 {
                     if (painted[n]) continue;
                     mean += positions[n];
-                    if (moved2 != null) mean2 += uvs[n];
+                    if (movedUvs != null) meanUv += uvs[n];
                     count++;
                 }
                 if (count == 0) continue;
                 moved[v] = mean / count;
-                if (moved2 != null) moved2[v] = mean2 / count;
+                if (movedUvs != null) movedUvs[v] = meanUv / count;
             }
             positions = moved;
-            if (moved2 != null) uvs = moved2;
+            if (movedUvs != null) uvs = movedUvs;
         }
         mesh.vertices = positions;
         if (uvs != null && uvs.Length == positions.Length) mesh.uv = uvs;
