@@ -14,7 +14,7 @@ internal static class MistSerpent
 {
     public const string PrefabName = "MistSerpent";
     public const string SourceName = "Leech";
-    public const int Look = 3;
+    public const int CoatLevel = 3;
 
     /// <summary>The size dial: the factor the clone's scale and every length
     /// are multiplied by.</summary>
@@ -239,9 +239,9 @@ internal static class MistSerpent
         }
 
         report.AppendLine(painted > 0
-            ? $"Wearing tier {Look} coat (two stars), renderers {painted}. " +
+            ? $"Wearing tier {CoatLevel} coat (two stars), renderers {painted}. " +
               "Level stayed at one: no stars in the UI, no health/damage multipliers either."
-            : $"No LevelEffects tier {Look} found — coat stayed the leech's.");
+            : $"No LevelEffects tier {CoatLevel} found — coat stayed the leech's.");
     }
     // ------------------------------------------------------------------ identity: reach
 
