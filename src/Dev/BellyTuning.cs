@@ -17,7 +17,7 @@ internal sealed class BellyTuning
     /// <summary>The bone pulled towards the front.</summary>
     public string Anchor = "";
 
-    /// <summary>Which rest pose to grow it in, "upright" or "flat".</summary>
+    /// <summary>Which rest pose to grow it in, "upright", "prone" or "zup".</summary>
     public string Pose = "upright";
 
     /// <summary>Height of the belly's vertical range — how far up it reaches.</summary>
@@ -29,7 +29,7 @@ internal sealed class BellyTuning
     /// <summary>Depth of the acceptance band, in front and behind.</summary>
     public float Along = 1f;
 
-    /// <summary>Meshes left alone entirely.</summary>
+    /// <summary>Bones, comma-separated, whose vertices are left alone entirely.</summary>
     public string Skip = "";
 
     /// <summary>Whether a vertex also behind the anchor counts.</summary>
