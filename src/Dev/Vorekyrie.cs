@@ -58,10 +58,10 @@ namespace Vorehalla.Dev
 
         public static string Summary { get; private set; } = "";
 
-        public static readonly int Hash = "Vorekyrie".GetStableHashCode();
+        public static readonly int Hash = PrefabName.GetStableHashCode();
 
         /// <summary>Hash of the spawner's prefab name.</summary>
-        public static readonly int RoostHash = "VorekyrieRoost".GetStableHashCode();
+        public static readonly int RoostHash = RoostName.GetStableHashCode();
 
         /// <summary>Factor on the measured Troll's sound range that caps this
         /// creature's sound range.</summary>
@@ -197,17 +197,17 @@ namespace Vorehalla.Dev
                 assembly.AppendLine($"Health: {character.m_health:0.#}.");
             }
 
-            var pose = clone.GetComponent<ZNetView>();
-            if (pose != null)
+            var netView = clone.GetComponent<ZNetView>();
+            if (netView != null)
             {
-                assembly.AppendLine($"Persistence: was {pose.m_persistent}, now True.");
+                assembly.AppendLine($"Persistence: was {netView.m_persistent}, now True.");
                 // Persistent, so the creature is saved with the world.
-                VorehallaPlugin.Log.LogInfo($"Vorekyrie: record persistence was {pose.m_persistent}, setting True.");
-                pose.m_persistent = true;
+                VorehallaPlugin.Log.LogInfo($"Vorekyrie: record persistence was {netView.m_persistent}, setting True.");
+                netView.m_persistent = true;
 
-                assembly.AppendLine($"Distant loading: was {pose.m_distant}, now False.");
-                VorehallaPlugin.Log.LogInfo($"Vorekyrie: record distant loading was {pose.m_distant}, clearing.");
-                pose.m_distant = false;
+                assembly.AppendLine($"Distant loading: was {netView.m_distant}, now False.");
+                VorehallaPlugin.Log.LogInfo($"Vorekyrie: record distant loading was {netView.m_distant}, clearing.");
+                netView.m_distant = false;
             }
             else
             {
@@ -250,7 +250,7 @@ namespace Vorehalla.Dev
             Summary = VorekyriePose.Describe(assembly, clone);
             assembly.AppendLine();
             assembly.AppendLine($"Registered in ZNetScene as '{PrefabName}' " +
-                $"(hash {PrefabName.GetStableHashCode()}).");
+                $"(hash {Hash}).");
             Write(assembly);
 
             return _prefab;
@@ -770,7 +770,7 @@ namespace Vorehalla.Dev
             var prefab = Build(player);
             if (prefab == null) return null;
 
-            var pos = player.transform.position + player.transform.forward * 4f + Vector3.up * Louder;
+            var pos = player.transform.position + player.transform.forward * 4f + Vector3.up * 1.5f;
             var rot = Quaternion.LookRotation(-player.transform.forward);
 
             var instance = Object.Instantiate(prefab, pos, rot);
