@@ -4,10 +4,10 @@ using UnityEngine;
 
 namespace Vorehalla.Core
 {
-    /// The wild-predator framework (Phase 7). A prefab gains a stomach + vore moves by carrying a
+    /// The wild-predator framework. A prefab gains a stomach + vore moves by carrying a
     /// small marker component (e.g. <see cref="LoxStomach"/>); <see cref="Register"/> walks the
     /// known creature prefabs once the ZNetScene is up and puts that behaviour on the matching
-    /// ones — the same marker-based, name-agnostic approach used for POI mobs (Phase 5).
+    /// ones — the same marker-based, name-agnostic approach used for POI mobs.
     internal static class Predators
     {
         /// Character.Faction value of "Predator" (extends vanilla's 0..7 enum).
