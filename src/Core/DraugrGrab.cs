@@ -46,7 +46,7 @@ internal sealed class DraugrGrab : MonoBehaviour {
     if (_paced || _pace == null || _animator == null) return;
     if (_animator.IsInTransition(0)) return;   // the swing's own clip still fading in — its length next frame
     float swing = _animator.GetCurrentAnimatorStateInfo(0).length;
-    float grab = 1.1f * Mathf.Max(.05f, Stretch);   // the gesture's length in seconds
+    float grab = VoreGrabAnimation.Length * Mathf.Max(.05f, Stretch);   // the gesture's length in seconds
     if (swing <= .01f || grab <= .01f) return;
     _paced = true;
     _pace.Striking = swing / grab;
