@@ -438,7 +438,7 @@ namespace Vorehalla.Core
             if (prey == Player.m_localPlayer)
                 PredatorStomach.Arrived(Player.m_localPlayer, Mine, 0);
             else
-                znv.InvokeRPC(znv.GetZDO().GetOwner(), "VH_Swallowed", Mine, 0);
+                znv.InvokeRPC(znv.GetZDO().GetOwner(), VorekyrieSwallow.SwallowRpc, Mine, 0);
 
             if (IsOwner)
             {
@@ -724,7 +724,7 @@ namespace Vorehalla.Core
                     Health = pkg.ReadSingle(),
                     Level = pkg.ReadInt()
                 };
-                if (format >= 2) entry.MaxHealth = pkg.ReadSingle();
+                if (format >= Format) entry.MaxHealth = pkg.ReadSingle();
                 _stack.Add(entry);
             }
             return true;
