@@ -508,19 +508,19 @@ namespace Vorehalla.Core
             }
 
             // The player is welcomed into her stomach.
-            ZDOID victim = _nview.GetZDO()?.m_uid ?? ZDOID.None;
-            ZNetView self = _prey.GetComponent<ZNetView>();
-            if (self != null && self.IsValid()) _stomach?.Welcome(self.GetZDO().m_uid);
+            ZDOID predator = _nview.GetZDO()?.m_uid ?? ZDOID.None;
+            ZNetView preyView = _prey.GetComponent<ZNetView>();
+            if (preyView != null && preyView.IsValid()) _stomach?.Welcome(preyView.GetZDO().m_uid);
 
             // Player: handled right here for the local player, otherwise sent to
             // whoever owns the player's network object.
-            if (_prey == Player.m_localPlayer) Swallowed(Player.m_localPlayer, victim, 0);
+            if (_prey == Player.m_localPlayer) Swallowed(Player.m_localPlayer, predator, 0);
             else
             {
                 ZNetView target = _prey.GetComponent<ZNetView>();
                 ZDO zdo = target != null && target.IsValid() ? target.GetZDO() : null;
                 if (zdo == null) VorehallaPlugin.Log.LogWarning("Valkyrie: prey has no network object, transfer cancelled.");
-                else target.InvokeRPC(zdo.GetOwner(), SwallowRpc, new object[] { victim, 0 });
+                else target.InvokeRPC(zdo.GetOwner(), SwallowRpc, new object[] { predator, 0 });
             }
         }
 
