@@ -71,7 +71,7 @@ internal class BruteStomach : PredatorStomach
 	private static void Split(GameObject prefab)
 	{
 		Humanoid who = prefab.GetComponent<Humanoid>();
-		if ((UnityEngine.Object)who == null || who.m_defaultItems == null)
+		if (who == null || who.m_defaultItems == null)
 		{
 			VorehallaPlugin.Log.LogWarning("Fuling Berserker: no Humanoid or weapon list — attack not split.");
 			return;
@@ -120,7 +120,7 @@ internal class BruteStomach : PredatorStomach
 
 			foreach (GameObject ready in who.m_defaultItems)
 			{
-				if ((UnityEngine.Object)ready == _second)
+				if (ready == _second)
 				{
 					return;
 				}

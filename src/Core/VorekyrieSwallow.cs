@@ -477,7 +477,7 @@ namespace Vorehalla.Core
             Vector3 fall = _prey.GetCenterPoint() - transform.position;
             Vector3 away = fall.sqrMagnitude > 1e-4f ? fall.normalized : transform.forward;
             VoreParry.Guard guard = VoreParry.Of(_prey, away);
-            VorehallaPlugin.Trace($"[valkyrie] pounce reached {(_prey == (Character)Player.m_localPlayer ? "the player" : _prey.name)}: guard {guard}");
+            VorehallaPlugin.Trace($"[valkyrie] pounce reached {(_prey == Player.m_localPlayer ? "the player" : _prey.name)}: guard {guard}");
             if (guard != VoreParry.Guard.None)
             {
                 _wait = Cooldown;
