@@ -80,7 +80,7 @@ internal class BruteStomach : PredatorStomach
 		// The weapon with the original attack, or the one already split.
 
 		GameObject item = null;
-		bool second = false;
+		bool alreadySplit = false;
 		foreach (GameObject candidate in who.m_defaultItems)
 		{
 			Attack attack = Shared(candidate)?.m_attack;
@@ -97,7 +97,7 @@ internal class BruteStomach : PredatorStomach
 			if (attack.m_attackAnimation == FirstAnimation)
 			{
 				item = candidate;
-				second = true;
+				alreadySplit = true;
 				break;
 			}
 		}
@@ -108,7 +108,7 @@ internal class BruteStomach : PredatorStomach
 			return;
 		}
 
-		if (second)
+		if (alreadySplit)
 		{
 			// Already split: only the copy has to be added to this list, if it isn't there yet.
 
@@ -141,18 +141,18 @@ internal class BruteStomach : PredatorStomach
 
 		GameObject swing = UnityEngine.Object.Instantiate(item, _holder.transform);
 		swing.name = item.name;
-		Attack nasty = Shared(swing)?.m_attack;
-		Attack gentle = Shared(item).m_attack;
-		if (nasty == null)
+		Attack copyAttack = Shared(swing)?.m_attack;
+		Attack originalAttack = Shared(item).m_attack;
+		if (copyAttack == null)
 		{
 			VorehallaPlugin.Log.LogWarning("Fuling Berserker: copy had no attack — not split.");
 			UnityEngine.Object.Destroy(swing);
 			return;
 		}
-		gentle.m_attackAnimation = FirstAnimation;
-		gentle.m_attackRandomAnimations = 0;
-		nasty.m_attackAnimation = SecondAnimation;
-		nasty.m_attackRandomAnimations = 0;
+		originalAttack.m_attackAnimation = FirstAnimation;
+		originalAttack.m_attackRandomAnimations = 0;
+		copyAttack.m_attackAnimation = SecondAnimation;
+		copyAttack.m_attackRandomAnimations = 0;
 
 		List<GameObject> updated = new(who.m_defaultItems) { swing };
 		who.m_defaultItems = updated.ToArray();
