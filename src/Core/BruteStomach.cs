@@ -26,7 +26,7 @@ internal class BruteStomach : PredatorStomach
 
 	/// <summary>The animation that performs the swallow.</summary>
 
-	public static string Swallow = FirstAnimation;
+	public static string SwallowMove = FirstAnimation;
 
 	/// <summary>How likely the swallow attack is chosen over the other one.</summary>
 
@@ -43,7 +43,7 @@ internal class BruteStomach : PredatorStomach
 
 	public override string Title => "Fuling Berserker";
 
-	public override string SwallowAnimation => Swallow;
+	public override string SwallowAnimation => SwallowMove;
 
 	public override Type[] OwnMoves => new[] { typeof(BruteMirror), typeof(BruteGrab) };
 
@@ -63,8 +63,8 @@ internal class BruteStomach : PredatorStomach
 	/// Picks which of the two attacks the Berserker uses next: the swallow with SwallowChance, otherwise the other one.
 	/// </summary>
 
-	public static void Choose(Humanoid who) => AttackFavour.Toss(who, Swallow,
-			Swallow == FirstAnimation ? SecondAnimation : FirstAnimation, SwallowChance);
+	public static void Choose(Humanoid who) => AttackFavour.Toss(who, SwallowMove,
+			SwallowMove == FirstAnimation ? SecondAnimation : FirstAnimation, SwallowChance);
 
 	public override void Prepare(GameObject prefab, ZNetScene scene) => Split(prefab);
 
@@ -158,7 +158,7 @@ internal class BruteStomach : PredatorStomach
 		who.m_defaultItems = updated.ToArray();
 		_second = swing;
 		VorehallaPlugin.Log.LogInfo($"Fuling Berserker: attack split — '{FirstAnimation}' on the original item, '{SecondAnimation}' " +
-				$"on the copy. Swallow set to '{Swallow}'.");
+				$"on the copy. Swallow set to '{SwallowMove}'.");
 	}
 
 	private static ItemDrop.ItemData.SharedData Shared(GameObject item) => item != null ? item.GetComponent<ItemDrop>()?.m_itemData?.m_shared : null;

@@ -1333,11 +1333,11 @@ namespace Vorehalla.Patches
                                 args.Context?.AddString("Vorehalla: expected 'attack0', 'attack1' or a share 0..1");
                                 return;
                             }
-                            BruteStomach.Swallow = word;
+                            BruteStomach.SwallowMove = word;
                         }
                     }
 
-                    args.Context?.AddString("Vorehalla: Fuling Berserker swallows with '" + BruteStomach.Swallow + "' " +
+                    args.Context?.AddString("Vorehalla: Fuling Berserker swallows with '" + BruteStomach.SwallowMove + "' " +
                         $"in {BruteStomach.SwallowChance * 100f:0}% of close-range hits, " +
                         "otherwise strikes with the other one");
 
@@ -1355,7 +1355,7 @@ namespace Vorehalla.Patches
                             $"  '{attack.m_attackAnimation}', roll {attack.m_attackRandomAnimations}" +
                             ", model " + (it.m_dropPrefab != null ? it.m_dropPrefab.name : "LOST") +
                             (it.m_equipped ? ", in hand" : "") +
-                            (attack.m_attackAnimation == BruteStomach.Swallow ? "  <- swallow" : ""));
+                            (attack.m_attackAnimation == BruteStomach.SwallowMove ? "  <- swallow" : ""));
                     }
                 });
 
