@@ -71,15 +71,15 @@ internal static class FenringBite
 			Object.DontDestroyOnLoad(_holder);
 		}
 
-		GameObject item2 = Object.Instantiate(claws, _holder.transform);
-		item2.name = BiteItem;
+		GameObject fangs = Object.Instantiate(claws, _holder.transform);
+		fangs.name = BiteItem;
 
-		var attack = Shared(item2)?.m_attack;
+		var attack = Shared(fangs)?.m_attack;
 		var wasClaw = Shared(claws).m_attack;
 		if (attack == null)
 		{
 			VorehallaPlugin.Log.LogWarning($"{prefab.name}: copy had no attack — fangs not set up.");
-			Object.Destroy(item2);
+			Object.Destroy(fangs);
 			return;
 		}
 
@@ -96,7 +96,7 @@ internal static class FenringBite
 			wasClaw.m_attackRandomAnimations = 0;
 		}
 
-		var list = new List<GameObject>(humanoid.m_defaultItems) { item2 };
+		var list = new List<GameObject>(humanoid.m_defaultItems) { fangs };
 		humanoid.m_defaultItems = list.ToArray();
 
 		VorehallaPlugin.Log.LogInfo($"{prefab.name}: fangs '{BiteAnimation}' set up " +
@@ -117,8 +117,8 @@ internal static class FenringBite
 	/// </summary>
 	public static bool Borrow(GameObject target, ZNetScene scene, string replace)
 	{
-		var gait = target.GetComponentInChildren<Animator>(true);
-		if (gait == null || gait.runtimeAnimatorController == null)
+		var animator = target.GetComponentInChildren<Animator>(true);
+		if (animator == null || animator.runtimeAnimatorController == null)
 		{
 			VorehallaPlugin.Log.LogWarning($"{target.name}: no animator — bite cannot be borrowed.");
 			return false;
@@ -140,19 +140,19 @@ internal static class FenringBite
 			return false;
 		}
 
-		AnimationClip clip = Pick(gait.runtimeAnimatorController.animationClips, "подменяемый", replace);
+		AnimationClip clip = Pick(animator.runtimeAnimatorController.animationClips, "подменяемый", replace);
 		if (clip == null)
 		{
 			VorehallaPlugin.Log.LogWarning($"{target.name}: has no clip '{replace}'. What's there: " +
-				$"{Names(gait.runtimeAnimatorController.animationClips)}");
+				$"{Names(animator.runtimeAnimatorController.animationClips)}");
 			return false;
 		}
 
-		var overrides = new AnimatorOverrideController(gait.runtimeAnimatorController);
+		var overrides = new AnimatorOverrideController(animator.runtimeAnimatorController);
 		// A name of its own, so the override can be told apart from the original controller.
 		overrides.name = target.name + "_vh";
 		overrides[clip] = biteClip;
-		gait.runtimeAnimatorController = overrides;
+		animator.runtimeAnimatorController = overrides;
 
 		VorehallaPlugin.Log.LogInfo($"{target.name}: clip '{clip.name}' ({clip.length:0.##} s) replaced " +
 			$"with bite '{biteClip.name}' ({biteClip.length:0.##} s) from '{Donor}'.");
