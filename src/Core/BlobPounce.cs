@@ -165,15 +165,15 @@ internal sealed class BlobPounce : MonoBehaviour, IPredatorAttack
 
         Character nearest = null;
         float near = Range;
-        foreach (Character one2 in Character.GetAllCharacters())
+        foreach (Character other in Character.GetAllCharacters())
         {
-            if (!Good(one2)) continue;
+            if (!Good(other)) continue;
 
-            float d = Vector3.Distance(one2.transform.position, transform.position);
+            float d = Vector3.Distance(other.transform.position, transform.position);
             if (d < near)
             {
                 near = d;
-                nearest = one2;
+                nearest = other;
             }
         }
 
