@@ -110,8 +110,8 @@ internal static class FenringSpawns
 		string time = Hours(entry.m_spawnAtDay, entry.m_spawnAtNight);
 		if (wasDay != null && wasNight != null)
 		{
-			string was_time = Hours(wasDay.Value, wasNight.Value);
-			if (was_time != time) time = was_time + " -> " + time;
+			string wasTime = Hours(wasDay.Value, wasNight.Value);
+			if (wasTime != time) time = wasTime + " -> " + time;
 		}
 
 		return $"{entry.m_biome}, interval " +
