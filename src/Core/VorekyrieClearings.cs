@@ -45,9 +45,9 @@ namespace Vorehalla.Core
 
             float half = zs.m_zoneSize * 0.5f;
             int samples = 0;
-            int forest = 0;
+            int open = 0;
             Vector3 best = centre;
-            float deepest = -1f;
+            float mostOpen = -1f;
             for (float x = -half; x <= half; x += Step)
             for (float z = -half; z <= half; z += Step)
             {
@@ -56,12 +56,12 @@ namespace Vorehalla.Core
                 if (wg.GetBiome(p.x, p.z, 0.02f, false) != Heightmap.Biome.Meadows) continue;
                 float f = WorldGenerator.GetForestFactor(p);
                 if (f < 1.15f) continue;
-                forest++;
-                if (f > deepest) { deepest = f; best = p; }
+                open++;
+                if (f > mostOpen) { mostOpen = f; best = p; }
             }
-            if (samples == 0 || forest == 0) return;
+            if (samples == 0 || open == 0) return;
             Seen++;
-            float share = (float)forest / samples;
+            float share = (float)open / samples;
 
             // The nest goes on the most open sample, but only in a zone that is
             // open enough overall.
