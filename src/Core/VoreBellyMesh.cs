@@ -61,8 +61,8 @@ namespace Vorehalla.Core
             var side1 = float.MinValue;
             var deep0 = float.MaxValue;
             var deep1 = float.MinValue;
-            var peak = 0f;
-            var drop = 0f;
+            var sink = 0f;
+            var lift = 0f;
             var push = 0f;
             var shove = 0f;
             for (var i = 0; i < vertices.Length; i++)
@@ -83,8 +83,8 @@ namespace Vorehalla.Core
                 deep0 = Mathf.Min(deep0, f);
                 deep1 = Mathf.Max(deep1, f);
                 var rise = Vector3.Dot(d, up);
-                drop = Mathf.Max(drop, rise);
-                peak = Mathf.Min(peak, rise);
+                lift = Mathf.Max(lift, rise);
+                sink = Mathf.Min(sink, rise);
                 push = Mathf.Max(push, Mathf.Abs(Vector3.Dot(d, right)));
                 shove = Mathf.Max(shove, Vector3.Dot(d, forward));
             }
@@ -99,7 +99,7 @@ namespace Vorehalla.Core
             log.LogInfo($"  affected area: along body {Meters(height1 - height0):0.00}, " +
                 $"side {Meters(side1 - side0):0.00}, forward {Meters(deep1 - deep0):0.00} m");
             log.LogInfo($"  offset at weight 100: forward {Meters(shove):0.000}, side {Meters(push):0.000}, " +
-                $"up {Meters(drop):0.000}, down {Meters(-peak):0.000} m");
+                $"up {Meters(lift):0.000}, down {Meters(-sink):0.000} m");
             // Forward offset along the height, in nine steps — the shape of the bulge
             // without the mesh open on screen.
             const int Bands = 9;
@@ -127,11 +127,11 @@ namespace Vorehalla.Core
                 log.LogInfo($"    {Meters(center),6:0.00} m {(core ? "core" : "cap ")} " +
                     $"{count[band],4} vertices {new string('#', Mathf.RoundToInt(share * 40f))} {share:P0}");
             }
-            var share2 = (float)inside / total;
-            log.LogInfo($"  vertices INSIDE segment {inside} ({share2:P0}), " +
+            var insideShare = (float)inside / total;
+            log.LogInfo($"  vertices INSIDE segment {inside} ({insideShare:P0}), " +
                 $"above {above}, below {below}");
-            if (share2 > 0.5f)
-                log.LogWarning($"  SLAB: {share2:P0} of affected vertices lie inside the segment, and inside it " +
+            if (insideShare > 0.5f)
+                log.LogWarning($"  SLAB: {insideShare:P0} of affected vertices lie inside the segment, and inside it " +
                     $"the push is STRICTLY HORIZONTAL — only the caps round out the belly. " +
                     $"Segment height {Meters(top - bottom):0.00} m against falloff {Meters(spreadUp):0.00} m: " +
                     $"the longer it is relative to falloff, the flatter the wall.");
