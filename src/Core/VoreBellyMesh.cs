@@ -263,11 +263,11 @@ namespace Vorehalla.Core
             // scale the mesh was baked at.
             var unitsPerAxisMeter = ((smr.transform.InverseTransformVector(_root.TransformDirection(Axes.Along))).magnitude);
             if (unitsPerAxisMeter < 1e-5f) unitsPerAxisMeter = 1f;
-            var hasExtra = ResolveExtra(Second, SecondShare, out var extraPlace);
+            var hasSecond = ResolveExtra(Second, SecondShare, out var secondPlace);
             var hasThird = ResolveExtra(Third, ThirdShare, out var thirdPlace);
 
             anchor += up * (ShiftAlong * unitsPerAxisMeter) + forward * (ShiftBelly * unitsPerAxisMeter);
-            if (hasExtra) extraPlace += up * (ShiftAlong * unitsPerAxisMeter) + forward * (ShiftBelly * unitsPerAxisMeter);
+            if (hasSecond) secondPlace += up * (ShiftAlong * unitsPerAxisMeter) + forward * (ShiftBelly * unitsPerAxisMeter);
             if (hasThird) thirdPlace += up * (ShiftAlong * unitsPerAxisMeter) + forward * (ShiftBelly * unitsPerAxisMeter);
             unitsPerAxisMeter *= Mathf.Max(0.01f, RegionScale);
             var along = Mathf.Max(0.05f, AlongScale);
@@ -303,13 +303,13 @@ namespace Vorehalla.Core
             var seen = new bool[vertices.Length];
             // How far the extra anchors reach along the body, so the core segment spans
             // the anchor, Second and Third alike.
-            var up1 = hasExtra ? Vector3.Dot(extraPlace - anchor, up) : 0f;
-            var up2 = hasThird ? Vector3.Dot(thirdPlace - anchor, up) : 0f;
-            var lowest = Mathf.Min(0f, Mathf.Min(up1, up2));
-            var highest = Mathf.Max(0f, Mathf.Max(up1, up2));
+            var secondUp = hasSecond ? Vector3.Dot(secondPlace - anchor, up) : 0f;
+            var thirdUp = hasThird ? Vector3.Dot(thirdPlace - anchor, up) : 0f;
+            var lowest = Mathf.Min(0f, Mathf.Min(secondUp, thirdUp));
+            var highest = Mathf.Max(0f, Mathf.Max(secondUp, thirdUp));
             Push(anchor, 0f, Mathf.Max(0f, AnchorShare), Sag);
-            if (hasExtra) Push(extraPlace, up1, Mathf.Max(0f, SecondShare), SecondSag);
-            if (hasThird) Push(thirdPlace, up2, Mathf.Max(0f, ThirdShare), ThirdSag);
+            if (hasSecond) Push(secondPlace, secondUp, Mathf.Max(0f, SecondShare), SecondSag);
+            if (hasThird) Push(thirdPlace, thirdUp, Mathf.Max(0f, ThirdShare), ThirdSag);
 
             if (Mathf.Abs(Pitch) > 0.01f)
             {
