@@ -770,9 +770,9 @@ namespace Vorehalla.Core
             if (!IsLocalPlayer || _player.m_customData == null) return;
 
             var food = VoreNutrition.Snapshot(_player);
-            var paceSet = Mathf.Approximately(_pace, PaceStart);
+            var paceAtStart = Mathf.Approximately(_pace, PaceStart);
 
-            if (_stack.Count == 0 && food.Count == 0 && paceSet)
+            if (_stack.Count == 0 && food.Count == 0 && paceAtStart)
             {
                 _player.m_customData.Remove(ProfileKey);
                 return;
