@@ -24,22 +24,22 @@ internal static class DeerSpawns {
     if (HerdSize <= 0 || system?.m_spawnLists == null) return;
     foreach (var list in system.m_spawnLists) {
       if (list?.m_spawners == null) continue;
-      foreach (var c in list.m_spawners) {
-        if (c?.m_prefab == null || c.m_prefab.name != Template) continue;
-        if (!Was.TryGetValue(c, out var was)) Was[c] = was = (c.m_groupSizeMax, c.m_spawnChance, c.m_maxSpawned);
-        c.m_groupSizeMax = HerdSize;
-        c.m_spawnChance = was.Chance * Mathf.Max(0.01f, DeerChance);
-        c.m_maxSpawned = Mathf.CeilToInt(was.Cap * Mathf.Max(0.01f, DeerCap));
-        VorehallaPlugin.Log.LogInfo("Deer spawn: " + Describe(c) + ". Predator: roll " + MemberChance.ToString("P0") + " per deer, guaranteed from #" + Forced + ".");
+      foreach (var entry in list.m_spawners) {
+        if (entry?.m_prefab == null || entry.m_prefab.name != Template) continue;
+        if (!Was.TryGetValue(entry, out var was)) Was[entry] = was = (entry.m_groupSizeMax, entry.m_spawnChance, entry.m_maxSpawned);
+        entry.m_groupSizeMax = HerdSize;
+        entry.m_spawnChance = was.Chance * Mathf.Max(0.01f, DeerChance);
+        entry.m_maxSpawned = Mathf.CeilToInt(was.Cap * Mathf.Max(0.01f, DeerCap));
+        VorehallaPlugin.Log.LogInfo("Deer spawn: " + Describe(entry) + ". Predator: roll " + MemberChance.ToString("P0") + " per deer, guaranteed from #" + Forced + ".");
       }
     }
   }
 
   /// <summary>One stock entry's herd, chance and local cap, before -> after.</summary>
-  public static string Describe(SpawnSystem.SpawnData c) {
-    var was = Was[c];
-    return c.m_biome + " — herd " + c.m_groupSizeMin + ".." + was.HerdSize + " -> "
-      + c.m_groupSizeMin + ".." + c.m_groupSizeMax + ", chance " + was.Chance.ToString("0.#") + " -> " + c.m_spawnChance.ToString("0.#") + ", local cap " + was.Cap + " -> " + c.m_maxSpawned;
+  public static string Describe(SpawnSystem.SpawnData entry) {
+    var was = Was[entry];
+    return entry.m_biome + " — herd " + entry.m_groupSizeMin + ".." + was.HerdSize + " -> "
+      + entry.m_groupSizeMin + ".." + entry.m_groupSizeMax + ", chance " + was.Chance.ToString("0.#") + " -> " + entry.m_spawnChance.ToString("0.#") + ", local cap " + was.Cap + " -> " + entry.m_maxSpawned;
   }
 
   public static void Opened(SpawnSystem.SpawnData spawner) {   // a new herd starts
@@ -54,10 +54,10 @@ internal static class DeerSpawns {
     if (_member == 1) Seen++;
     if (_taken) return;
     if (_member < Forced && Random.value >= Mathf.Clamp01(MemberChance)) return;
-    var pack = Vorehalla.Dev.Deer.Ensure(ZNetScene.instance);   // the predator prefab
-    if (pack == null) return;
+    var predator = Vorehalla.Dev.Deer.Ensure(ZNetScene.instance);   // the predator prefab
+    if (predator == null) return;
     _taken = true; Herds++;
-    _restore = critter.m_prefab; critter.m_prefab = pack;
+    _restore = critter.m_prefab; critter.m_prefab = predator;
     VorehallaPlugin.Log.LogInfo("Deer spawn: in the " + critter.m_biome + " herd, deer #" + _member + " swapped for a predator.");
   }
   public static void After(SpawnSystem.SpawnData critter) {
