@@ -79,16 +79,16 @@ namespace Vorehalla.Core
                 stomach.Prepare(prefab, scene); // e.g. build a generated form of this prey
                 if (stomach.SwallowHarmless)
                     Disarm(prefab, stomach, kv.Key);
-                Character pc = prefab.GetComponent<Character>();
-                if (!string.IsNullOrEmpty(stomach.Group) && pc != null && pc.m_group != stomach.Group)
+                Character character = prefab.GetComponent<Character>();
+                if (!string.IsNullOrEmpty(stomach.Group) && character != null && character.m_group != stomach.Group)
                 {
-                    VorehallaPlugin.Log.LogInfo($"Predators: '{kv.Key}' changed group '{(string.IsNullOrEmpty(pc.m_group) ? "none" : pc.m_group)}' -> '{stomach.Group}'.");
-                    pc.m_group = stomach.Group; // belongs to another band -> fights it
+                    VorehallaPlugin.Log.LogInfo($"Predators: '{kv.Key}' changed group '{(string.IsNullOrEmpty(character.m_group) ? "none" : character.m_group)}' -> '{stomach.Group}'.");
+                    character.m_group = stomach.Group; // belongs to another band -> fights it
                 }
-                if (stomach.Faction.HasValue && pc != null)
+                if (stomach.Faction.HasValue && character != null)
                 {
-                    VorehallaPlugin.Log.LogInfo($"Predators: '{kv.Key}' changed faction {pc.m_faction} -> {stomach.Faction.Value}.");
-                    pc.m_faction = stomach.Faction.Value;
+                    VorehallaPlugin.Log.LogInfo($"Predators: '{kv.Key}' changed faction {character.m_faction} -> {stomach.Faction.Value}.");
+                    character.m_faction = stomach.Faction.Value;
                 }
                 VorehallaPlugin.Log.LogInfo($"Predators: '{kv.Key}' got {kv.Value.Name}.");
             }
