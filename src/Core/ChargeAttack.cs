@@ -63,10 +63,10 @@ internal abstract class ChargeAttack : MonoBehaviour, IPredatorAttack, IVoreShow
   private CharacterAnimEvent _anim;  // m_lookAt = prey: he looks at them the whole time
   private void Awake() {
     _self = GetComponent<Character>(); _nview = GetComponent<ZNetView>(); _ai = GetComponent<BaseAI>(); _stomach = GetComponent<PredatorStomach>(); _sync = GetComponent<VoreSync>();
-    var t = GetComponentsInChildren<Transform>(true);     // own children, inactive ones too
+    var bones = GetComponentsInChildren<Transform>(true);     // own children, inactive ones too
     _anim = GetComponentInChildren<CharacterAnimEvent>(true);
-    _hoofUpper = Deep(Set.Hoof, 0, t); _hoofLower = Deep(Set.Hoof, 1, t); _hoof = Deep(Set.Hoof, 2, t);
-    _neck = Deep(Set.Neck, 0, t); _neck1 = Deep(Set.Neck, 1, t); _head = Deep(Set.Neck, 2, t);
+    _hoofUpper = Deep(Set.Hoof, 0, bones); _hoofLower = Deep(Set.Hoof, 1, bones); _hoof = Deep(Set.Hoof, 2, bones);
+    _neck = Deep(Set.Neck, 0, bones); _neck1 = Deep(Set.Neck, 1, bones); _head = Deep(Set.Neck, 2, bones);
     if (_hoofUpper == null || _neck == null)
       VorehallaPlugin.Log.LogWarning(Title + ": charge bones not found (hoof '" + string.Join("/", Set.Hoof ?? new string[0]) + "', neck '" + string.Join("/", Set.Neck ?? new string[0]) + "') — no movements will play. Check names via model dump.");
   }
