@@ -7,14 +7,14 @@ namespace Vorehalla.Core;
 
 #region Grip attack — hand-held prey
 
-/// <summary>What to change about one fur's hand-held special attack. A
+/// <summary>What to change about one creature's hand-held special attack. A
 /// subclass of <see cref="GrabAttack"/> supplies one of these.</summary>
 internal sealed class GrabTuning
 {
     /// <summary>The attack animation whose start turns into the grab.</summary>
     public string   Animation        = "punch";
     /// <summary>The clip shown instead of the attack. It is looked up in this
-    /// fur's own controller first, then in the controllers of <see cref="Donor"/>.
+    /// creature's own controller first, then in the controllers of <see cref="Donor"/>.
     /// If neither has it, nothing is swapped and the vanilla attack stands.</summary>
     public string   Clip             = "Idle_oooh a piece of Candy";
     /// <summary>The prefab to borrow <see cref="Clip"/> from. Empty borrows nothing.</summary>
@@ -35,7 +35,7 @@ internal sealed class GrabTuning
     public float    Hit              = 2.7f;
     /// <summary>Seconds after the hit when the carried prey is let go.</summary>
     public float    LetGo            = 0.2f;
-    /// <summary>Seconds after the start before the fur's other attacks may begin.</summary>
+    /// <summary>Seconds after the start before the creature's other attacks may begin.</summary>
     public float    Pause            = 3f;
     /// <summary>Take the nearest prey in front into the left hand and carry it
     /// there until it is let go.</summary>
@@ -49,20 +49,20 @@ internal sealed class GrabTuning
     /// can be taken into the hand.</summary>
     public float    CarryRange       = 6f;
     /// <summary>A cone in front, in degrees (at least 5). Prey counts only
-    /// within half of it on either side of where the fur is facing.</summary>
+    /// within half of it on either side of where the creature is facing.</summary>
     public float    CarryAngle       = 80f;
     /// <summary>At the hit, swallow the carried prey instead of striking.</summary>
     public bool     SwallowCarried   = false;
-    /// <summary>Keep the fur facing the way it faced when the grab began, for
+    /// <summary>Keep the creature facing the way it faced when the grab began, for
     /// as long as the grab runs.</summary>
     public bool     Steady           = true;
     public bool     Enabled          = true;
 }
 
-/// <summary>Turns one of a fur's attacks into a grab. While the attack runs,
-/// the attack clip is swapped for a gesture and the fur can keep facing one
+/// <summary>Turns one of a creature's attacks into a grab. While the attack runs,
+/// the attack clip is swapped for a gesture and the creature can keep facing one
 /// way. The nearest prey in front is carried in the left hand, and at the hit
-/// the fur strikes or swallows the carried prey.</summary>
+/// the creature strikes or swallows the carried prey.</summary>
 internal abstract class GrabAttack : MonoBehaviour
 {
     /// <summary>The humanoid's running attack. If one exists, the hit goes
@@ -90,7 +90,7 @@ internal abstract class GrabAttack : MonoBehaviour
     protected abstract string Title { get; }
 
     /// <summary>The clip the swap is made from, by name. It is looked up first
-    /// in the fur's own controller, then in every controller under the prefab
+    /// in the creature's own controller, then in every controller under the prefab
     /// named in <see cref="GrabTuning.Donor"/>. Returns null when neither has it.</summary>
     private AnimationClip Gesture()
     {
@@ -180,7 +180,7 @@ internal abstract class GrabAttack : MonoBehaviour
     }
 
     /// <summary>Called when an attack begins. If it is the attack these tunings
-    /// are for, the grab starts and the fur's other attacks are held off.</summary>
+    /// are for, the grab starts and the creature's other attacks are held off.</summary>
     public void Began(string animation)
     {
         if (!Set.Enabled || !string.Equals(animation, Set.Animation, StringComparison.Ordinal)) return;
@@ -261,7 +261,7 @@ internal abstract class GrabAttack : MonoBehaviour
         _lookUntil = -1f;
     }
 
-    /// <summary>Keep the fur at the heading it had when the grab began. The
+    /// <summary>Keep the creature at the heading it had when the grab began. The
     /// heading is set on both the transform and the body.</summary>
     private void Face()
     {
@@ -293,7 +293,7 @@ internal abstract class GrabAttack : MonoBehaviour
     }
 
     /// <summary>The prey to take. The local player is taken as soon as they are
-    /// within range and in the cone. Otherwise, if this client owns the fur,
+    /// within range and in the cone. Otherwise, if this client owns the creature,
     /// the nearest edible creature is taken. Hidden and swallowed characters
     /// never count.</summary>
     private Character PreyInFront()
@@ -433,8 +433,8 @@ internal abstract class GrabAttack : MonoBehaviour
     /// <summary>Swallow the carried prey, unless the prey parries or blocks.</summary>
     private void SwallowInHand()
     {
-        Character fur = _humanoid;
-        if (_stomach == null || _carried == null || fur == null) return;
+        Character self = _humanoid;
+        if (_stomach == null || _carried == null || self == null) return;
 
         var away = _carried.transform.position - transform.position;
         away.y = 0f;
@@ -442,7 +442,7 @@ internal abstract class GrabAttack : MonoBehaviour
         switch (VoreParry.Of(_carried, away))
         {
             case VoreParry.Guard.Parry:
-                VoreParry.Reward(_carried, fur, away, _carried.GetCenterPoint());
+                VoreParry.Reward(_carried, self, away, _carried.GetCenterPoint());
                 VorehallaPlugin.Log.LogInfo(Title + ", grab: parried.");
                 break;
             case VoreParry.Guard.Block:
@@ -457,7 +457,7 @@ internal abstract class GrabAttack : MonoBehaviour
         }
     }
 
-    /// <summary>The fur's inventory item whose attack plays
+    /// <summary>The creature's inventory item whose attack plays
     /// <see cref="GrabTuning.Animation"/>, if it has one.</summary>
     private ItemDrop.ItemData Weapon()
     {
@@ -471,7 +471,7 @@ internal abstract class GrabAttack : MonoBehaviour
         return null;
     }
 
-    /// <summary>Hold off the fur's other attacks until at least
+    /// <summary>Hold off the creature's other attacks until at least
     /// <see cref="GrabTuning.Pause"/> seconds from now. Each item's
     /// <c>m_lastAttackTime</c> is pushed so that its AI interval ends no sooner.</summary>
     private void HoldOtherAttacks()
