@@ -315,8 +315,7 @@ namespace Vorehalla.Core
             if (znv == null || !znv.IsValid()) { error = L.Get("vorehalla_err_not_in_net"); return false; }
 
             var prefab = znv.GetZDO().GetPrefab();
-            var fits = CreatureTable.TryGet(prefab, out var info);
-            if (!fits) { error = L.Get("vorehalla_err_unknown", ("prefab", Utils.GetPrefabName(target.gameObject))); return false; }
+            if (!CreatureTable.TryGet(prefab, out var info)) { error = L.Get("vorehalla_err_unknown", ("prefab", Utils.GetPrefabName(target.gameObject))); return false; }
 
             var limit = VoreSkill.Prey;
             if (info.Volume > limit)
