@@ -26,7 +26,7 @@ internal class BruteStomach : PredatorStomach
 
 	/// <summary>The animation that performs the swallow.</summary>
 
-	public static string Swallow = FirstAnimation;
+	public static string SwallowMove = FirstAnimation;
 
 	/// <summary>How likely the swallow attack is chosen over the other one.</summary>
 
@@ -43,7 +43,7 @@ internal class BruteStomach : PredatorStomach
 
 	public override string Title => "Fuling Berserker";
 
-	public override string SwallowAnimation => Swallow;
+	public override string SwallowAnimation => SwallowMove;
 
 	public override Type[] OwnMoves => new[] { typeof(BruteMirror), typeof(BruteGrab) };
 
@@ -63,15 +63,15 @@ internal class BruteStomach : PredatorStomach
 	/// Picks which of the two attacks the Berserker uses next: the swallow with SwallowChance, otherwise the other one.
 	/// </summary>
 
-	public static void Choose(Humanoid who) => AttackFavour.Toss(who, Swallow,
-			Swallow == FirstAnimation ? SecondAnimation : FirstAnimation, SwallowChance);
+	public static void Choose(Humanoid who) => AttackFavour.Toss(who, SwallowMove,
+			SwallowMove == FirstAnimation ? SecondAnimation : FirstAnimation, SwallowChance);
 
 	public override void Prepare(GameObject prefab, ZNetScene scene) => Split(prefab);
 
 	private static void Split(GameObject prefab)
 	{
 		Humanoid who = prefab.GetComponent<Humanoid>();
-		if ((UnityEngine.Object)who == null || who.m_defaultItems == null)
+		if (who == null || who.m_defaultItems == null)
 		{
 			VorehallaPlugin.Log.LogWarning("Fuling Berserker: no Humanoid or weapon list — attack not split.");
 			return;
@@ -80,7 +80,7 @@ internal class BruteStomach : PredatorStomach
 		// The weapon with the original attack, or the one already split.
 
 		GameObject item = null;
-		bool second = false;
+		bool alreadySplit = false;
 		foreach (GameObject candidate in who.m_defaultItems)
 		{
 			Attack attack = Shared(candidate)?.m_attack;
@@ -97,7 +97,7 @@ internal class BruteStomach : PredatorStomach
 			if (attack.m_attackAnimation == FirstAnimation)
 			{
 				item = candidate;
-				second = true;
+				alreadySplit = true;
 				break;
 			}
 		}
@@ -108,7 +108,7 @@ internal class BruteStomach : PredatorStomach
 			return;
 		}
 
-		if (second)
+		if (alreadySplit)
 		{
 			// Already split: only the copy has to be added to this list, if it isn't there yet.
 
@@ -120,7 +120,7 @@ internal class BruteStomach : PredatorStomach
 
 			foreach (GameObject ready in who.m_defaultItems)
 			{
-				if ((UnityEngine.Object)ready == _second)
+				if (ready == _second)
 				{
 					return;
 				}
@@ -141,24 +141,24 @@ internal class BruteStomach : PredatorStomach
 
 		GameObject swing = UnityEngine.Object.Instantiate(item, _holder.transform);
 		swing.name = item.name;
-		Attack nasty = Shared(swing)?.m_attack;
-		Attack gentle = Shared(item).m_attack;
-		if (nasty == null)
+		Attack copyAttack = Shared(swing)?.m_attack;
+		Attack originalAttack = Shared(item).m_attack;
+		if (copyAttack == null)
 		{
 			VorehallaPlugin.Log.LogWarning("Fuling Berserker: copy had no attack — not split.");
 			UnityEngine.Object.Destroy(swing);
 			return;
 		}
-		gentle.m_attackAnimation = FirstAnimation;
-		gentle.m_attackRandomAnimations = 0;
-		nasty.m_attackAnimation = SecondAnimation;
-		nasty.m_attackRandomAnimations = 0;
+		originalAttack.m_attackAnimation = FirstAnimation;
+		originalAttack.m_attackRandomAnimations = 0;
+		copyAttack.m_attackAnimation = SecondAnimation;
+		copyAttack.m_attackRandomAnimations = 0;
 
 		List<GameObject> updated = new(who.m_defaultItems) { swing };
 		who.m_defaultItems = updated.ToArray();
 		_second = swing;
 		VorehallaPlugin.Log.LogInfo($"Fuling Berserker: attack split — '{FirstAnimation}' on the original item, '{SecondAnimation}' " +
-				$"on the copy. Swallow set to '{Swallow}'.");
+				$"on the copy. Swallow set to '{SwallowMove}'.");
 	}
 
 	private static ItemDrop.ItemData.SharedData Shared(GameObject item) => item != null ? item.GetComponent<ItemDrop>()?.m_itemData?.m_shared : null;

@@ -4,10 +4,10 @@ using UnityEngine;
 
 namespace Vorehalla.Core
 {
-    /// The wild-predator framework (Phase 7). A prefab gains a stomach + vore moves by carrying a
+    /// The wild-predator framework. A prefab gains a stomach + vore moves by carrying a
     /// small marker component (e.g. <see cref="LoxStomach"/>); <see cref="Register"/> walks the
     /// known creature prefabs once the ZNetScene is up and puts that behaviour on the matching
-    /// ones — the same marker-based, name-agnostic approach used for POI mobs (Phase 5).
+    /// ones — the same marker-based, name-agnostic approach used for POI mobs.
     internal static class Predators
     {
         /// Character.Faction value of "Predator" (extends vanilla's 0..7 enum).
@@ -79,16 +79,16 @@ namespace Vorehalla.Core
                 stomach.Prepare(prefab, scene); // e.g. build a generated form of this prey
                 if (stomach.SwallowHarmless)
                     Disarm(prefab, stomach, kv.Key);
-                Character pc = prefab.GetComponent<Character>();
-                if (!string.IsNullOrEmpty(stomach.Group) && pc != null && pc.m_group != stomach.Group)
+                Character character = prefab.GetComponent<Character>();
+                if (!string.IsNullOrEmpty(stomach.Group) && character != null && character.m_group != stomach.Group)
                 {
-                    VorehallaPlugin.Log.LogInfo($"Predators: '{kv.Key}' changed group '{(string.IsNullOrEmpty(pc.m_group) ? "none" : pc.m_group)}' -> '{stomach.Group}'.");
-                    pc.m_group = stomach.Group; // belongs to another band -> fights it
+                    VorehallaPlugin.Log.LogInfo($"Predators: '{kv.Key}' changed group '{(string.IsNullOrEmpty(character.m_group) ? "none" : character.m_group)}' -> '{stomach.Group}'.");
+                    character.m_group = stomach.Group; // belongs to another band -> fights it
                 }
-                if (stomach.Faction.HasValue && pc != null)
+                if (stomach.Faction.HasValue && character != null)
                 {
-                    VorehallaPlugin.Log.LogInfo($"Predators: '{kv.Key}' changed faction {pc.m_faction} -> {stomach.Faction.Value}.");
-                    pc.m_faction = stomach.Faction.Value;
+                    VorehallaPlugin.Log.LogInfo($"Predators: '{kv.Key}' changed faction {character.m_faction} -> {stomach.Faction.Value}.");
+                    character.m_faction = stomach.Faction.Value;
                 }
                 VorehallaPlugin.Log.LogInfo($"Predators: '{kv.Key}' got {kv.Value.Name}.");
             }

@@ -315,8 +315,7 @@ namespace Vorehalla.Core
             if (znv == null || !znv.IsValid()) { error = L.Get("vorehalla_err_not_in_net"); return false; }
 
             var prefab = znv.GetZDO().GetPrefab();
-            var fits = CreatureTable.TryGet(prefab, out var info);
-            if (!fits) { error = L.Get("vorehalla_err_unknown", ("prefab", Utils.GetPrefabName(target.gameObject))); return false; }
+            if (!CreatureTable.TryGet(prefab, out var info)) { error = L.Get("vorehalla_err_unknown", ("prefab", Utils.GetPrefabName(target.gameObject))); return false; }
 
             var limit = VoreSkill.Prey;
             if (info.Volume > limit)
@@ -438,7 +437,7 @@ namespace Vorehalla.Core
             if (prey == Player.m_localPlayer)
                 PredatorStomach.Arrived(Player.m_localPlayer, Mine, 0);
             else
-                znv.InvokeRPC(znv.GetZDO().GetOwner(), "VH_Swallowed", Mine, 0);
+                znv.InvokeRPC(znv.GetZDO().GetOwner(), VorekyrieSwallow.SwallowRpc, Mine, 0);
 
             if (IsOwner)
             {
@@ -724,7 +723,7 @@ namespace Vorehalla.Core
                     Health = pkg.ReadSingle(),
                     Level = pkg.ReadInt()
                 };
-                if (format >= 2) entry.MaxHealth = pkg.ReadSingle();
+                if (format >= Format) entry.MaxHealth = pkg.ReadSingle();
                 _stack.Add(entry);
             }
             return true;
@@ -770,9 +769,9 @@ namespace Vorehalla.Core
             if (!IsLocalPlayer || _player.m_customData == null) return;
 
             var food = VoreNutrition.Snapshot(_player);
-            var paceSet = Mathf.Approximately(_pace, PaceStart);
+            var paceAtStart = Mathf.Approximately(_pace, PaceStart);
 
-            if (_stack.Count == 0 && food.Count == 0 && paceSet)
+            if (_stack.Count == 0 && food.Count == 0 && paceAtStart)
             {
                 _player.m_customData.Remove(ProfileKey);
                 return;
