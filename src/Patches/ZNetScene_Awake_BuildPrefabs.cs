@@ -7,7 +7,7 @@ namespace Vorehalla.Patches
 {
     // The prefabs and spawn registration are set up in scene Awake, not plugin Awake.
     [HarmonyPatch(typeof(ZNetScene), nameof(ZNetScene.Awake))]
-    internal static class ZNetScene_Awake_RegisterVorekyrie
+    internal static class ZNetScene_Awake_BuildPrefabs
     {
         private static void Postfix(ZNetScene __instance)
         {
