@@ -30,7 +30,7 @@ internal static class MistSerpent
     public static float Strike = 1.5f;
 
     /// <summary>The stable hash the prefab is registered under in the scene.</summary>
-    public static readonly int Hash = StringExtensionMethods.GetStableHashCode(PrefabName);
+    public static readonly int Hash = PrefabName.GetStableHashCode();
 
     public static string DisplayName => L.Token("vorehalla_creature_mistserpent");
 
